@@ -1,0 +1,29 @@
+using ELLERIXChat.Classes;
+using System;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Web;
+using WebPMS.Config;
+
+namespace GarroNor
+{
+    public class LogRequestAndResponseHandler : DelegatingHandler
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request,
+                                  CancellationToken cancellationToken)
+        {
+            var requestBody = await request.Content.ReadAsStringAsync();
+            var requestBodyvalue = requestBody;
+            HttpResponseMessage response = await base.SendAsync(request, cancellationToken);
+            if (response.Content != null)
+            {
+                string responseResult = await response.Content.ReadAsStringAsync();
+                var responseBodyvalue = responseResult;
+
+                TextLog.Info("", "garronor", "request:" + request.RequestUri + "||requestbody |" + requestBodyvalue + "||responseBody|" + responseBodyvalue);
+            }
+            return response;
+        }
+    }
+}

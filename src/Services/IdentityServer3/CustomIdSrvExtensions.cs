@@ -1,0 +1,12 @@
+using System.Collections.Concurrent;
+
+
+namespace GarroNor
+{
+    public enum AuthorizationStatus
+    {
+        Success,
+        Unauthorized,
+        ExpiredToken
+    }
+}

@@ -1,0 +1,85 @@
+using ELLERIXChat.Classes;
+using ELLERIXChat.Model.WE.Agent.Login.Request;
+using ELLERIXChat.SqlWrapper;
+using Newtonsoft.Json;
+using Swashbuckle.Swagger;
+using System;
+using System.Collections.Generic;
+using System.Dynamic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Web;
+using System.Web.Http.Description;
+
+namespace GarroNor
+{
+    public class SwaggerOperationFilter : IOperationFilter
+    {
+        public void Apply(Operation operation, SchemaRegistry schemaRegistry, ApiDescription apiDescription)
+        {
+            if (operation.parameters != null)
+            {
+                var bodyParameter = operation.parameters.FirstOrDefault(x => x.@in == "body");
+                if (bodyParameter != null)
+                {
+                    string mockRequestFilepath = string.Format(@"{0}APISampleData\Request\{1}.json", AppDomain.CurrentDomain.BaseDirectory, apiDescription.ActionDescriptor.ActionName);
+                    if (File.Exists(mockRequestFilepath))
+                    {
+                        bodyParameter.schema.example = JsonConvert.DeserializeObject(File.ReadAllText(mockRequestFilepath));
+                    }
+                }
+            }
+
+            var successResponse = operation.responses.SingleOrDefault(x => x.Key == (200).ToString());
+            if (successResponse.Key != null)
+            {
+                string mockResponseFilepath = string.Format(@"{0}APISampleData\Response\{1}.json", AppDomain.CurrentDomain.BaseDirectory, apiDescription.ActionDescriptor.ActionName);
+                var globalMessage = operation.responses.SingleOrDefault(x => x.Key == (99999).ToString());
+                if (globalMessage.Key != null)
+                {
+                    var message = SqlChatActions.GetErrorMessage(globalMessage.Value.description, 1);
+                    dynamic example = new ExpandoObject();
+                    example.status_code = message.MessageCode;
+                    example.description = message.Message;
+                    example.response = File.Exists(mockResponseFilepath) ? JsonConvert.DeserializeObject(File.ReadAllText(mockResponseFilepath)
+                        .Replace("{apiUrl}", string.Format("{0}://{1}{2}", HttpContext.Current.Request.Url.Scheme, HttpContext.Current.Request.Url.Authority, HttpContext.Current.Request.Url.AbsolutePath.Replace("/docs", string.Empty))))
+                        : null;
+                    successResponse.Value.examples = example;
+                }
+            }
+
+            foreach (var response in operation.responses.ToArray())
+            {
+                if (!Enum.IsDefined(typeof(HttpStatusCode), Convert.ToInt32(response.Key)) && !string.IsNullOrEmpty(response.Value.description))
+                {
+                    var messageDetails = SqlChatActions.GetErrorMessage(response.Value.description, 1);
+                    operation.responses.Remove(response.Key);
+                    AppendResponse(operation.responses, messageDetails);
+                }
+            }
+            AppendGlobalResponse(operation.responses, "GARRONOR_INVALID_FORMAT");
+            AppendGlobalResponse(operation.responses, "GARRONOR_INVALID_TOKEN");
+            AppendGlobalResponse(operation.responses, "GARRONOR_INVALID_PERMISSION");
+            AppendGlobalResponse(operation.responses, "GARRONOR_TEAMINFO_NOTFOUND");
+            AppendGlobalResponse(operation.responses, "GARRONOR_INTERNAL_ERROR");
+            AppendGlobalResponse(operation.responses, "GARRONOR_TOKEN_EXPIRED");
+        }
+
+
+        private void AppendGlobalResponse(IDictionary<string, Response> responses, string messageKey)
+        {
+            var messageDetails = SqlChatActions.GetErrorMessage(messageKey, 1);
+            AppendResponse(responses, messageDetails);
+        }
+
+        private void AppendResponse(IDictionary<string, Response> responses, MessageProp messageDetails)
+        {
+            var addresponse = new Response()
+            {
+                description = string.Format("{0}[HttpStatusCode:{1}]", messageDetails.Message, messageDetails.HttpStatusCode.ToString())
+            };
+            responses.Add(string.Format("{0}", messageDetails.MessageCode.ToString()), addresponse);
+        }
+    }
+}
