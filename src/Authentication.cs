@@ -8,16 +8,16 @@ using System.Diagnostics;
 using System.Net.Http;
 using Newtonsoft.Json;
 
-using IMI.SqlWrapper;
+using ELLERIX.SqlWrapper;
 using WebPMS.Config;
-using IMIChat.SqlWrapper;
+using ELLERIXChat.SqlWrapper;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Data;
 using System.Configuration;
 using System.Web;
-using IMIChat.Classes;
-using IMIChat.Data;
+using ELLERIXChat.Classes;
+using ELLERIXChat.Data;
 using WebPMS.Classes;
 using GarroNor.ZDAPIIntegration;
 

@@ -3,15 +3,15 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Data;
 using System.Net;
-using IMIChat.Data;
-using IMIChat.Classes;
-using IMIChat.Model;
-using IMIChat.Model.Enums;
+using ELLERIXChat.Data;
+using ELLERIXChat.Classes;
+using ELLERIXChat.Model;
+using ELLERIXChat.Model.Enums;
 using WebPMS.Config;
 using WebPMS.Classes;
-using IMI.SqlWrapper;
-using IMIChat.SqlWrapper;
-using IMIChat.Users;
+using ELLERIX.SqlWrapper;
+using ELLERIXChat.SqlWrapper;
+using ELLERIXChat.Users;
 
 namespace GarroNor
 {

@@ -35,10 +35,10 @@ namespace GarroNor
         /// </summary>
         /// <param name="validate"></param>
         /// <returns></returns>
-        public ELLERIXChat.Classes.APIResponse ValidateIntegrationDetails(ELLERIXChat.Contract.Name.Validate validate)
+        public APIResponse ValidateIntegrationDetails(Validate validate)
         {
             int resp = 10;
-            ELLERIXChat.Classes.APIResponse apiResponse = new ELLERIXChat.Classes.APIResponse();
+            APIResponse apiResponse = new APIResponse();
             MessageProp resultMsg = null;
 
             try
@@ -105,11 +105,11 @@ namespace GarroNor
         /// </summary>
         /// <param name="save"></param>
         /// <returns></returns>
-        public ELLERIXChat.Classes.APIResponse SaveIntegrationDetails(ELLERIXChat.Contract.Name.Save save)
+        public APIResponse SaveIntegrationDetails(Save save)
         {
             int resp = 10;
             int integrationIDCEInternal = -1;
-            ELLERIXChat.Classes.APIResponse apiResponse = new ELLERIXChat.Classes.APIResponse();
+            APIResponse apiResponse = new APIResponse();
             MessageProp resultMsg = null;
 
             string ceRuleText = string.Empty;
@@ -302,10 +302,10 @@ namespace GarroNor
         /// </summary>
         /// <param name="delete"></param>
         /// <returns></returns>
-        public ELLERIXChat.Classes.APIResponse DeleteIntegrationDetails(ELLERIXChat.Contract.Name.Delete delete)
+        public APIResponse DeleteIntegrationDetails(Delete delete)
         {
             int resp = 10;
-            ELLERIXChat.Classes.APIResponse apiResponse = new ELLERIXChat.Classes.APIResponse();
+            APIResponse apiResponse = new APIResponse();
             MessageProp resultMsg = null;
 
             try

@@ -1,8 +1,8 @@
 using Autofac.Integration.WebApi;
-using SyvoRa.Classes;
-using SyvoRa.Contract;
-using SyvoRa.Model;
-using SyvoRa.SqlWrapper;
+using ELLERIXChat.Classes;
+using ELLERIXChat.Contract;
+using ELLERIXChat.Model;
+using ELLERIXChat.SqlWrapper;
 using GarroNor.Utils;
 using Newtonsoft.Json;
 using System;
@@ -19,6 +19,7 @@ using System.Web.Http.Description;
 using System.Web.Http.Results;
 using System.Web.Http.Tracing;
 using Swashbuckle.Swagger.Annotations;
+using AuthorizationRequired = GarroNor.Utils.TokenAuthorizeAttribute;
 
 namespace GarroNor
 {
@@ -322,7 +323,7 @@ namespace GarroNor
         [Swashbuckle.Swagger.Annotations.SwaggerResponse(5, Description = "GARRONOR_SEARCHQUERY_FORMAT_NOTVALID")]
         public System.Web.Http.IHttpActionResult GetChats_Search_V2([System.Web.Http.FromBody]
 dynamic query, [System.Web.Http.FromUri(Name = "", SuppressPrefixCheck = true)]
-SyvoRa.Model.PagingReq pagingReq)
+ELLERIXChat.Model.PagingReq pagingReq)
         {
             if (query == null)
             {
@@ -336,7 +337,7 @@ SyvoRa.Model.PagingReq pagingReq)
             StringBuilder whereClause = new StringBuilder();
             Dictionary<string, object> parameters = new Dictionary<string, object>();
             int whereConditionCount = 0;
-            SyvoRa.Model.ChatFiltrationCriteria searchQuery;
+            ELLERIXChat.Model.ChatFiltrationCriteria searchQuery;
             List<string> errorParam = new List<string>();
             try
             {

@@ -51,7 +51,7 @@ namespace GarroNor
 
             foreach (var response in operation.responses.ToArray())
             {
-                if (!Enum.IsDefined(typeof(HttpStatusCode), Convert.ToInt32(response.Key)) && !string.IsNullOrEmpty(response.Value.description))
+                if (!Enum.IsDefined(typeof(HttpStatusCode), response.Key.GetInt()) && !string.IsNullOrEmpty(response.Value.description))
                 {
                     var messageDetails = SqlChatActions.GetErrorMessage(response.Value.description, 1);
                     operation.responses.Remove(response.Key);

@@ -20,10 +20,12 @@ namespace GarroNor
             config.EnableCors();
 
             config.MessageHandlers.Add(new RequestHandler());
+            config.MessageHandlers.Add(new LogRequestAndResponseHandler());
             config.Services.Replace(typeof(System.Web.Http.ExceptionHandling.IExceptionHandler), new ELLERIXChatExceptionHandler());
             // Web API configuration and services
             // Web API routes
             config.MapHttpAttributeRoutes();
+            config.Routes.MapHttpRoute("NotFound", "{*url}", new { controller = "Error", action = "NotFoundActions" });
             (config.Formatters.JsonFormatter).SerializerSettings.ContractResolver = new SnakeCasePropertyNamesContractResolver();
 
             config.Services.Add(typeof(System.Web.Http.ExceptionHandling.IExceptionLogger), new ElmahExceptionLogger());

@@ -14,6 +14,8 @@ using GarroNor.Utils;
 using ELLERIXChat.Users;
 using Newtonsoft.Json;
 using Swashbuckle.Swagger.Annotations;
+using __RESULTCODES = GarroNor.Utils.MessageKeys;
+using __RESULTMESSAGES = GarroNor.Utils.MessageKeys;
 
 
 namespace GarroNor.Controllers

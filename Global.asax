@@ -1,0 +1,1 @@
+<%@ Application Inherits="GarroNor.WebApiApplication" Language="C#" %>

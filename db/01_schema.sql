@@ -1,0 +1,225 @@
+CREATE TABLE IF NOT EXISTS error_message (
+  messagekey VARCHAR(100) NOT NULL,
+  langcode INT NOT NULL DEFAULT 1,
+  messagecode INT NOT NULL,
+  httpstatuscode INT NOT NULL,
+  message VARCHAR(1000) NOT NULL,
+  PRIMARY KEY (messagekey, langcode)
+);
+
+CREATE TABLE IF NOT EXISTS usergroup (
+  groupid INT NOT NULL PRIMARY KEY,
+  name VARCHAR(200) NOT NULL DEFAULT '',
+  timezone VARCHAR(100) NOT NULL DEFAULT ''
+);
+
+CREATE TABLE IF NOT EXISTS usergroup_meta (
+  groupid INT NOT NULL,
+  metaname VARCHAR(100) NOT NULL,
+  metavalue VARCHAR(2000) NOT NULL DEFAULT '',
+  PRIMARY KEY (groupid, metaname)
+);
+
+CREATE TABLE IF NOT EXISTS team (
+  teamid INT NOT NULL PRIMARY KEY,
+  groupid INT NOT NULL,
+  teamname VARCHAR(200) NOT NULL DEFAULT '',
+  authkey VARCHAR(100) NULL UNIQUE,
+  domainname VARCHAR(250) NOT NULL DEFAULT '',
+  imichaturl VARCHAR(500) NOT NULL DEFAULT '',
+  has_api_permission TINYINT NOT NULL DEFAULT 1,
+  timezone VARCHAR(100) NOT NULL DEFAULT '',
+  autocaseprefix VARCHAR(20) NOT NULL DEFAULT 'CS',
+  shortcode VARCHAR(50) NOT NULL DEFAULT '',
+  daily_limit INT NOT NULL DEFAULT 1000,
+  status TINYINT NOT NULL DEFAULT 1
+);
+
+CREATE TABLE IF NOT EXISTS team_meta (
+  teamid INT NOT NULL,
+  metaname VARCHAR(100) NOT NULL,
+  metavalue VARCHAR(2000) NOT NULL DEFAULT '',
+  PRIMARY KEY (teamid, metaname)
+);
+
+CREATE TABLE IF NOT EXISTS api_token (
+  id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  teamauthkey VARCHAR(100) NOT NULL,
+  accesstoken VARCHAR(100) NOT NULL UNIQUE,
+  date_create DATETIME NOT NULL,
+  date_expire DATETIME NOT NULL,
+  hostname VARCHAR(100) NOT NULL DEFAULT '',
+  transid VARCHAR(100) NOT NULL DEFAULT '',
+  domainname VARCHAR(250) NOT NULL DEFAULT '',
+  status TINYINT NOT NULL DEFAULT 1
+);
+
+CREATE TABLE IF NOT EXISTS api_usage (
+  teamauthkey VARCHAR(100) NOT NULL,
+  usage_date DATE NOT NULL,
+  count INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (teamauthkey, usage_date)
+);
+
+CREATE TABLE IF NOT EXISTS asset (
+  assetid INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  teamid INT NOT NULL,
+  channelid INT NOT NULL,
+  socialid VARCHAR(250) NOT NULL,
+  accntid VARCHAR(250) NOT NULL DEFAULT '',
+  servicekey VARCHAR(250) NOT NULL DEFAULT '',
+  pushto VARCHAR(50) NOT NULL DEFAULT 'ngmp',
+  isdefault TINYINT NOT NULL DEFAULT 0,
+  mediantime INT NOT NULL DEFAULT 0,
+  status TINYINT NOT NULL DEFAULT 1
+);
+
+CREATE TABLE IF NOT EXISTS customer (
+  id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  groupid INT NOT NULL,
+  customerid VARCHAR(250) NOT NULL,
+  customername VARCHAR(250) NOT NULL DEFAULT '',
+  profilepic VARCHAR(5000) NOT NULL DEFAULT '',
+  gender VARCHAR(10) NOT NULL DEFAULT '',
+  locale VARCHAR(50) NOT NULL DEFAULT '',
+  timezone VARCHAR(300) NOT NULL DEFAULT '',
+  mobileno VARCHAR(250) NOT NULL DEFAULT '',
+  emailid VARCHAR(250) NOT NULL DEFAULT '',
+  facebookid VARCHAR(250) NOT NULL DEFAULT '',
+  twitterid VARCHAR(250) NOT NULL DEFAULT '',
+  whatsappid VARCHAR(250) NOT NULL DEFAULT '',
+  wechatid VARCHAR(250) NOT NULL DEFAULT '',
+  skypeid VARCHAR(250) NOT NULL DEFAULT '',
+  genericid VARCHAR(250) NOT NULL DEFAULT '',
+  webchatid VARCHAR(250) NOT NULL DEFAULT '',
+  date_create DATETIME NULL,
+  UNIQUE KEY (groupid, customerid)
+);
+
+CREATE TABLE IF NOT EXISTS customer_account (
+  id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  groupid INT NOT NULL,
+  channelid INT NOT NULL,
+  accountid VARCHAR(250) NOT NULL,
+  socialid VARCHAR(250) NOT NULL DEFAULT '',
+  customerid VARCHAR(250) NOT NULL,
+  accountname VARCHAR(250) NOT NULL DEFAULT '',
+  UNIQUE KEY (groupid, channelid, accountid, socialid)
+);
+
+CREATE TABLE IF NOT EXISTS users (
+  userid INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  groupid INT NOT NULL,
+  loginid VARCHAR(200) NOT NULL,
+  email VARCHAR(250) NOT NULL DEFAULT '',
+  firstname VARCHAR(100) NOT NULL DEFAULT '',
+  lastname VARCHAR(100) NOT NULL DEFAULT '',
+  businesskey VARCHAR(100) NOT NULL DEFAULT '',
+  locationkey VARCHAR(100) NOT NULL DEFAULT '',
+  isacceptchats TINYINT NOT NULL DEFAULT 1,
+  status INT NOT NULL DEFAULT 0,
+  date_create DATETIME NULL
+);
+
+CREATE TABLE IF NOT EXISTS team_user (
+  teamid INT NOT NULL,
+  userid INT NOT NULL,
+  haschatrole TINYINT NOT NULL DEFAULT 1,
+  PRIMARY KEY (teamid, userid)
+);
+
+CREATE TABLE IF NOT EXISTS chat (
+  chatid BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  groupid INT NOT NULL,
+  teamid INT NOT NULL,
+  channelid INT NOT NULL,
+  convid VARCHAR(50) NOT NULL,
+  socialid VARCHAR(250) NOT NULL DEFAULT '',
+  mobileno VARCHAR(250) NOT NULL DEFAULT '',
+  customerid VARCHAR(250) NOT NULL DEFAULT '',
+  filter VARCHAR(2000) NOT NULL DEFAULT '',
+  aliasfilter VARCHAR(2000) NOT NULL DEFAULT '',
+  aliaschatid VARCHAR(50) NOT NULL DEFAULT '',
+  threadname VARCHAR(250) NOT NULL DEFAULT '',
+  status INT NOT NULL DEFAULT 3,
+  agentid VARCHAR(200) NOT NULL DEFAULT '',
+  userid INT NOT NULL DEFAULT 0,
+  transcript_email VARCHAR(2000) NOT NULL DEFAULT '',
+  date_create DATETIME NULL,
+  date_update DATETIME NULL,
+  date_closed DATETIME NULL,
+  UNIQUE KEY (teamid, convid)
+);
+
+CREATE TABLE IF NOT EXISTS chat_customdata (
+  chatid BIGINT NOT NULL,
+  teamid INT NOT NULL,
+  parmkey VARCHAR(250) NOT NULL,
+  parmvalue TEXT NULL,
+  req_date DATETIME NULL,
+  PRIMARY KEY (chatid, parmkey)
+);
+
+CREATE TABLE IF NOT EXISTS team_tags (
+  teamid INT NOT NULL,
+  tag VARCHAR(100) NOT NULL,
+  PRIMARY KEY (teamid, tag)
+);
+
+CREATE TABLE IF NOT EXISTS chat_tags (
+  chatid BIGINT NOT NULL,
+  tag VARCHAR(100) NOT NULL,
+  PRIMARY KEY (chatid, tag)
+);
+
+CREATE TABLE IF NOT EXISTS chat_history (
+  historyid BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  chatid BIGINT NOT NULL,
+  convid VARCHAR(50) NOT NULL DEFAULT '',
+  teamid INT NOT NULL,
+  chattype VARCHAR(10) NOT NULL,
+  msg TEXT NULL,
+  mttid VARCHAR(100) NOT NULL DEFAULT '',
+  motid VARCHAR(100) NOT NULL DEFAULT '',
+  agentid VARCHAR(200) NOT NULL DEFAULT '',
+  datetrans DATETIME NULL,
+  date_create DATETIME NULL,
+  pushto VARCHAR(50) NOT NULL DEFAULT '',
+  status INT NOT NULL DEFAULT 0,
+  ip VARCHAR(100) NOT NULL DEFAULT '',
+  attachcount INT NOT NULL DEFAULT 0,
+  isspam TINYINT NOT NULL DEFAULT 0
+) AUTO_INCREMENT = 1000;
+
+CREATE TABLE IF NOT EXISTS chat_history_files (
+  id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  historyid BIGINT NOT NULL,
+  filename VARCHAR(500) NOT NULL DEFAULT '',
+  contenttype VARCHAR(100) NOT NULL DEFAULT '',
+  path VARCHAR(2000) NOT NULL DEFAULT '',
+  filesize BIGINT NOT NULL DEFAULT 0,
+  status INT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE IF NOT EXISTS mo_queue (
+  id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  source_addr VARCHAR(250) NOT NULL DEFAULT '',
+  text_msg TEXT NULL,
+  wintransactionid VARCHAR(100) NOT NULL DEFAULT '',
+  destination_addr VARCHAR(250) NOT NULL DEFAULT '',
+  serviceid VARCHAR(50) NOT NULL DEFAULT '',
+  networkid VARCHAR(50) NOT NULL DEFAULT '',
+  date_arrival DATETIME NULL,
+  tptabid VARCHAR(50) NOT NULL DEFAULT '',
+  tpseqid VARCHAR(50) NOT NULL DEFAULT '',
+  date_created DATETIME NULL,
+  channelid INT NOT NULL DEFAULT 0,
+  status INT NOT NULL DEFAULT 0,
+  retry_count INT NOT NULL DEFAULT 0,
+  subject VARCHAR(2000) NOT NULL DEFAULT '',
+  servicekey VARCHAR(250) NOT NULL DEFAULT '',
+  socialid VARCHAR(250) NOT NULL DEFAULT '',
+  jsondata TEXT NULL,
+  filter VARCHAR(2000) NOT NULL DEFAULT '',
+  attachments TEXT NULL
+);
