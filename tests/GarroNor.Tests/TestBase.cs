@@ -5,21 +5,31 @@ using System.Net.Http;
 using System.Text;
 using System.Collections.Generic;
 using MySqlConnector;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace GarroNor.Tests
 {
+    public abstract class TestBase
+    {
+    }
+
     public static class Api
     {
         public static readonly string BaseUrl = Environment.GetEnvironmentVariable("GARRONOR_URL") ?? "http://127.0.0.1:8080";
         private static readonly HttpClient client = new HttpClient();
 
-        public static (HttpStatusCode Status, string Body, JToken Json) Send(HttpMethod method, string path, string body = null, IDictionary<string, string> headers = null)
+        public static (HttpStatusCode Status, string Body, JToken Json) Send(string method, string path, object body = null, IDictionary<string, string> headers = null)
+        {
+            return Send(new HttpMethod(method), path, body, headers);
+        }
+
+        public static (HttpStatusCode Status, string Body, JToken Json) Send(HttpMethod method, string path, object body = null, IDictionary<string, string> headers = null)
         {
             var request = new HttpRequestMessage(method, BaseUrl + path);
             if (body != null)
             {
-                request.Content = new StringContent(body, Encoding.UTF8, "application/json");
+                request.Content = new StringContent(body as string ?? JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
             }
             foreach (var header in headers ?? new Dictionary<string, string>())
             {
