@@ -241,31 +241,45 @@ CREATE PROCEDURE SPCHAT_API_SET_PROFILE_V4(IN groupid INT, IN teamid INT, IN cha
   IN customername_dup VARCHAR(250))
 BEGIN
   DECLARE v_acc VARCHAR(250) DEFAULT IFNULL(accountid, '');
-  INSERT INTO customer (groupid, customerid, customername, profilepic, gender, locale, timezone, mobileno, emailid, facebookid,
-    twitterid, whatsappid, wechatid, skypeid, genericid, webchatid, date_create)
-  VALUES (groupid, customerid, IFNULL(customername, ''), IFNULL(profilepic, ''), IFNULL(gender, ''), IFNULL(locale, ''), IFNULL(timezone, ''),
-    IF(channelid = 1, v_acc, ''), IF(channelid = 5, v_acc, ''), IF(channelid = 2, v_acc, ''), IF(channelid = 4, v_acc, ''),
-    IF(channelid = 7, v_acc, ''), IF(channelid = 6, v_acc, ''), IF(channelid = 8, v_acc, ''), IF(channelid = 9, v_acc, ''),
-    IF(channelid = 3, v_acc, ''), reqtime)
-  ON DUPLICATE KEY UPDATE
-    customername = IF(IFNULL(VALUES(customername), '') <> '', VALUES(customername), customer.customername),
-    profilepic = IF(VALUES(profilepic) <> '', VALUES(profilepic), customer.profilepic),
-    gender = IF(VALUES(gender) <> '', VALUES(gender), customer.gender),
-    locale = IF(VALUES(locale) <> '', VALUES(locale), customer.locale),
-    timezone = IF(VALUES(timezone) <> '', VALUES(timezone), customer.timezone),
-    mobileno = IF(VALUES(mobileno) <> '', VALUES(mobileno), customer.mobileno),
-    emailid = IF(VALUES(emailid) <> '', VALUES(emailid), customer.emailid),
-    facebookid = IF(VALUES(facebookid) <> '', VALUES(facebookid), customer.facebookid),
-    twitterid = IF(VALUES(twitterid) <> '', VALUES(twitterid), customer.twitterid),
-    whatsappid = IF(VALUES(whatsappid) <> '', VALUES(whatsappid), customer.whatsappid),
-    wechatid = IF(VALUES(wechatid) <> '', VALUES(wechatid), customer.wechatid),
-    skypeid = IF(VALUES(skypeid) <> '', VALUES(skypeid), customer.skypeid),
-    genericid = IF(VALUES(genericid) <> '', VALUES(genericid), customer.genericid),
-    webchatid = IF(VALUES(webchatid) <> '', VALUES(webchatid), customer.webchatid);
-  INSERT INTO customer_account (groupid, channelid, accountid, socialid, customerid, accountname)
-  VALUES (groupid, channelid, v_acc, IFNULL(socialid, ''), customerid, IFNULL(accountname, ''))
-  ON DUPLICATE KEY UPDATE customerid = VALUES(customerid),
-    accountname = IF(VALUES(accountname) <> '', VALUES(accountname), customer_account.accountname);
+  DECLARE v_name VARCHAR(250) DEFAULT IFNULL(customername, '');
+  DECLARE v_pic VARCHAR(5000) DEFAULT IFNULL(profilepic, '');
+  DECLARE v_gender VARCHAR(10) DEFAULT IFNULL(gender, '');
+  DECLARE v_locale VARCHAR(50) DEFAULT IFNULL(locale, '');
+  DECLARE v_tz VARCHAR(300) DEFAULT IFNULL(timezone, '');
+  DECLARE v_accname VARCHAR(250) DEFAULT IFNULL(accountname, '');
+  DECLARE v_ch INT DEFAULT channelid;
+  IF EXISTS (SELECT 1 FROM customer c WHERE c.groupid = groupid AND c.customerid = customerid) THEN
+    UPDATE customer c SET
+      c.customername = IF(v_name <> '', v_name, c.customername),
+      c.profilepic = IF(v_pic <> '', v_pic, c.profilepic),
+      c.gender = IF(v_gender <> '', v_gender, c.gender),
+      c.locale = IF(v_locale <> '', v_locale, c.locale),
+      c.timezone = IF(v_tz <> '', v_tz, c.timezone),
+      c.mobileno = IF(v_ch = 1 AND v_acc <> '', v_acc, c.mobileno),
+      c.facebookid = IF(v_ch = 2 AND v_acc <> '', v_acc, c.facebookid),
+      c.webchatid = IF(v_ch = 3 AND v_acc <> '', v_acc, c.webchatid),
+      c.twitterid = IF(v_ch = 4 AND v_acc <> '', v_acc, c.twitterid),
+      c.emailid = IF(v_ch = 5 AND v_acc <> '', v_acc, c.emailid),
+      c.wechatid = IF(v_ch = 6 AND v_acc <> '', v_acc, c.wechatid),
+      c.whatsappid = IF(v_ch = 7 AND v_acc <> '', v_acc, c.whatsappid),
+      c.skypeid = IF(v_ch = 8 AND v_acc <> '', v_acc, c.skypeid),
+      c.genericid = IF(v_ch = 9 AND v_acc <> '', v_acc, c.genericid)
+    WHERE c.groupid = groupid AND c.customerid = customerid;
+  ELSE
+    INSERT INTO customer (groupid, customerid, customername, profilepic, gender, locale, timezone, mobileno, facebookid, webchatid,
+      twitterid, emailid, wechatid, whatsappid, skypeid, genericid, date_create)
+    VALUES (groupid, customerid, v_name, v_pic, v_gender, v_locale, v_tz,
+      IF(v_ch = 1, v_acc, ''), IF(v_ch = 2, v_acc, ''), IF(v_ch = 3, v_acc, ''), IF(v_ch = 4, v_acc, ''), IF(v_ch = 5, v_acc, ''),
+      IF(v_ch = 6, v_acc, ''), IF(v_ch = 7, v_acc, ''), IF(v_ch = 8, v_acc, ''), IF(v_ch = 9, v_acc, ''), reqtime);
+  END IF;
+  IF EXISTS (SELECT 1 FROM customer_account ca WHERE ca.groupid = groupid AND ca.channelid = v_ch AND ca.accountid = v_acc
+      AND ca.socialid = IFNULL(socialid, '')) THEN
+    UPDATE customer_account ca SET ca.customerid = customerid, ca.accountname = IF(v_accname <> '', v_accname, ca.accountname)
+    WHERE ca.groupid = groupid AND ca.channelid = v_ch AND ca.accountid = v_acc AND ca.socialid = IFNULL(socialid, '');
+  ELSE
+    INSERT INTO customer_account (groupid, channelid, accountid, socialid, customerid, accountname)
+    VALUES (groupid, v_ch, v_acc, IFNULL(socialid, ''), customerid, v_accname);
+  END IF;
 END //
 
 CREATE PROCEDURE SPCHAT_API_INSERT_UPLOADDATA_V2(IN TEAMID INT, IN CHATID BIGINT, IN PARMKEY VARCHAR(250), IN PARMVALUE TEXT, IN REQ_DATE DATETIME)

@@ -16,6 +16,7 @@ error_log /tmp/garronor-nginx-error.log;
 events {}
 http {
   access_log off;
+  underscores_in_headers on;
   server {
     listen 127.0.0.1:8080;
     root $PWD;
@@ -23,6 +24,7 @@ http {
       fastcgi_pass 127.0.0.1:9000;
       include /etc/nginx/fastcgi_params;
       fastcgi_param PATH_INFO "";
+      fastcgi_param HTTP_X_FORWARDED_FOR \$remote_addr;
       fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
     }
   }

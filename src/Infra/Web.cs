@@ -18,6 +18,11 @@ namespace GarroNor
             GlobalConfiguration.Configure(WebApiConfig.Register);
             DependencyRegistrationConfig.Register(GlobalConfiguration.Configuration);
         }
+
+        protected void Application_BeginRequest()
+        {
+            UnderscoreHeaders.Restore(Request);
+        }
     }
 
     public static class Constants

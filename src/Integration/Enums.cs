@@ -10,7 +10,6 @@ namespace GarroNor.Models
 {
     public enum eRuleStatusActions
     {
-        Disabled = 0,
         Enabled = 1
     }
 
