@@ -68,7 +68,7 @@ INSERT INTO error_message (messagekey, langcode, messagecode, httpstatuscode, me
 ('GARRONOR_MSG_INVALID_DATE', 1, 1048, 400, 'Msg invalid date'),
 ('GARRONOR_HAS_SPAM', 1, 1049, 400, 'Has spam'),
 ('GARRONOR_SMS_ATTACHMENTS', 1, 1050, 400, 'Sms attachments'),
-('GARRONOR_CHAT_VALID21 (v1 bad date)', 1, 1051, 400, 'Chat valid21 (v1 bad date)'),
+('GARRONOR_CHAT_VALID21', 1, 1051, 400, 'Chat valid21'),
 ('GARRONOR_CHATID_LENGTH_BADREQUEST', 1, 1052, 400, 'Chatid length badrequest'),
 ('GARRONOR_CHNL_PARAM_MISMATCH', 1, 1053, 400, 'Chnl param mismatch'),
 ('GARRONOR_SUBJECT_PARAM_NEEDED', 1, 1054, 400, 'Subject param needed'),

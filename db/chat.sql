@@ -307,7 +307,7 @@ BEGIN
   ELSE
     SET RETVAL = 0;
   END IF;
-  SELECT c.chatid, c.channelid, c.socialid, c.socialid AS shortcode, c.filter AS subject, c.mobileno,
+  SELECT c.chatid, c.userid AS USERID, c.channelid, c.socialid, c.socialid AS shortcode, c.filter AS subject, c.mobileno,
     IFNULL(a.servicekey, '') AS servicekey, c.filter
   FROM chat c
   LEFT JOIN asset a ON a.teamid = c.teamid AND a.channelid = c.channelid AND a.socialid = c.socialid

@@ -9,7 +9,7 @@ SELECT c.chatid AS chat_pk,
   c.mobileno AS DestinationId,
   c.customerid AS CustomerId,
   IFNULL(cu.customername, '') AS CustomerName,
-  IF(c.agentid = 'New Conversation', '', c.agentid) AS Assignee,
+  c.agentid AS Assignee,
   IF(c.channelid = 5, c.filter, '') AS Subject,
   IF(c.channelid = 3, c.filter, '') AS ThreadId,
   c.aliaschatid AS AliasId,
@@ -251,7 +251,7 @@ main_block: BEGIN
     END IF;
     UPDATE chat c
     SET c.status = STATUS,
-      c.agentid = CASE STATUS WHEN 1 THEN v_loginid WHEN 3 THEN 'New Conversation' ELSE c.agentid END,
+      c.agentid = CASE STATUS WHEN 1 THEN v_loginid WHEN 3 THEN '' ELSE c.agentid END,
       c.userid = CASE STATUS WHEN 1 THEN IFNULL(v_newuserid, 0) WHEN 3 THEN 0 ELSE c.userid END,
       c.date_closed = IF(STATUS = 4, REQTIME, NULL),
       c.date_update = REQTIME

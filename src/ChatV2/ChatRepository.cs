@@ -91,7 +91,7 @@ namespace ELLERIXChat.Data
                 status = StatusId(info.Status);
                 if (status == 0)
                 {
-                    return 108;
+                    throw new ArgumentException("unknown chat status " + info.Status);
                 }
             }
             int retVal;
