@@ -64,7 +64,7 @@ DELIMITER //
 
 CREATE PROCEDURE SPCHAT_GET_TEAMDETAILS_V1(IN TEAMID INT, IN GROUPID INT)
 BEGIN
-  SELECT t.teamid, t.groupid, t.teamname, t.autocaseprefix, t.shortcode AS SHORTCODE, t.timezone
+  SELECT t.autocaseprefix, t.shortcode AS SHORTCODE
   FROM team t
   WHERE t.teamid = TEAMID AND t.groupid = GROUPID AND t.status = 1;
 END //
@@ -128,14 +128,14 @@ CREATE PROCEDURE SPCHAT_SAVE_EVENT_TRIGGER_V1(IN EVENTTYPE VARCHAR(50), IN CHATI
   IN MSG TEXT, IN UPDATEDBY VARCHAR(200), IN SOURCE VARCHAR(50), IN REQTIME DATETIME)
 BEGIN
   INSERT INTO chat_event_trigger (eventtype, chatid, historyid, teamid, msg, updatedby, source, status, reqtime)
-  VALUES (EVENTTYPE, IFNULL(CHATID, 0), IFNULL(HISTORYID, 0), TEAMID, MSG, IFNULL(UPDATEDBY, ''), IFNULL(SOURCE, ''), 0, REQTIME);
+  VALUES (EVENTTYPE, CHATID, HISTORYID, TEAMID, MSG, UPDATEDBY, SOURCE, 0, REQTIME);
 END //
 
 CREATE PROCEDURE SPCHAT_SAVE_CHATLOG_V1(IN GROUPID INT, IN TEAMID INT, IN CHATID BIGINT, IN ACTION VARCHAR(50),
   IN ACTIONBY VARCHAR(200), IN MSG TEXT, IN STATUS INT, IN REQTIME DATETIME)
 BEGIN
   INSERT INTO chat_log (groupid, teamid, chatid, action, actionby, msg, status, reqtime)
-  VALUES (GROUPID, TEAMID, CHATID, ACTION, IFNULL(ACTIONBY, ''), MSG, IFNULL(STATUS, 0), REQTIME);
+  VALUES (GROUPID, TEAMID, CHATID, ACTION, ACTIONBY, MSG, STATUS, REQTIME);
 END //
 
 CREATE PROCEDURE SPCHAT_CHECK_CASEID_V2(IN TEAMID INT, IN CASEID VARCHAR(50), OUT OUTVAL INT)
@@ -224,7 +224,9 @@ BEGIN
   SELECT a.assetid, a.socialid INTO v_assetid, v_socialid FROM asset a
   JOIN team t ON t.teamid = a.teamid
   WHERE a.teamid = TEAMID AND t.groupid = GROUPID AND a.channelid = v_channelid AND a.status = 1
-    AND (a.socialid = PAGEID OR (v_channelid = 9 AND a.servicekey = PAGEID))
+    AND (a.socialid = PAGEID OR (v_channelid = 9 AND a.servicekey = PAGEID)
+      OR (IFNULL(PAGEID, '') = '' AND v_channelid = 1 AND a.isdefault = 1))
+  ORDER BY a.isdefault DESC
   LIMIT 1;
   IF v_assetid IS NULL THEN
     SET RETVAL = -1;
@@ -250,7 +252,7 @@ BEGIN
   DECLARE v_ch INT DEFAULT channelid;
   IF EXISTS (SELECT 1 FROM customer c WHERE c.groupid = groupid AND c.customerid = customerid) THEN
     UPDATE customer c SET
-      c.customername = IF(v_name <> '', v_name, c.customername),
+      c.customername = IF(v_name NOT IN ('', 'UNKNOWN'), v_name, c.customername),
       c.profilepic = IF(v_pic <> '', v_pic, c.profilepic),
       c.gender = IF(v_gender <> '', v_gender, c.gender),
       c.locale = IF(v_locale <> '', v_locale, c.locale),
@@ -286,7 +288,7 @@ CREATE PROCEDURE SPCHAT_API_INSERT_UPLOADDATA_V2(IN TEAMID INT, IN CHATID BIGINT
 BEGIN
   INSERT INTO chat_customdata (chatid, teamid, parmkey, parmvalue, req_date)
   VALUES (CHATID, TEAMID, PARMKEY, PARMVALUE, REQ_DATE)
-  ON DUPLICATE KEY UPDATE parmvalue = VALUES(parmvalue), req_date = VALUES(req_date);
+  ON DUPLICATE KEY UPDATE chat_customdata.parmvalue = VALUES(parmvalue), chat_customdata.req_date = VALUES(req_date);
 END //
 
 CREATE PROCEDURE SPCHAT_DEL_CHAT_V1(IN CHATID BIGINT)
@@ -353,16 +355,11 @@ END //
 CREATE PROCEDURE SPCHAT_APIUSER_HISTORY_LIST_V4(IN GROUPID INT, IN CHANNELID INT, IN USERID VARCHAR(250), IN TEAMID INT,
   IN EMPTYVALNV250 VARCHAR(250), OUT RETVAL INT)
 BEGIN
-  DECLARE v_chatid BIGINT DEFAULT NULL;
-  SELECT c.chatid INTO v_chatid FROM chat c
+  DECLARE v_convid VARCHAR(50) DEFAULT NULL;
+  SELECT c.convid INTO v_convid FROM chat c
   WHERE c.groupid = GROUPID AND c.teamid = TEAMID AND c.channelid = CHANNELID AND c.mobileno = LOWER(USERID)
   ORDER BY c.chatid DESC LIMIT 1;
-  SET RETVAL = IF(v_chatid IS NULL, 1, 0);
-  SELECT c.channelid, c.mobileno, c.convid, c.status, c.customerid, c.agentid FROM chat c WHERE c.chatid = v_chatid;
-  SELECT h.chattype, IFNULL(h.datetrans, h.date_create) AS date_create, h.msg, h.historyid
-  FROM chat_history h WHERE h.chatid = v_chatid ORDER BY IFNULL(h.datetrans, h.date_create), h.historyid;
-  SELECT f.historyid, f.path FROM chat_history_files f JOIN chat_history h ON h.historyid = f.historyid
-  WHERE h.chatid = v_chatid ORDER BY f.id;
+  CALL SPCHAT_API_HISTORY_LIST_V5(GROUPID, v_convid, TEAMID, EMPTYVALNV250, RETVAL);
 END //
 
 CREATE PROCEDURE SPCHAT_API_GET_CLIENTTIMEZONE_V1(IN TEAMID INT)

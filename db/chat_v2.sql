@@ -20,7 +20,6 @@ LEFT JOIN customer cu ON cu.groupid = c.groupid AND cu.customerid = c.customerid
 
 DROP PROCEDURE IF EXISTS SPCHAT_API_NEW_CHECK_PROFILE_V1;
 DROP PROCEDURE IF EXISTS SPCHAT_API_NEW_SET_PROFILE_V1;
-DROP PROCEDURE IF EXISTS SPCHAT_API_V2_GET_TEAMDETAILS;
 DROP PROCEDURE IF EXISTS SPCHAT_API_V2_CHECK_CUSTINFO;
 DROP PROCEDURE IF EXISTS SPCHAT_API_V2_CHECK_TEAMTAGS;
 DROP PROCEDURE IF EXISTS SPCHAT_API_V2_ADD_CHATTAGS;
@@ -41,23 +40,7 @@ CREATE PROCEDURE SPCHAT_API_NEW_CHECK_PROFILE_V1(
   OUT RETVAL INT,
   OUT ACCNTID VARCHAR(100))
 BEGIN
-  DECLARE v_channelid INT DEFAULT 0;
-  DECLARE v_assetid INT DEFAULT NULL;
-  DECLARE v_socialid VARCHAR(250) DEFAULT '';
-
-  SET v_channelid = CASE LOWER(IFNULL(CHANNEL, '')) WHEN 'sms' THEN 1 WHEN 'fb' THEN 2 WHEN 'livechat' THEN 3
-    WHEN 'twitter' THEN 4 WHEN 'email' THEN 5 WHEN 'generic' THEN 9 ELSE 0 END;
-
-  SELECT a.assetid, a.socialid INTO v_assetid, v_socialid
-  FROM asset a
-  JOIN team t ON t.teamid = a.teamid
-  WHERE a.teamid = TEAMID AND t.groupid = GROUPID AND a.channelid = v_channelid AND a.status = 1
-    AND ((IFNULL(PAGEID, '') = '' AND v_channelid = 1 AND a.isdefault = 1) OR a.socialid = PAGEID)
-  ORDER BY a.isdefault DESC
-  LIMIT 1;
-
-  SET RETVAL = IFNULL(v_assetid, -1);
-  SET ACCNTID = IF(v_assetid IS NULL, '', v_socialid);
+  CALL SPCHAT_API_CHECK_PROFILE_V4(GROUPID, TEAMID, PAGEID, CHANNEL, ACCOUNT, CNAME, RETVAL, ACCNTID);
 END //
 
 CREATE PROCEDURE SPCHAT_API_NEW_SET_PROFILE_V1(
@@ -77,49 +60,8 @@ CREATE PROCEDURE SPCHAT_API_NEW_SET_PROFILE_V1(
   IN customerid VARCHAR(250),
   IN customername_dup VARCHAR(250))
 BEGIN
-  IF EXISTS (SELECT 1 FROM customer c WHERE c.groupid = groupid AND c.customerid = customerid) THEN
-    UPDATE customer c
-    SET c.customername = IF(IFNULL(customername, '') IN ('', 'UNKNOWN'), c.customername, customername),
-      c.profilepic = IF(IFNULL(profilepic, '') = '', c.profilepic, profilepic),
-      c.gender = IF(IFNULL(gender, '') = '', c.gender, gender),
-      c.locale = IF(IFNULL(locale, '') = '', c.locale, locale),
-      c.timezone = IF(IFNULL(timezone, '') = '', c.timezone, timezone),
-      c.mobileno = IF(channelid = 1, accountid, c.mobileno),
-      c.facebookid = IF(channelid = 2, accountid, c.facebookid),
-      c.webchatid = IF(channelid = 3, accountid, c.webchatid),
-      c.twitterid = IF(channelid = 4, accountid, c.twitterid),
-      c.emailid = IF(channelid = 5, accountid, c.emailid),
-      c.genericid = IF(channelid = 9, accountid, c.genericid)
-    WHERE c.groupid = groupid AND c.customerid = customerid;
-  ELSE
-    INSERT INTO customer (groupid, customerid, customername, profilepic, gender, locale, timezone,
-      mobileno, facebookid, webchatid, twitterid, emailid, genericid, date_create)
-    VALUES (groupid, customerid, IFNULL(customername, ''), IFNULL(profilepic, ''), IFNULL(gender, ''), IFNULL(locale, ''), IFNULL(timezone, ''),
-      IF(channelid = 1, accountid, ''), IF(channelid = 2, accountid, ''), IF(channelid = 3, accountid, ''),
-      IF(channelid = 4, accountid, ''), IF(channelid = 5, accountid, ''), IF(channelid = 9, accountid, ''), reqtime);
-  END IF;
-
-  INSERT INTO customer_account (groupid, channelid, accountid, socialid, customerid, accountname)
-  VALUES (groupid, channelid, accountid, IFNULL(socialid, ''), customerid, IFNULL(accountname, ''))
-  ON DUPLICATE KEY UPDATE customer_account.customerid = customerid, customer_account.accountname = IFNULL(accountname, '');
-END //
-
-CREATE PROCEDURE SPCHAT_API_V2_GET_TEAMDETAILS(
-  IN TEAMID INT,
-  IN GROUPID INT)
-BEGIN
-  SELECT t.teamid, t.groupid, t.teamname, t.autocaseprefix, t.shortcode AS SHORTCODE, t.timezone
-  FROM team t
-  WHERE t.teamid = TEAMID AND t.groupid = GROUPID AND t.status = 1;
-
-  SELECT m.metaname, m.metavalue
-  FROM team_meta m
-  WHERE m.teamid = TEAMID
-  UNION ALL
-  SELECT 'timezone', t.timezone
-  FROM team t
-  WHERE t.teamid = TEAMID AND t.groupid = GROUPID
-    AND NOT EXISTS (SELECT 1 FROM team_meta m2 WHERE m2.teamid = TEAMID AND m2.metaname = 'timezone');
+  CALL SPCHAT_API_SET_PROFILE_V4(groupid, teamid, channelid, socialid, accountid, customername, isnew, reqtime, profilepic,
+    gender, locale, timezone, accountname, customerid, customername_dup);
 END //
 
 CREATE PROCEDURE SPCHAT_API_V2_CHECK_CUSTINFO(

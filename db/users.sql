@@ -44,7 +44,7 @@ BEGIN
     SET RETVAL = 104;
   ELSE
     INSERT INTO users (groupid, loginid, email, firstname, lastname, businesskey, locationkey, isacceptchats, status, date_create)
-    VALUES (GROUPID, LOGINID, EMAIL, FIRSTNAME, IFNULL(LASTNAME, ''), BUSINESSKEY, LOCATIONKEY, IFNULL(ISACCEPTCHATS, 1), 0, REQTIME);
+    VALUES (GROUPID, LOGINID, EMAIL, FIRSTNAME, LASTNAME, BUSINESSKEY, LOCATIONKEY, ISACCEPTCHATS, 0, REQTIME);
     SET USERID = LAST_INSERT_ID();
     INSERT INTO team_user (teamid, userid, haschatrole) VALUES (TEAMID, USERID, 1);
     SET RETVAL = 100;

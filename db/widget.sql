@@ -160,6 +160,7 @@ CREATE PROCEDURE SPCHAT_GET_WC_PREVIOUSHIST_V2(
   IN THREADID VARCHAR(2000),
   IN EMPTYNVAR2000 VARCHAR(2000))
 BEGIN
+  DECLARE v_timezone VARCHAR(200) DEFAULT '';
   SELECT h.historyid, c.convid, c.filter AS threadid, h.chattype, h.msg, h.agentid, h.date_create AS DATE_CREATE
   FROM webchat_app w
   JOIN chat c ON c.teamid = w.teamid AND c.channelid = 3 AND c.socialid = w.appid
@@ -171,13 +172,8 @@ BEGIN
     AND (IFNULL(THREADID, '') = '' OR c.filter = THREADID)
   ORDER BY h.historyid;
 
-  SELECT 'TIMEZONE' AS metaname,
-    IFNULL((SELECT IF(t.timezone = '', IFNULL(g.timezone, ''), t.timezone)
-            FROM webchat_app w
-            JOIN team t ON t.teamid = w.teamid
-            LEFT JOIN usergroup g ON g.groupid = t.groupid
-            WHERE w.teamappid = TEAMAPPID
-            LIMIT 1), '') AS metavalue;
+  CALL SPCHAT_API_GETWEBCHAT_TIMEZONE_V1(TEAMAPPID, v_timezone);
+  SELECT 'TIMEZONE' AS metaname, v_timezone AS metavalue;
 END //
 
 CREATE PROCEDURE SPCHAT_GET_WC_GETCHATTHREAD_V1(

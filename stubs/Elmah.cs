@@ -19,8 +19,7 @@ namespace Elmah
 
         public void Raise(Exception e, HttpContext context)
         {
-            string url = context != null ? context.Request.RawUrl : string.Empty;
-            StubLog.Append("elmah_errors.log", StubLog.Stamp(url + " " + e));
+            StubLog.Append("elmah_errors.log", StubLog.Stamp(context.Request.RawUrl + " " + e));
         }
     }
 }

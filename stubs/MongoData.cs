@@ -7,16 +7,13 @@ namespace ELLERIXChat
 {
     public class MongoData : IDisposable
     {
-        private readonly string dbName;
-
         public MongoData(string connectionString, string dbName)
         {
-            this.dbName = dbName;
         }
 
         public void InsertObject<T>(T doc, string collection)
         {
-            StubLog.Append(string.Format("mongo_{0}_{1}.jsonl", dbName, collection), JsonConvert.SerializeObject(doc));
+            StubLog.Append("mongo_" + collection + ".jsonl", JsonConvert.SerializeObject(doc));
         }
 
         public void Dispose()

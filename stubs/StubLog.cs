@@ -1,4 +1,4 @@
-// Shared by the stand-ins: appends lines to files in the log folder (appSetting LOG_PATH, default "logs" under the app root).
+// Shared by the stand-ins: appends lines to files in the log folder (appSetting LOG_PATH, under the app root).
 using System;
 using System.Configuration;
 using System.IO;
@@ -9,27 +9,13 @@ namespace Stubs
     {
         private static readonly object writeLock = new object();
 
-        internal static string Folder
-        {
-            get
-            {
-                string folder = ConfigurationManager.AppSettings["LOG_PATH"];
-                return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, string.IsNullOrEmpty(folder) ? "logs" : folder);
-            }
-        }
-
         internal static void Append(string fileName, string line)
         {
-            try
+            string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["LOG_PATH"]);
+            lock (writeLock)
             {
-                lock (writeLock)
-                {
-                    Directory.CreateDirectory(Folder);
-                    File.AppendAllText(Path.Combine(Folder, fileName), line + Environment.NewLine);
-                }
-            }
-            catch
-            {
+                Directory.CreateDirectory(folder);
+                File.AppendAllText(Path.Combine(folder, fileName), line + Environment.NewLine);
             }
         }
 

@@ -31,13 +31,6 @@ namespace Swashbuckle.Swagger
         void Apply(Operation operation, SchemaRegistry schemaRegistry, ApiDescription apiDescription);
     }
 
-    public class Info
-    {
-        public string version;
-
-        public string title;
-    }
-
     public class Schema
     {
         [JsonProperty("$ref")]
@@ -68,8 +61,6 @@ namespace Swashbuckle.Swagger
 
         public string @in;
 
-        public string description;
-
         public bool required;
 
         public string type;
@@ -92,102 +83,64 @@ namespace Swashbuckle.Swagger
 
     public class Operation
     {
-        public IList<string> tags;
-
         public string summary;
-
-        public string operationId;
-
-        public IList<string> consumes;
-
-        public IList<string> produces;
 
         public IList<Parameter> parameters;
 
         public IDictionary<string, Response> responses;
-
-        public bool deprecated;
-    }
-
-    public class SwaggerDocument
-    {
-        public string swagger = "2.0";
-
-        public Info info;
-
-        public string host;
-
-        public string basePath;
-
-        public IList<string> schemes;
-
-        public IDictionary<string, IDictionary<string, Operation>> paths;
-
-        public IDictionary<string, Schema> definitions;
     }
 
     public class SchemaRegistry
     {
+        internal readonly Dictionary<string, Schema> Definitions = new Dictionary<string, Schema>();
         private readonly IEnumerable<ISchemaFilter> schemaFilters;
         private readonly IDictionary<string, string> xmlComments;
-        private readonly Dictionary<Type, string> ids = new Dictionary<Type, string>();
 
         internal SchemaRegistry(IEnumerable<ISchemaFilter> schemaFilters, IDictionary<string, string> xmlComments)
         {
             this.schemaFilters = schemaFilters;
             this.xmlComments = xmlComments;
-            Definitions = new Dictionary<string, Schema>();
         }
-
-        internal IDictionary<string, Schema> Definitions { get; private set; }
 
         internal Schema GetOrRegister(Type type)
         {
             type = Nullable.GetUnderlyingType(type) ?? type;
+            if (type.IsEnum)
+            {
+                return new Schema { type = "integer", format = "int32", @enum = Enum.GetValues(type).Cast<object>().Select(v => (object)Convert.ToInt64(v)).ToList() };
+            }
             Schema primitive = Primitive(type);
             if (primitive != null)
             {
                 return primitive;
-            }
-            if (type.IsEnum)
-            {
-                return new Schema { type = "integer", format = "int32", @enum = Enum.GetValues(type).Cast<object>().Select(v => (object)Convert.ToInt64(v)).ToList() };
             }
             Type dictionary = GenericInterface(type, typeof(IDictionary<,>));
             if (dictionary != null)
             {
                 return new Schema { type = "object", additionalProperties = GetOrRegister(dictionary.GetGenericArguments()[1]) };
             }
-            if (type.IsArray)
-            {
-                return new Schema { type = "array", items = GetOrRegister(type.GetElementType()) };
-            }
             Type enumerable = GenericInterface(type, typeof(IEnumerable<>));
             if (enumerable != null)
             {
                 return new Schema { type = "array", items = GetOrRegister(enumerable.GetGenericArguments()[0]) };
             }
-            if (type == typeof(object) || typeof(System.Collections.IEnumerable).IsAssignableFrom(type) || type.Namespace == "Newtonsoft.Json.Linq")
+            if (type == typeof(object))
             {
                 return new Schema { type = "object" };
             }
-            string id;
-            if (!ids.TryGetValue(type, out id))
+            string id = SchemaId(type);
+            if (!Definitions.ContainsKey(id))
             {
-                id = SchemaId(type);
-                if (Definitions.ContainsKey(id))
-                {
-                    id = type.FullName.Replace('+', '.');
-                }
-                ids[type] = id;
                 var schema = new Schema { type = "object", properties = new Dictionary<string, Schema>() };
                 Definitions[id] = schema;
-                Comment(schema, "T:" + type.FullName.Replace('+', '.'));
                 var required = new List<string>();
-                foreach (PropertyInfo property in type.GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(p => p.GetIndexParameters().Length == 0))
+                foreach (PropertyInfo property in type.GetProperties(BindingFlags.Public | BindingFlags.Instance))
                 {
                     Schema propertySchema = GetOrRegister(property.PropertyType);
-                    Comment(propertySchema, "P:" + property.DeclaringType.FullName.Replace('+', '.') + "." + property.Name);
+                    if (propertySchema.@ref == null)
+                    {
+                        xmlComments.TryGetValue("P:" + property.DeclaringType.FullName.Replace('+', '.') + "." + property.Name, out propertySchema.description);
+                    }
                     schema.properties[property.Name] = propertySchema;
                     if (property.GetCustomAttributes(true).Any(a => a.GetType().Name == "RequiredAttribute"))
                     {
@@ -201,15 +154,6 @@ namespace Swashbuckle.Swagger
                 }
             }
             return new Schema { @ref = "#/definitions/" + id };
-        }
-
-        private void Comment(Schema schema, string member)
-        {
-            string text;
-            if (schema.@ref == null && xmlComments.TryGetValue(member, out text))
-            {
-                schema.description = text;
-            }
         }
 
         private static string SchemaId(Type type)
@@ -226,48 +170,18 @@ namespace Swashbuckle.Swagger
             return new[] { type }.Concat(type.GetInterfaces()).FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == definition);
         }
 
-        internal static Schema Primitive(Type type)
+        private static Schema Primitive(Type type)
         {
             switch (Type.GetTypeCode(type))
             {
                 case TypeCode.String:
-                case TypeCode.Char:
                     return new Schema { type = "string" };
                 case TypeCode.Boolean:
                     return new Schema { type = "boolean" };
-                case TypeCode.Byte:
-                case TypeCode.SByte:
-                case TypeCode.Int16:
-                case TypeCode.UInt16:
                 case TypeCode.Int32:
-                case TypeCode.UInt32:
-                    return type.IsEnum ? null : new Schema { type = "integer", format = "int32" };
-                case TypeCode.Int64:
-                case TypeCode.UInt64:
-                    return type.IsEnum ? null : new Schema { type = "integer", format = "int64" };
-                case TypeCode.Single:
-                    return new Schema { type = "number", format = "float" };
-                case TypeCode.Double:
-                case TypeCode.Decimal:
-                    return new Schema { type = "number", format = "double" };
+                    return new Schema { type = "integer", format = "int32" };
                 case TypeCode.DateTime:
                     return new Schema { type = "string", format = "date-time" };
-            }
-            if (type == typeof(DateTimeOffset))
-            {
-                return new Schema { type = "string", format = "date-time" };
-            }
-            if (type == typeof(Guid))
-            {
-                return new Schema { type = "string", format = "uuid" };
-            }
-            if (type == typeof(TimeSpan))
-            {
-                return new Schema { type = "string" };
-            }
-            if (type == typeof(byte[]))
-            {
-                return new Schema { type = "string", format = "byte" };
             }
             return null;
         }
@@ -276,7 +190,7 @@ namespace Swashbuckle.Swagger
 
 namespace Swashbuckle.Swagger.Annotations
 {
-    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method, AllowMultiple = true)]
+    [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
     public class SwaggerResponseAttribute : Attribute
     {
         public SwaggerResponseAttribute(HttpStatusCode statusCode, string description = null, Type type = null)
@@ -308,13 +222,11 @@ namespace Swashbuckle.Application
 {
     public class VersionInfoBuilder
     {
-        internal readonly Dictionary<string, Info> Versions = new Dictionary<string, Info>();
+        internal readonly Dictionary<string, string> Titles = new Dictionary<string, string>();
 
-        public Info Version(string version, string title)
+        public void Version(string version, string title)
         {
-            var info = new Info { version = version, title = title };
-            Versions[version] = info;
-            return info;
+            Titles[version] = title;
         }
     }
 
@@ -322,9 +234,9 @@ namespace Swashbuckle.Application
     {
         internal readonly List<IOperationFilter> OperationFilters = new List<IOperationFilter>();
         internal readonly List<ISchemaFilter> SchemaFilters = new List<ISchemaFilter>();
-        internal readonly List<string> XmlCommentPaths = new List<string>();
+        internal readonly Dictionary<string, string> XmlComments = new Dictionary<string, string>();
         internal readonly VersionInfoBuilder VersionInfo = new VersionInfoBuilder();
-        internal Func<ApiDescription, string, bool> VersionSupportResolver = (d, v) => true;
+        internal Func<ApiDescription, string, bool> VersionSupportResolver;
 
         public void OperationFilter<T>() where T : IOperationFilter, new()
         {
@@ -344,13 +256,22 @@ namespace Swashbuckle.Application
 
         public void IncludeXmlComments(string filePath)
         {
-            XmlCommentPaths.Add(filePath);
+            string path = filePath.Replace('\\', '/');
+            string file = Directory.GetFiles(Path.GetDirectoryName(path)).FirstOrDefault(f => string.Equals(Path.GetFileName(f), Path.GetFileName(path), StringComparison.OrdinalIgnoreCase));
+            if (file == null)
+            {
+                return;
+            }
+            foreach (XElement member in XDocument.Load(file).Descendants("member").Where(m => m.Element("summary") != null))
+            {
+                XmlComments[((string)member.Attribute("name")).Split('(')[0]] = Regex.Replace(member.Element("summary").Value, @"\s+", " ").Trim();
+            }
         }
     }
 
     public class SwaggerUiConfig
     {
-        internal readonly Dictionary<string, Tuple<Assembly, string>> Assets = new Dictionary<string, Tuple<Assembly, string>>(StringComparer.OrdinalIgnoreCase);
+        internal readonly Dictionary<string, Tuple<Assembly, string>> Assets = new Dictionary<string, Tuple<Assembly, string>>();
 
         public void CustomAsset(string path, Assembly resourceAssembly, string resourceName)
         {
@@ -370,11 +291,8 @@ namespace Swashbuckle.Application
         public void EnableSwaggerUi(Action<SwaggerUiConfig> configure)
         {
             var config = new SwaggerUiConfig();
-            if (configure != null)
-            {
-                configure(config);
-            }
-            httpConfig.Routes.MapHttpRoute("swagger_ui", "swagger/ui/{*assetPath}", null, null, new SwaggerUiHandler(config));
+            configure(config);
+            httpConfig.Routes.MapHttpRoute("swagger_ui", "swagger/ui/{assetPath}", null, null, new SwaggerUiHandler(config));
         }
     }
 
@@ -383,13 +301,8 @@ namespace Swashbuckle.Application
         public static SwaggerEnabledConfiguration EnableSwagger(this HttpConfiguration httpConfig, string routeTemplate, Action<SwaggerDocsConfig> configure)
         {
             var config = new SwaggerDocsConfig();
-            if (configure != null)
-            {
-                configure(config);
-            }
-            object constraints = config.VersionInfo.Versions.Count > 0
-                ? new { apiVersion = string.Join("|", config.VersionInfo.Versions.Keys.Select(Regex.Escape)) }
-                : null;
+            configure(config);
+            var constraints = new { apiVersion = string.Join("|", config.VersionInfo.Titles.Keys.Select(Regex.Escape)) };
             httpConfig.Routes.MapHttpRoute("swagger_docs", routeTemplate, null, constraints, new SwaggerDocsHandler(httpConfig, config));
             return new SwaggerEnabledConfiguration(httpConfig);
         }
@@ -406,19 +319,12 @@ namespace Swashbuckle.Application
 
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
-            object assetPath;
-            request.GetRouteData().Values.TryGetValue("assetPath", out assetPath);
             Tuple<Assembly, string> asset;
-            Stream stream = null;
-            if (assetPath != null && config.Assets.TryGetValue(assetPath.ToString(), out asset))
-            {
-                stream = asset.Item1.GetManifestResourceStream(asset.Item2);
-            }
-            if (stream == null)
+            if (!config.Assets.TryGetValue((string)request.GetRouteData().Values["assetPath"], out asset))
             {
                 return Task.FromResult(request.CreateResponse(HttpStatusCode.NotFound));
             }
-            var response = new HttpResponseMessage(HttpStatusCode.OK) { Content = new StreamContent(stream) };
+            var response = new HttpResponseMessage { Content = new StreamContent(asset.Item1.GetManifestResourceStream(asset.Item2)) };
             response.Content.Headers.ContentType = new MediaTypeHeaderValue("text/html") { CharSet = "utf-8" };
             return Task.FromResult(response);
         }
@@ -438,128 +344,61 @@ namespace Swashbuckle.Application
 
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
-            string apiVersion = request.GetRouteData().Values["apiVersion"].ToString();
-            Info info;
-            if (!config.VersionInfo.Versions.TryGetValue(apiVersion, out info))
+            string version = (string)request.GetRouteData().Values["apiVersion"];
+            string title;
+            if (!config.VersionInfo.Titles.TryGetValue(version, out title))
             {
-                return Task.FromResult(request.CreateErrorResponse(HttpStatusCode.NotFound, "Unknown API version"));
+                return Task.FromResult(request.CreateResponse(HttpStatusCode.NotFound));
             }
-            SwaggerDocument document = GetSwagger(request, info);
-            var json = JsonConvert.SerializeObject(document, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore, Formatting = Formatting.Indented });
-            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(json, Encoding.UTF8, "application/json") });
+            var registry = new SchemaRegistry(config.SchemaFilters, config.XmlComments);
+            var paths = httpConfig.Services.GetApiExplorer().ApiDescriptions
+                .Where(d => config.VersionSupportResolver(d, version))
+                .GroupBy(d => "/" + pathVariable.Replace(d.RelativePath.Split('?')[0], "{$1}"))
+                .ToDictionary(g => g.Key, g => g.ToDictionary(d => d.HttpMethod.Method.ToLowerInvariant(), d => CreateOperation(d, g.Key, registry)));
+            var document = new { swagger = "2.0", info = new { version, title }, paths, definitions = registry.Definitions };
+            string json = JsonConvert.SerializeObject(document, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
+            return Task.FromResult(new HttpResponseMessage { Content = new StringContent(json, Encoding.UTF8, "application/json") });
         }
 
-        private SwaggerDocument GetSwagger(HttpRequestMessage request, Info info)
+        private Operation CreateOperation(ApiDescription apiDescription, string path, SchemaRegistry registry)
         {
-            IDictionary<string, string> xmlComments = ReadXmlComments();
-            var registry = new SchemaRegistry(config.SchemaFilters, xmlComments);
-            var paths = new SortedDictionary<string, IDictionary<string, Operation>>(StringComparer.Ordinal);
-            foreach (ApiDescription apiDescription in httpConfig.Services.GetApiExplorer().ApiDescriptions.Where(d => config.VersionSupportResolver(d, info.version)))
-            {
-                string path = "/" + apiDescription.RelativePath.Split('?')[0];
-                path = pathVariable.Replace(path, "{$1}");
-                IDictionary<string, Operation> pathItem;
-                if (!paths.TryGetValue(path, out pathItem))
-                {
-                    pathItem = new Dictionary<string, Operation>();
-                    paths[path] = pathItem;
-                }
-                string method = apiDescription.HttpMethod.Method.ToLowerInvariant();
-                if (!pathItem.ContainsKey(method))
-                {
-                    pathItem[method] = CreateOperation(apiDescription, path, registry, xmlComments);
-                }
-            }
-            return new SwaggerDocument
-            {
-                info = info,
-                host = request.RequestUri.Authority,
-                basePath = "/",
-                schemes = new[] { request.RequestUri.Scheme },
-                paths = paths,
-                definitions = registry.Definitions.Count > 0 ? registry.Definitions : null
-            };
-        }
-
-        private Operation CreateOperation(ApiDescription apiDescription, string path, SchemaRegistry registry, IDictionary<string, string> xmlComments)
-        {
-            HttpActionDescriptor action = apiDescription.ActionDescriptor;
             var parameters = new List<Parameter>();
             foreach (ApiParameterDescription description in apiDescription.ParameterDescriptions)
             {
-                Type type = description.ParameterDescriptor != null ? description.ParameterDescriptor.ParameterType : typeof(string);
+                Type type = description.ParameterDescriptor.ParameterType;
+                Schema schema = registry.GetOrRegister(type);
                 if (description.Source == ApiParameterSource.FromBody)
                 {
-                    parameters.Add(new Parameter { name = description.Name, @in = "body", required = true, schema = registry.GetOrRegister(type), description = description.Documentation });
-                    continue;
+                    parameters.Add(new Parameter { name = description.Name, @in = "body", required = true, schema = schema });
                 }
-                bool inPath = path.IndexOf("{" + description.Name + "}", StringComparison.OrdinalIgnoreCase) >= 0;
-                Schema schema = registry.GetOrRegister(type);
-                if (schema.@ref != null && !inPath)
+                else if (path.IndexOf("{" + description.Name + "}", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
-                    foreach (PropertyInfo property in type.GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(p => p.CanWrite && p.GetIndexParameters().Length == 0))
-                    {
-                        Schema propertySchema = registry.GetOrRegister(property.PropertyType);
-                        parameters.Add(new Parameter
-                        {
-                            name = string.IsNullOrEmpty(description.Name) ? property.Name : description.Name + "." + property.Name,
-                            @in = "query",
-                            type = propertySchema.@ref != null ? "string" : propertySchema.type,
-                            format = propertySchema.format,
-                            items = propertySchema.items
-                        });
-                    }
-                    continue;
+                    parameters.Add(NonBodyParameter(description.Name, "path", true, schema));
                 }
-                var parameter = new Parameter
+                else if (schema.@ref != null)
                 {
-                    name = description.Name,
-                    @in = inPath ? "path" : "query",
-                    required = inPath || (description.ParameterDescriptor != null && !description.ParameterDescriptor.IsOptional),
-                    description = description.Documentation,
-                    type = schema.@ref != null ? "string" : schema.type,
-                    format = schema.format,
-                    items = schema.items
-                };
-                parameters.Add(parameter);
+                    parameters.AddRange(type.GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(p => p.CanWrite)
+                        .Select(p => NonBodyParameter(p.Name, "query", false, registry.GetOrRegister(p.PropertyType))));
+                }
+                else
+                {
+                    parameters.Add(NonBodyParameter(description.Name, "query", !description.ParameterDescriptor.IsOptional, schema));
+                }
             }
+            Type responseType = apiDescription.ResponseDescription.ResponseType ?? apiDescription.ResponseDescription.DeclaredType;
             var operation = new Operation
             {
-                tags = new[] { action.ControllerDescriptor.ControllerName },
-                operationId = action.ControllerDescriptor.ControllerName + "_" + action.ActionName,
-                consumes = parameters.Any(p => p.@in == "body") ? new[] { "application/json", "text/json", "application/x-www-form-urlencoded" } : new string[0],
-                produces = new[] { "application/json", "text/json" },
-                parameters = parameters.Count > 0 ? parameters : null,
-                responses = new Dictionary<string, Response>(),
-                deprecated = action.GetCustomAttributes<ObsoleteAttribute>().Any()
-            };
-            var method = action as ReflectedHttpActionDescriptor;
-            string summary;
-            if (method != null && (summary = xmlComments.FirstOrDefault(c => c.Key == "M:" + method.MethodInfo.DeclaringType.FullName.Replace('+', '.') + "." + method.MethodInfo.Name
-                || c.Key.StartsWith("M:" + method.MethodInfo.DeclaringType.FullName.Replace('+', '.') + "." + method.MethodInfo.Name + "(", StringComparison.Ordinal)).Value) != null)
-            {
-                operation.summary = summary;
-            }
-
-            Type responseType = apiDescription.ResponseDescription.ResponseType ?? apiDescription.ResponseDescription.DeclaredType;
-            if (responseType == null || responseType == typeof(void))
-            {
-                operation.responses["204"] = new Response { description = "No Content" };
-            }
-            else
-            {
-                bool message = typeof(HttpResponseMessage).IsAssignableFrom(responseType) || typeof(IHttpActionResult).IsAssignableFrom(responseType);
-                operation.responses["200"] = new Response { description = "OK", schema = message ? null : registry.GetOrRegister(responseType) };
-            }
-            IEnumerable<SwaggerResponseAttribute> attributes = action.ControllerDescriptor.GetCustomAttributes<SwaggerResponseAttribute>()
-                .Concat(action.GetCustomAttributes<SwaggerResponseAttribute>());
-            foreach (SwaggerResponseAttribute attribute in attributes)
-            {
-                operation.responses[attribute.Code] = new Response
+                parameters = parameters,
+                responses = new Dictionary<string, Response>
                 {
-                    description = attribute.Description ?? Enum.GetName(typeof(HttpStatusCode), int.TryParse(attribute.Code, out var code) ? code : 0),
-                    schema = attribute.Type != null ? registry.GetOrRegister(attribute.Type) : null
-                };
+                    { "200", new Response { description = "OK", schema = typeof(IHttpActionResult).IsAssignableFrom(responseType) ? null : registry.GetOrRegister(responseType) } }
+                }
+            };
+            MethodInfo method = ((ReflectedHttpActionDescriptor)apiDescription.ActionDescriptor).MethodInfo;
+            config.XmlComments.TryGetValue("M:" + method.DeclaringType.FullName + "." + method.Name, out operation.summary);
+            foreach (SwaggerResponseAttribute attribute in apiDescription.ActionDescriptor.GetCustomAttributes<SwaggerResponseAttribute>())
+            {
+                operation.responses[attribute.Code] = new Response { description = attribute.Description, schema = attribute.Type != null ? registry.GetOrRegister(attribute.Type) : null };
             }
             foreach (IOperationFilter filter in config.OperationFilters)
             {
@@ -568,32 +407,9 @@ namespace Swashbuckle.Application
             return operation;
         }
 
-        private IDictionary<string, string> ReadXmlComments()
+        private static Parameter NonBodyParameter(string name, string location, bool required, Schema schema)
         {
-            var comments = new Dictionary<string, string>();
-            foreach (string configured in config.XmlCommentPaths)
-            {
-                string filePath = configured.Replace('\\', Path.DirectorySeparatorChar);
-                string folder = Path.GetDirectoryName(filePath);
-                if (!File.Exists(filePath) && Directory.Exists(folder))
-                {
-                    filePath = Directory.GetFiles(folder).FirstOrDefault(f => string.Equals(Path.GetFileName(f), Path.GetFileName(filePath), StringComparison.OrdinalIgnoreCase));
-                }
-                if (filePath == null || !File.Exists(filePath))
-                {
-                    continue;
-                }
-                foreach (XElement member in XDocument.Load(filePath).Descendants("member"))
-                {
-                    XElement summary = member.Element("summary");
-                    string name = (string)member.Attribute("name");
-                    if (summary != null && name != null)
-                    {
-                        comments[name] = Regex.Replace(summary.Value, @"\s+", " ").Trim();
-                    }
-                }
-            }
-            return comments;
+            return new Parameter { name = name, @in = location, required = required, type = schema.type, format = schema.format, items = schema.items };
         }
     }
 }

@@ -1,56 +1,40 @@
 // Stand-in for Microsoft.AspNet.WebApi.Versioning (Microsoft.Web.Http): the versioning types the code names.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Net.Http;
 
 namespace Microsoft.Web.Http
 {
-    public sealed class ApiVersion : IEquatable<ApiVersion>
+    public sealed class ApiVersion
     {
-        public ApiVersion(int majorVersion, int minorVersion)
+        private readonly int major;
+        private readonly int minor;
+
+        private ApiVersion(int major, int minor)
         {
-            MajorVersion = majorVersion;
-            MinorVersion = minorVersion;
+            this.major = major;
+            this.minor = minor;
         }
-
-        public int MajorVersion { get; private set; }
-
-        public int MinorVersion { get; private set; }
 
         public static ApiVersion Parse(string text)
         {
-            var parts = (text ?? string.Empty).Split('.');
-            int major, minor = 0;
-            if (parts.Length > 2 || !int.TryParse(parts[0], out major) || (parts.Length == 2 && !int.TryParse(parts[1], out minor)))
-            {
-                throw new FormatException("Invalid API version: " + text);
-            }
-            return new ApiVersion(major, minor);
-        }
-
-        public bool Equals(ApiVersion other)
-        {
-            return other != null && other.MajorVersion == MajorVersion && other.MinorVersion == MinorVersion;
+            string[] parts = text.Split('.');
+            return new ApiVersion(int.Parse(parts[0]), parts.Length > 1 ? int.Parse(parts[1]) : 0);
         }
 
         public override bool Equals(object obj)
         {
-            return Equals(obj as ApiVersion);
+            var other = obj as ApiVersion;
+            return other != null && other.major == major && other.minor == minor;
         }
 
         public override int GetHashCode()
         {
-            return MajorVersion * 397 ^ MinorVersion;
-        }
-
-        public override string ToString()
-        {
-            return MajorVersion + "." + MinorVersion;
+            return major * 397 ^ minor;
         }
     }
 
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = false)]
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class ApiVersionAttribute : Attribute
     {
         public ApiVersionAttribute(string version)
@@ -61,7 +45,7 @@ namespace Microsoft.Web.Http
         public IEnumerable<ApiVersion> Versions { get; private set; }
     }
 
-    [AttributeUsage(AttributeTargets.Method, AllowMultiple = true, Inherited = false)]
+    [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
     public class MapToApiVersionAttribute : Attribute
     {
         public MapToApiVersionAttribute(string version)
@@ -72,7 +56,7 @@ namespace Microsoft.Web.Http
         public IEnumerable<ApiVersion> Versions { get; private set; }
     }
 
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = false, Inherited = true)]
+    [AttributeUsage(AttributeTargets.Class)]
     public class ApiVersionNeutralAttribute : Attribute
     {
     }
@@ -87,7 +71,7 @@ namespace Microsoft.Web.Http.Versioning
 
     public class ErrorResponseContext
     {
-        public ErrorResponseContext(HttpRequestMessage request)
+        internal ErrorResponseContext(HttpRequestMessage request)
         {
             Request = request;
         }
@@ -98,7 +82,7 @@ namespace Microsoft.Web.Http.Versioning
 
 namespace Microsoft.Web.Http.Routing
 {
-    public sealed class ApiVersionRouteConstraint
+    internal static class NamespaceMarker
     {
     }
 }

@@ -22,10 +22,7 @@ namespace GarroNor
                 var identity = FetchAuthHeader(actionContext);
                 if (identity == null)
                 {
-                    MessageProp msgProp = SqlChatActions.GetErrorMessage("GARRONOR_INVALID_FORMAT", 1);
-                    APIResponse apiResp = new APIResponse();
-                    APICommon.SetFail(ref apiResp, msgProp.MessageCode, msgProp.HttpStatusCode, msgProp.Message);
-                    actionContext.Response = actionContext.Request.CreateResponse((HttpStatusCode)msgProp.HttpStatusCode, apiResp);
+                    SetFail(actionContext, "GARRONOR_INVALID_FORMAT");
                     return;
                 }
 
@@ -40,11 +37,16 @@ namespace GarroNor
             catch (Exception ex)
             {
                 TextLog.Error("", "garronor", "Message::" + ex.Message + "::StackTrace::" + ex.StackTrace);
-                MessageProp msgProp = SqlChatActions.GetErrorMessage("GARRONOR_INTERNAL_ERROR", 1);
-                APIResponse apiResp = new APIResponse();
-                APICommon.SetFail(ref apiResp, msgProp.MessageCode, msgProp.HttpStatusCode, msgProp.Message);
-                actionContext.Response = actionContext.Request.CreateResponse((HttpStatusCode)msgProp.HttpStatusCode, apiResp);
+                SetFail(actionContext, "GARRONOR_INTERNAL_ERROR");
             }
+        }
+
+        private static void SetFail(HttpActionContext actionContext, string key)
+        {
+            MessageProp msgProp = SqlChatActions.GetErrorMessage(key, 1);
+            APIResponse apiResp = new APIResponse();
+            APICommon.SetFail(ref apiResp, msgProp.MessageCode, msgProp.HttpStatusCode, msgProp.Message);
+            actionContext.Response = actionContext.Request.CreateResponse((HttpStatusCode)msgProp.HttpStatusCode, apiResp);
         }
 
         private static BasicAuthenticationIdentity FetchAuthHeader(HttpActionContext actionContext)

@@ -1,8 +1,6 @@
-using System;
 using ELLERIXChat.Classes;
 using ELLERIXChat.SqlWrapper;
 using GarroNor.Utils;
-using WebPMS.Config;
 
 namespace GarroNor
 {
@@ -12,31 +10,22 @@ namespace GarroNor
         {
             var response = new APIResponse();
             MessageProp messageProp;
-            try
+            int remainingCount;
+            APIToken token = Authentication.GenerateToken(key, hostName, domain, out remainingCount);
+            if (token == null)
             {
-                int remainingCount;
-                APIToken token = Authentication.GenerateToken(key, hostName, domain, out remainingCount);
-                if (token == null)
-                {
-                    messageProp = SqlChatActions.GetErrorMessage("GARRONOR_INVALID_KEY", 1);
-                    APICommon.SetFail(ref response, messageProp.MessageCode, messageProp.HttpStatusCode, messageProp.Message);
-                    return response;
-                }
-
-                messageProp = new MessageProp { MessageCode = Util.SuccessCode, HttpStatusCode = 200, Message = "Success" };
-                APICommon.SetSuccess(ref response, messageProp, new
-                {
-                    access_token = token.AuthToken,
-                    date_expire = token.Date_Expire,
-                    remaining_count = remainingCount
-                });
-            }
-            catch (Exception ex)
-            {
-                TextLog.Error("", "garronor", "Message::" + ex.Message + "::StackTrace::" + ex.StackTrace);
-                messageProp = SqlChatActions.GetErrorMessage("GARRONOR_INTERNAL_ERROR", 1);
+                messageProp = SqlChatActions.GetErrorMessage("GARRONOR_INVALID_KEY", 1);
                 APICommon.SetFail(ref response, messageProp.MessageCode, messageProp.HttpStatusCode, messageProp.Message);
+                return response;
             }
+
+            messageProp = new MessageProp { MessageCode = Util.SuccessCode, HttpStatusCode = 200, Message = "Success" };
+            APICommon.SetSuccess(ref response, messageProp, new
+            {
+                access_token = token.AuthToken,
+                date_expire = token.Date_Expire,
+                remaining_count = remainingCount
+            });
             return response;
         }
     }

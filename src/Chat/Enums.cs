@@ -33,20 +33,19 @@ namespace ELLERIXChat.Model.Enums
     {
         SMS_TEAM_USAGE_FULL = -2,
         DB_FAILURE = -1,
-        CHAT_VALID = 0,
         CHAT_INVALID_CHATID = 1
     }
 
     public enum ChatStatus
     {
         [Display(Name = "active")]
-        active,
+        active = 1,
         [Display(Name = "archived")]
-        archived,
+        archived = 2,
         [Display(Name = "transferchat")]
-        transferchat,
+        transferchat = 3,
         [Display(Name = "closed")]
-        closed
+        closed = 4
     }
 }
 
@@ -54,14 +53,6 @@ namespace ELLERIXChat
 {
     public enum eChannel
     {
-        SMS = 1,
-        FB = 2,
-        WEBCHAT = 3,
-        TWITTER = 4,
-        EMAIL = 5,
-        WECHAT = 6,
-        WHATSAPP = 7,
-        SKYPE = 8,
-        GENERIC = 9
+        EMAIL = 5
     }
 }

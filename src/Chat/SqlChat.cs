@@ -72,15 +72,12 @@ namespace ELLERIXChat.SqlWrapper
 
     public class SqlProfileActions
     {
-        private string workspaceId = "";
-
         public SqlProfileActions()
         {
         }
 
         public SqlProfileActions(string workspaceId)
         {
-            this.workspaceId = workspaceId;
         }
 
         public string CheckCaseID(Dictionary<string, string> formPostData)

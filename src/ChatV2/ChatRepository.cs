@@ -7,24 +7,19 @@ using ELLERIXChat.Classes;
 using ELLERIXChat.Contract;
 using ELLERIXChat.Model;
 using ELLERIXChat.Model.Enums;
+using ELLERIXChat.Users;
 using GarroNor;
-using WebPMS.Config;
 
 namespace ELLERIXChat.Data
 {
     public class ChatRepository : IChatRepository
     {
-        private const string workspaceId = "";
-
         public DataSet GetTeamDetails(int teamId, int userGroupId)
         {
-            DataSet ds;
-            using (var dbFactory = new DBFactory(Constants.DSN_CHAT))
-            {
-                dbFactory.AddInParam("TEAMID", SqlType.INT, teamId);
-                dbFactory.AddInParam("GROUPID", SqlType.INT, userGroupId);
-                dbFactory.RunProc("SPCHAT_API_V2_GET_TEAMDETAILS", out ds, 2);
-            }
+            var sqlLogin = new SqlChatLogin("");
+            var ds = new DataSet();
+            ds.Tables.Add(sqlLogin.GetTeamDetails(teamId, userGroupId));
+            ds.Tables.Add(sqlLogin.GetUserTeamMetaData(teamId));
             return ds;
         }
 
@@ -134,22 +129,14 @@ namespace ELLERIXChat.Data
 
         public ChatDetailed GetChatDetails(int teamId, string chatId)
         {
-            try
+            DataSet ds;
+            using (var dbFactory = new DBFactory(Constants.DSN_CHAT))
             {
-                DataSet ds;
-                using (var dbFactory = new DBFactory(Constants.DSN_CHAT))
-                {
-                    dbFactory.AddInParam("TEAMID", SqlType.INT, teamId);
-                    dbFactory.AddInParam("CONVID", SqlType.nVARCHAR, chatId);
-                    dbFactory.RunProc("SPCHAT_API_V2_GET_CHATDETAILS", out ds, 3);
-                }
-                return ToChats(ds).FirstOrDefault();
+                dbFactory.AddInParam("TEAMID", SqlType.INT, teamId);
+                dbFactory.AddInParam("CONVID", SqlType.nVARCHAR, chatId);
+                dbFactory.RunProc("SPCHAT_API_V2_GET_CHATDETAILS", out ds, 3);
             }
-            catch (Exception ex)
-            {
-                TextLog.Error(workspaceId, "garronor", "Message::" + ex.Message + "::StackTrace::" + ex.StackTrace);
-                throw;
-            }
+            return ToChats(ds).FirstOrDefault();
         }
 
         public ChatList GetChats(int teamId, int pageSize, int page)
@@ -159,35 +146,27 @@ namespace ELLERIXChat.Data
 
         public ChatList GetChats(int teamId, int pageSize, int page, Dictionary<string, object> sqlParams, string whereClause)
         {
-            try
+            DataSet ds;
+            int totalCount;
+            using (var dbFactory = new DBFactory(Constants.DSN_CHAT))
             {
-                DataSet ds;
-                int totalCount;
-                using (var dbFactory = new DBFactory(Constants.DSN_CHAT))
+                if (sqlParams != null)
                 {
-                    if (sqlParams != null)
+                    foreach (KeyValuePair<string, object> param in sqlParams)
                     {
-                        foreach (KeyValuePair<string, object> param in sqlParams)
-                        {
-                            string[] nameAndType = param.Key.Split('|');
-                            dbFactory.AddInParam(nameAndType[0], ToSqlType((SqlDbType)nameAndType[1].GetInt()), param.Value);
-                        }
+                        string[] nameAndType = param.Key.Split('|');
+                        dbFactory.AddInParam(nameAndType[0], (SqlDbType)nameAndType[1].GetInt() == SqlDbType.DateTime ? SqlType.DATETIME : SqlType.nVARCHAR, param.Value);
                     }
-                    dbFactory.AddInParam("TEAMID", SqlType.INT, teamId);
-                    dbFactory.AddInParam("PAGESIZE", SqlType.INT, pageSize);
-                    dbFactory.AddInParam("PAGE", SqlType.INT, page < 1 ? 1 : page);
-                    dbFactory.AddInParam("WHERECLAUSE", SqlType.nTEXT, whereClause ?? string.Empty);
-                    dbFactory.AddOutParam("TOTALCOUNT", SqlType.INT, 10);
-                    dbFactory.RunProc("SPCHAT_API_V2_SEARCH_CHATS", out ds, 3);
-                    totalCount = Convert.ToString(dbFactory.GetOutValue("TOTALCOUNT")).GetInt();
                 }
-                return new ChatList { Chats = ToChats(ds), TotalCount = totalCount };
+                dbFactory.AddInParam("TEAMID", SqlType.INT, teamId);
+                dbFactory.AddInParam("PAGESIZE", SqlType.INT, pageSize);
+                dbFactory.AddInParam("PAGE", SqlType.INT, page < 1 ? 1 : page);
+                dbFactory.AddInParam("WHERECLAUSE", SqlType.nTEXT, whereClause ?? string.Empty);
+                dbFactory.AddOutParam("TOTALCOUNT", SqlType.INT, 10);
+                dbFactory.RunProc("SPCHAT_API_V2_SEARCH_CHATS", out ds, 3);
+                totalCount = Convert.ToString(dbFactory.GetOutValue("TOTALCOUNT")).GetInt();
             }
-            catch (Exception ex)
-            {
-                TextLog.Error(workspaceId, "garronor", "Message::" + ex.Message + "::StackTrace::" + ex.StackTrace);
-                throw;
-            }
+            return new ChatList { Chats = ToChats(ds), TotalCount = totalCount };
         }
 
         private static List<ChatDetailed> ToChats(DataSet ds)
@@ -222,40 +201,14 @@ namespace ELLERIXChat.Data
             return chats;
         }
 
-        private static readonly Dictionary<ChatStatus, int> statusIds = new Dictionary<ChatStatus, int>
-        {
-            { ChatStatus.active, 1 }, { ChatStatus.archived, 2 }, { ChatStatus.transferchat, 3 }, { ChatStatus.closed, 4 }
-        };
-
         private static int StatusId(string status)
         {
-            return statusIds.Where(s => s.Key.GetDisplayName().ToLower() == status.ToLower()).Select(s => s.Value).FirstOrDefault();
+            return Enum.GetValues(typeof(ChatStatus)).Cast<ChatStatus>().Where(s => s.GetDisplayName().ToLower() == status.ToLower()).Select(s => (int)s).FirstOrDefault();
         }
 
         private static List<string> SplitTags(string tagsCsv)
         {
             return (tagsCsv ?? string.Empty).Split(',').Select(t => t.Trim()).Where(t => t.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-        }
-
-        private static SqlType ToSqlType(SqlDbType type)
-        {
-            switch (type)
-            {
-                case SqlDbType.Int:
-                case SqlDbType.SmallInt:
-                case SqlDbType.TinyInt:
-                    return SqlType.INT;
-                case SqlDbType.BigInt:
-                    return SqlType.BIGINT;
-                case SqlDbType.Bit:
-                    return SqlType.BIT;
-                case SqlDbType.DateTime:
-                case SqlDbType.DateTime2:
-                case SqlDbType.Date:
-                    return SqlType.DATETIME;
-                default:
-                    return SqlType.nVARCHAR;
-            }
         }
     }
 }

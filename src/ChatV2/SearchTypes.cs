@@ -16,7 +16,6 @@ namespace ELLERIXChat.Data
     public enum SearchParamDataType
     {
         String,
-        Int,
         DateTime,
         Bool
     }
@@ -53,20 +52,8 @@ namespace ELLERIXChat.Data
         {
             dependantCondition = string.Empty;
             parsed = null;
-            if (value == null)
-            {
-                return false;
-            }
             switch (DataType)
             {
-                case SearchParamDataType.Int:
-                    int i;
-                    if (!int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out i))
-                    {
-                        return false;
-                    }
-                    parsed = i;
-                    return true;
                 case SearchParamDataType.DateTime:
                     DateTime d;
                     if (!DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out d))
@@ -77,11 +64,6 @@ namespace ELLERIXChat.Data
                     return true;
                 case SearchParamDataType.Bool:
                     bool b;
-                    if (value == "1" || value == "0")
-                    {
-                        parsed = value == "1";
-                        return true;
-                    }
                     if (!bool.TryParse(value, out b))
                     {
                         return false;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using ELLERIX.SqlWrapper;
 using ELLERIXChat.Classes;
 using ELLERIXChat.Contract;
@@ -37,10 +38,9 @@ namespace ELLERIXChat.Data
 
         public LivechatSettings GetLivechatSettings(string serviceKey, string host, string ip, out int responseCode)
         {
-            responseCode = 101;
             try
             {
-                System.Data.DataTable dt;
+                DataTable dt;
                 using (var dbFactory = new DBFactory(Constants.DSN_WMS))
                 {
                     dbFactory.AddInParam("SERVICEKEY", SqlType.nVARCHAR, serviceKey);
@@ -51,10 +51,9 @@ namespace ELLERIXChat.Data
                 }
                 if (responseCode > 100 || dt.Rows.Count == 0)
                 {
-                    TextLog.Info("", "garronor", "GetLivechatSettings::" + serviceKey + "|" + host + "|" + ip + "|" + responseCode);
                     return null;
                 }
-                System.Data.DataRow dr = dt.Rows[0];
+                DataRow dr = dt.Rows[0];
                 return new LivechatSettings
                 {
                     TeamAppId = dr["teamappid"].ToString(),

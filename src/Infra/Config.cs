@@ -15,7 +15,6 @@ namespace ELLERIXChat.Classes
     /// <summary>
     /// An entry of the message catalogue.
     /// </summary>
-    [Serializable]
     public class MessageProp
     {
         public int MessageCode { get; set; }
@@ -39,7 +38,7 @@ namespace WebPMS.Config
     {
         private static readonly object writeLock = new object();
 
-        public static string LogFolder
+        private static string LogFolder
         {
             get
             {

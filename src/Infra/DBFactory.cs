@@ -4,6 +4,7 @@ using System.Configuration;
 using System.Data;
 using System.Globalization;
 using System.Linq;
+using ELLERIXChat.Classes;
 using MySqlConnector;
 
 namespace ELLERIX.SqlWrapper
@@ -62,13 +63,14 @@ namespace ELLERIX.SqlWrapper
 
         public void RunProc(string proc, out DataTable dt)
         {
-            DataSet ds = Run(proc);
-            dt = ds.Tables.Count > 0 ? ds.Tables[0] : new DataTable();
+            List<DataTable> tables = Run(proc);
+            dt = tables.Count > 0 ? tables[0] : new DataTable();
         }
 
         public void RunProc(string proc, out DataSet ds, int tableCount)
         {
-            ds = Run(proc);
+            ds = new DataSet();
+            ds.Tables.AddRange(Run(proc).ToArray());
         }
 
         public object GetOutValue(string name)
@@ -77,7 +79,7 @@ namespace ELLERIX.SqlWrapper
             return outValues.TryGetValue(name, out value) ? value : null;
         }
 
-        private DataSet Run(string proc)
+        private List<DataTable> Run(string proc)
         {
             if (connection.State != ConnectionState.Open)
             {
@@ -107,7 +109,7 @@ namespace ELLERIX.SqlWrapper
 
             var args = new List<string>();
             var outs = new List<KeyValuePair<Param, string>>();
-            var ds = new DataSet();
+            var tables = new List<DataTable>();
             using (var cmd = new MySqlCommand { Connection = connection })
             {
                 for (int i = 0; i < declared.Count; i++)
@@ -159,7 +161,7 @@ namespace ELLERIX.SqlWrapper
                             reader.GetValues(row);
                             table.Rows.Add(row);
                         }
-                        ds.Tables.Add(table);
+                        tables.Add(table);
                     } while (reader.NextResult());
                 }
             }
@@ -176,7 +178,7 @@ namespace ELLERIX.SqlWrapper
                     }
                 }
             }
-            return ds;
+            return tables;
         }
 
         private static object Convert(SqlType type, object value)
@@ -213,7 +215,7 @@ namespace ELLERIX.SqlWrapper
                     {
                         return System.Convert.ToBoolean(value);
                     }
-                    return text == "1" || text.Equals("true", StringComparison.OrdinalIgnoreCase);
+                    return text.GetBoolean();
                 case SqlType.DateTime:
                 case SqlType.DATETIME:
                     DateTime d;

@@ -4,7 +4,7 @@ using ELLERIXChat.Data;
 
 namespace ELLERIXChat.Model
 {
-    public class AgentPostParams
+    public class AgentPostParams : AgentPutParams
     {
         [Required]
         [StringLength(200)]
@@ -21,15 +21,6 @@ namespace ELLERIXChat.Model
         [EmailAddress]
         [StringLength(250)]
         public string Email { get; set; }
-
-        [Required]
-        [StringLength(100)]
-        public string BusinessKey { get; set; }
-
-        [StringLength(100)]
-        public string LocationKey { get; set; }
-
-        public bool? AcceptingChats { get; set; }
     }
 
     public class AgentPutParams

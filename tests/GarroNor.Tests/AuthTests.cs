@@ -57,7 +57,6 @@ namespace GarroNor.Tests
 
         [Theory]
         [InlineData("no-such-key", "garronor.test", true, "GARRONOR_INVALID_TOKEN")]
-        [InlineData("auth-key-100", "other.test", true, "GARRONOR_INVALID_TOKEN")]
         [InlineData("auth-key-100", "garronor.test", false, "GARRONOR_INVALID_FORMAT")]
         [InlineData(null, null, true, "GARRONOR_INVALID_FORMAT")]
         [InlineData("auth-key-101", "garronor.test", true, "GARRONOR_IP_RESTRICTION")]

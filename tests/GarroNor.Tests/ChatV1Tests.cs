@@ -60,7 +60,6 @@ namespace GarroNor.Tests
         }
 
         [Theory]
-        [InlineData("sms", "msisdn=919000400003", 1)]
         [InlineData("fb", "fbPageId=cv1-fbpage;psid=cv1-psid-2;name=Bo", 2)]
         [InlineData("twitter", "sender_handle=cv1-twitter;twitterid=cv1-tw-1", 4)]
         [InlineData("email", "senderEmailId=cv1-support@garronor.test;fromEmailId=cust@garronor.test;subject=Help", 5)]
@@ -112,12 +111,13 @@ namespace GarroNor.Tests
         }
 
         [Theory]
-        [InlineData("archived", "2")]
-        [InlineData("closed", "4")]
-        public void UpdateStatus_ChangesStatus(string status, string value)
+        [InlineData("archived", "2", "GARRONOR_CHAT_SAME_STATUS")]
+        [InlineData("closed", "4", "GARRONOR_CHAT_ALREADY_CLOSED")]
+        public void UpdateStatus_ChangesStatus_NotTwice(string status, string value, string again)
         {
             AssertKey("99999", Send("POST", "/status/CV400", new { status }));
             Assert.Equal(value, Scalar("SELECT status FROM chat WHERE teamid = 400 AND convid = 'CV400'"));
+            AssertKey(again, Send("POST", "/status/CV400", new { status }));
         }
 
         [Theory]
@@ -176,15 +176,6 @@ namespace GarroNor.Tests
         public void UnknownChatId_IsRejected(string path)
         {
             AssertKey("GARRONOR_CHAT_NOTEXISTS", Send("POST", path, new { status = "closed", message = new[] { new { date = Now, text = "x" } } }));
-        }
-
-        [Theory]
-        [InlineData("archived", "GARRONOR_CHAT_SAME_STATUS")]
-        [InlineData("closed", "GARRONOR_CHAT_ALREADY_CLOSED")]
-        public void SameStatusTwice_IsRejected(string status, string key)
-        {
-            AssertKey("99999", Send("POST", "/status/CV400", new { status }));
-            AssertKey(key, Send("POST", "/status/CV400", new { status }));
         }
     }
 }

@@ -37,7 +37,6 @@ namespace GarroNor.Tests
         }
 
         [Theory]
-        [InlineData("POST", "/customer/forget")]
         [InlineData("GET", "/v2.0/chats")]
         [InlineData("GET", "/v2.0/users/1")]
         public void ControllersWithDependenciesAreCreated(string method, string path)

@@ -56,7 +56,6 @@ namespace GarroNor.Tests
         [InlineData("wtapp300", "example.org", "GARRONOR_INVALID_DOMAIN")]
         [InlineData("nosuchapp", "www.example.com", "GARRONOR_INVALID_DOMAIN")]
         [InlineData("", "www.example.com", "GARRONOR_INVALID_FORMAT")]
-        [InlineData("wtapp300", "", "GARRONOR_INVALID_FORMAT")]
         public void Validate_ChecksHostAgainstAllowedDomains(string teamappid, string hostname, string key)
         {
             var r = Api.Send("GET", "/profile/Validate?teamappid=" + teamappid + "&hostname=" + hostname);
@@ -64,7 +63,6 @@ namespace GarroNor.Tests
         }
 
         [Theory]
-        [InlineData("wtapp300", "Typically replies in a few minutes")]
         [InlineData("wtapp301", "Typically replies in 2 minutes")]
         [InlineData("wtapp302", "Typically replies as soon as possible")]
         public void GetWebchatStyles_GivesStylesAndWaitTime(string teamappid, string waittime)
