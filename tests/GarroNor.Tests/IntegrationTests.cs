@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Net;
+using System.Xml.Linq;
 using Xunit;
 
 namespace GarroNor.Tests
@@ -101,6 +105,47 @@ namespace GarroNor.Tests
             var res = Api.Send("POST", "/customer/forget", new { group_id = groupId, customer_identifier = new[] { identifier }, customer_id = customerId }, Token());
 
             Assert.Equal(Db.Code(key), (int)res.Json["status_code"]);
+        }
+
+        [Fact]
+        public void WebRTC_AssignsLongestFreeAgent_AndResetFreesIt()
+        {
+            Db.Exec("DELETE FROM webrtc_agent WHERE teamid = 210; INSERT INTO webrtc_agent (teamid, userid, loginid, busy, date_update) VALUES "
+                + "(210, 2101, 'rtc.recent', 0, NOW() - INTERVAL 1 HOUR), (210, 2102, 'rtc.oldest', 0, NOW() - INTERVAL 2 HOUR)");
+            string root = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "Web.config")))
+            {
+                root = Path.GetDirectoryName(root);
+            }
+            string dir = Directory.CreateTempSubdirectory("garronor-webrtc").FullName;
+            File.WriteAllText(Path.Combine(dir, "WebRtc.cs"), @"using System; using GarroNor;
+class WebRtc {
+    static string Assign() { int? id = null; string login = null; SqlWebRTCActions.GetAvailableAgentDetails(210, ref id, ref login); return id + "":"" + login; }
+    static void Main() {
+        string first = Assign();
+        Console.Write(first + "" "" + Assign() + "" "" + Assign() + "" "");
+        SqlWebRTCActions.ResetAgent(210, first.Split(':')[1]);
+        Console.Write(Assign());
+    }
+}");
+            var web = XDocument.Load(Path.Combine(root, "Web.config")).Root;
+            new XDocument(new XElement("configuration",
+                new XElement("appSettings", web.Element("appSettings").Elements().Where(e => (string)e.Attribute("key") == "LOG_PATH")),
+                new XElement("connectionStrings", web.Element("connectionStrings").Elements().Where(e => (string)e.Attribute("name") == "DSN_WMS")))).Save(Path.Combine(dir, "WebRtc.exe.config"));
+            string Run(string file, string args)
+            {
+                var start = new ProcessStartInfo(file, args) { RedirectStandardOutput = true, RedirectStandardError = true };
+                start.Environment["MONO_PATH"] = Path.Combine(root, "bin");
+                using var process = Process.Start(start);
+                string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                Assert.True(process.ExitCode == 0, output);
+                return output;
+            }
+            Run("mcs", $"-r:{Path.Combine(root, "bin", "GarroNor.dll")} -out:{dir}/WebRtc.exe {dir}/WebRtc.cs");
+
+            Assert.Equal("2102:rtc.oldest 2101:rtc.recent 0: 2102:rtc.oldest", Run("mono", $"{dir}/WebRtc.exe"));
+            Assert.Equal("2", Scalar("SELECT SUM(busy) FROM webrtc_agent WHERE teamid = 210"));
         }
 
         private static Dictionary<string, string> Token()
