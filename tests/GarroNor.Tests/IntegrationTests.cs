@@ -146,6 +146,7 @@ class WebRtc {
 
             Assert.Equal("2102:rtc.oldest 2101:rtc.recent 0: 2102:rtc.oldest", Run("mono", $"{dir}/WebRtc.exe"));
             Assert.Equal("2", Scalar("SELECT SUM(busy) FROM webrtc_agent WHERE teamid = 210"));
+            Directory.Delete(dir, true);
         }
 
         private static Dictionary<string, string> Token()
