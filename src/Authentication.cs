@@ -294,8 +294,9 @@ namespace GarroNor
                                 }
                             }
                         }
-                        catch
+                        catch (Exception exp)
                         {
+                            TextLog.Error("", LogTypes.garronor.ToString(), "HasIPRange::" + ip.Key + "-" + ip.Value + "|" + sIP + "::Message::" + exp.Message);
                         }
                     }
                 }

@@ -29,6 +29,7 @@ namespace ELLERIXChat.Users
             catch (Exception ex)
             {
                 TextLog.Error(workspaceId, "garronor", "Message::" + ex.Message + "::StackTrace::" + ex.StackTrace);
+                throw;
             }
             return dt;
         }
@@ -47,6 +48,7 @@ namespace ELLERIXChat.Users
             catch (Exception ex)
             {
                 TextLog.Error(workspaceId, "garronor", "Message::" + ex.Message + "::StackTrace::" + ex.StackTrace);
+                throw;
             }
             return dt;
         }
@@ -65,6 +67,7 @@ namespace ELLERIXChat.Users
             catch (Exception ex)
             {
                 TextLog.Error(workspaceId, "garronor", "Message::" + ex.Message + "::StackTrace::" + ex.StackTrace);
+                throw;
             }
             return dt;
         }

@@ -17,6 +17,7 @@ using ELLERIXChat.Contract;
 using System.Web.Http;
 using System.Web.Http.Description;
 using Swashbuckle.Swagger.Annotations;
+using GarroNor.Utils;
 
 namespace GarroNor
 {
@@ -57,7 +58,11 @@ namespace GarroNor
 						{
                             APIProfileInfo _apiResponse = new APIProfileInfo();
                             apiResponse = _apiResponse.CreateProfile(profileRequest, profileRequest.hostname);
-                            response.Content = new StringContent("jsonPcallback(" + apiResponse.JsonSerialize() + ")", Encoding.UTF8, "text/plain");
+                        }
+                        else
+                        {
+                            message = SqlChatActions.GetErrorMessage("GARRONOR_INVALID_FORMAT", 1);
+                            APICommon.SetFail(ref apiResponse, message.MessageCode, message.HttpStatusCode, message.Message);
                         }
                     }
                     else
@@ -78,6 +83,7 @@ namespace GarroNor
 				message = SqlChatActions.GetErrorMessage("GARRONOR_INTERNAL_ERROR", 1);
 				APICommon.SetFail(ref apiResponse, message.MessageCode, message.HttpStatusCode, message.Message);
 			}
+			response.Content = new StringContent("jsonPcallback(" + apiResponse.JsonSerialize() + ")", Encoding.UTF8, "text/plain");
 			return response;
 		}
 
@@ -267,7 +273,7 @@ namespace GarroNor
 			string ipAddress = string.Empty;
 			try
 			{
-                ipAddress = ((HttpContextWrapper)Request.Properties["MS_HttpContext"]).Request.Headers["x-forwarded-for"].ToString();
+                ipAddress = ((HttpContextWrapper)Request.Properties["MS_HttpContext"]).Request.GetClientAddress();
             }
 			catch (Exception ex)
 			{

@@ -83,6 +83,21 @@ namespace GarroNor.Utils
         }
     }
 
+    public static class HttpRequestBaseExtensions
+    {
+        // x-forwarded-for is taken only from a proxy on this machine, and only the entry that proxy added (the last)
+        public static string GetClientAddress(this HttpRequestBase request)
+        {
+            IPAddress peer;
+            string forwardedFor = request.Headers["x-forwarded-for"];
+            if (!string.IsNullOrEmpty(forwardedFor) && IPAddress.TryParse(request.UserHostAddress, out peer) && IPAddress.IsLoopback(peer))
+            {
+                return forwardedFor.Split(',').Last().Trim();
+            }
+            return request.UserHostAddress;
+        }
+    }
+
     public static class HttpActionContextExtensions
     {
         public static void WriteErrorResponse(this HttpActionContext actionContext, string key)

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using ELLERIXChat.Classes;
 using Newtonsoft.Json;
 using StackExchange.Redis;
@@ -10,7 +11,7 @@ namespace GarroNor
     /// </summary>
     public static class RedisCache
     {
-        private static readonly Lazy<ConnectionMultiplexer> connection = new Lazy<ConnectionMultiplexer>(() => ConnectionMultiplexer.Connect(ConfigHandler.GetConfigValue("REDIS_SERVER")));
+        private static readonly Lazy<ConnectionMultiplexer> connection = new Lazy<ConnectionMultiplexer>(() => ConnectionMultiplexer.Connect(ConfigHandler.GetConfigValue("REDIS_SERVER")), LazyThreadSafetyMode.PublicationOnly);
 
         public static void Manage(string key, object value)
         {

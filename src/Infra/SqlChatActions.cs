@@ -84,6 +84,7 @@ namespace ELLERIXChat.SqlWrapper
             catch (Exception ex)
             {
                 TextLog.Error("", "garronor", "Message::" + ex.Message + "::StackTrace::" + ex.StackTrace);
+                throw;
             }
             return dt;
         }

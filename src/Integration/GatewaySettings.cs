@@ -23,7 +23,8 @@ namespace ELLERIXChat.Classes
                 RefreshGatewaySettings();
             }
             string pushTo;
-            return defaultPushTo.TryGetValue((int)channel, out pushTo) ? pushTo : string.Empty;
+            Dictionary<int, string> settings = defaultPushTo;
+            return settings != null && settings.TryGetValue((int)channel, out pushTo) ? pushTo : string.Empty;
         }
 
         private static Dictionary<int, string> LoadDefaultPushTo()
@@ -44,6 +45,7 @@ namespace ELLERIXChat.Classes
             catch (Exception ex)
             {
                 TextLog.Error("", "garronor", "Message::" + ex.Message + "::StackTrace::" + ex.StackTrace);
+                return null;
             }
             return settings;
         }

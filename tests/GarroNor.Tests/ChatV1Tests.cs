@@ -87,6 +87,28 @@ namespace GarroNor.Tests
         }
 
         [Fact]
+        public void EncodedMarkup_IsStoredWithoutBrackets()
+        {
+            var json = Send("POST", "/conversation", Sms("919000400007", "x&lt;b&gt;y"));
+            AssertKey("99999", json);
+            Assert.Equal("x b y", Scalar($"SELECT h.msg FROM chat_history h JOIN chat c ON c.chatid = h.chatid WHERE c.convid = '{json["response"]["chatid"]}' AND c.teamid = 400"));
+            AssertKey("99999", Send("POST", "/conversation/CV400", new { message = new[] { new { date = Now, text = "p&lt;i&gt;q" } } }));
+            Assert.Equal("1", Scalar("SELECT COUNT(*) FROM mo_queue WHERE source_addr = '919000400001' AND text_msg = 'p i q'"));
+        }
+
+        [Fact]
+        public void CreateChat_AttachmentWithoutText_IsSavedAsAttachmentMessage()
+        {
+            var json = Send("POST", "/conversation", new
+            {
+                channel = "sms", channelparams = new { msisdn = "919000400008" },
+                message = new[] { new { date = Now, type = "inbound", text = (string)null, attachment = new[] { new { Type = "image", Url = "http://x.test/a.png" } } } }
+            });
+            AssertKey("99999", json);
+            Assert.Equal("ATTACHMENT|image:http://x.test/a.png", Scalar($"SELECT h.msg FROM chat_history h JOIN chat c ON c.chatid = h.chatid WHERE c.convid = '{json["response"]["chatid"]}' AND c.teamid = 400"));
+        }
+
+        [Fact]
         public void GetConversations_ListsOpenChats()
         {
             var json = Send("GET", "/conversation");

@@ -55,6 +55,22 @@ namespace GarroNor.Tests
         }
 
         [Fact]
+        public void CreateChat_SavesAnnouncementAsLog_AndAttachmentOnlyMessage()
+        {
+            var r = Call("POST", "/v2.0/chats", new
+            {
+                channel = "api", asset_id = "svc500", destination_id = "user607", new_customer = new { id = "new607", name = "Ann" },
+                messages = new object[]
+                {
+                    new { type = "announcement", text = "note", timestamp = Sent },
+                    new { type = "inbound", timestamp = Sent.AddSeconds(1), attachment = new { type = "image", url = "http://x.test/c.png" } }
+                }
+            });
+            Assert.Equal(HttpStatusCode.Created, r.Status);
+            Assert.Equal("LOG,MO", Convert.ToString(Db.Scalar($"SELECT GROUP_CONCAT(chattype ORDER BY historyid) FROM chat_history WHERE teamid = 500 AND convid = '{r.Json["response"]["chat_id"]}'")));
+        }
+
+        [Fact]
         public void CreateChat_WithOpenChat_ReturnsItsId()
         {
             var r = Call("POST", "/v2.0/chats", new { channel = "api", asset_id = "svc500", destination_id = "user502" });
@@ -112,6 +128,13 @@ namespace GarroNor.Tests
             Assert.Equal(HttpStatusCode.OK, r.Status);
             Assert.Equal("MO,LOG", Convert.ToString(Db.Scalar("SELECT GROUP_CONCAT(chattype ORDER BY historyid) FROM chat_history WHERE chatid = 502")));
             Assert.Equal(1L, Convert.ToInt64(Db.Scalar("SELECT COUNT(*) FROM chat_history_files f JOIN chat_history h ON h.historyid = f.historyid WHERE h.chatid = 502")));
+        }
+
+        [Fact]
+        public void AppendMessages_MessageWithoutTextOrAttachment_IsRejected()
+        {
+            AssertError(Call("POST", "/v2.0/chats/V2CHAT502/messages", new object[] { new { type = "inbound", timestamp = Sent } }), "GARRONOR_MSG_LEN_EXCEED");
+            Assert.Equal(0L, Convert.ToInt64(Db.Scalar("SELECT COUNT(*) FROM chat_history WHERE chatid = 502")));
         }
 
         [Theory]

@@ -36,6 +36,15 @@ namespace GarroNor.Tests
             Assert.Equal("Widget Org", (string)json["response"]["oraganization"]);
         }
 
+        [Theory]
+        [InlineData("")]
+        [InlineData("?data=null")]
+        public void Create_WithoutData_AnswersInvalidFormat(string query)
+        {
+            var json = Jsonp(Api.Send("GET", "/profile/create" + query).Body, "jsonPcallback");
+            Assert.Equal(Db.Code("GARRONOR_INVALID_FORMAT").ToString(), (string)json["statusCode"]);
+        }
+
         [Fact]
         public void Create_AppGoneSinceCacheLoad_IsForbidden()
         {
@@ -54,6 +63,9 @@ namespace GarroNor.Tests
         [Theory]
         [InlineData("wtapp300", "www.example.com", "GARRONOR_VALID_DOMAIN")]
         [InlineData("wtapp300", "example.org", "GARRONOR_INVALID_DOMAIN")]
+        [InlineData("wtapp300", "notexample.com", "GARRONOR_INVALID_DOMAIN")]
+        [InlineData("wtapp301", "shop.example.net", "GARRONOR_VALID_DOMAIN")]
+        [InlineData("wtapp301", "blog.example.net", "GARRONOR_INVALID_DOMAIN")]
         [InlineData("nosuchapp", "www.example.com", "GARRONOR_INVALID_DOMAIN")]
         [InlineData("", "www.example.com", "GARRONOR_INVALID_FORMAT")]
         public void Validate_ChecksHostAgainstAllowedDomains(string teamappid, string hostname, string key)
@@ -70,6 +82,14 @@ namespace GarroNor.Tests
             var styles = Jsonp(Api.Send("GET", "/profile/GetWebchatStyles?teamappid=" + teamappid).Body, "widgetStyle");
             Assert.Equal("Help " + teamappid.Substring(5), (string)styles[0]["title"]);
             Assert.Equal(waittime, (string)styles[0]["waittime"]);
+        }
+
+        [Fact]
+        public void GetWebchatStyles_TextWithApostrophe_StaysReadable()
+        {
+            Db.Exec("UPDATE webchat_app SET title = 'We''ll help' WHERE teamappid = 'wtapp302'");
+            var styles = Jsonp(Api.Send("GET", "/profile/GetWebchatStyles?teamappid=wtapp302").Body, "widgetStyle");
+            Assert.Equal("We'll help", (string)styles[0]["title"]);
         }
 
         [Theory]

@@ -143,7 +143,7 @@ namespace GarroNor
                                 var chatMO = new ChatMO()
                                 {
                                     SourceAddress = dtChatDetails.Rows[0]["mobileno"].ToString(),
-                                    TextMessage = WebUtility.HtmlDecode(chatMsg.text.Replace("!NEWLINE!", Environment.NewLine).Replace(">", " ").Replace("<", " ")),
+                                    TextMessage = WebUtility.HtmlDecode(chatMsg.text.Replace("!NEWLINE!", Environment.NewLine)).Replace(">", " ").Replace("<", " "),
                                     WinTransactionId = System.Guid.NewGuid().ToString(),
                                     DestinationAddress = strSocialId,
                                     DateArrival = messageTimeStamp.ToString(),
@@ -1250,7 +1250,7 @@ namespace GarroNor
                         if (createInfo.message != null && createInfo.message.Count > 0)
                         {
 
-                            createInfo.message = createInfo.message.OrderBy(c => c.date).ToList();
+                            createInfo.message = createInfo.message.OrderBy(c => Convert.ToDateTime(c.date)).ToList();
 
                             foreach (MOMTmessage chatMsg in createInfo.message)
                             {
@@ -1259,7 +1259,7 @@ namespace GarroNor
                                 if (msgType == "outbound") { msgType = "MT"; }
 
                                 string extraDetails = "ATTACHMENT";
-                                if (string.IsNullOrEmpty(chatMsg.text.Trim()) && chatMsg.attachment != null)
+                                if (string.IsNullOrEmpty(chatMsg.text?.Trim()) && chatMsg.attachment != null)
                                 {
                                     if (chatMsg.attachment.Count > 0 && chatMsg.type == eMessageType.inbound)
                                     {
@@ -1394,7 +1394,7 @@ namespace GarroNor
                 ConvHistory convHistory = new ConvHistory();
                 convHistory.agentid = agentId;
                 convHistory.mttid = Tools.GenerateID();
-                convHistory.msg = WebUtility.HtmlDecode(message.Replace("!NEWLINE!", Environment.NewLine).Replace(">", " ").Replace("<", " "));
+                convHistory.msg = WebUtility.HtmlDecode(message.Replace("!NEWLINE!", Environment.NewLine)).Replace(">", " ").Replace("<", " ");
                 convHistory.datetrans = datereq;
                 convHistory.msgtype = msgtype;
                 convHistory.senderid = senderId;
@@ -1618,7 +1618,7 @@ namespace GarroNor
                         }
                         else
                         {
-                            if (item.Attachment != null)
+                            if (item.Attachment == null)
                             {
                                 Bisvalid = false;
                                 eType = 1;
@@ -1776,6 +1776,7 @@ namespace GarroNor
                 {
                     msgProp = SqlChatActions.GetErrorMessage("GARRONOR_CHAT_NOTEXISTS", langCode);
                     APICommon.SetFail(ref oRes, msgProp.MessageCode, msgProp.HttpStatusCode, msgProp.Message);
+                    return oRes;
                 }
 
                 DataSet ds = sqlApi.GetChatHistoryList(chatID, teaminfo.teamid, teaminfo.usergroupid, ref iState);
@@ -2588,7 +2589,10 @@ namespace GarroNor
                         if (assignerole > 0)
                         {
                             tempResMob = sqlApi.APINewInsertCustomerProfile(channelparams, assigneename, 1, out caseResp, out caseDesc);
-                            SqlChatLogActions.ChatActive(usergroupid, teamid, caseResp.GetLong(), assigneename, "Chat created and added to active  by chatapi", CustomTime.Get());
+                            if (caseResp != "0")
+                            {
+                                SqlChatLogActions.ChatActive(usergroupid, teamid, caseResp.GetLong(), assigneename, "Chat created and added to active  by chatapi", CustomTime.Get());
+                            }
 
                         }
                         else
@@ -2611,7 +2615,10 @@ namespace GarroNor
                     else
                     {
                         tempResMob = sqlApi.APINewInsertCustomerProfile(channelparams, "New Conversation", 3, out caseResp, out caseDesc);
-                        SqlChatLogActions.ChatQueued(usergroupid, teamid, caseResp.GetLong(), "ChatAPI", "Chat created and added to queue ", CustomTime.Get());
+                        if (caseResp != "0")
+                        {
+                            SqlChatLogActions.ChatQueued(usergroupid, teamid, caseResp.GetLong(), "ChatAPI", "Chat created and added to queue ", CustomTime.Get());
+                        }
 
                     }
                 #endregion
@@ -2654,7 +2661,7 @@ namespace GarroNor
                                 string msgType = chatMsg.Type.ToString().ToLower();;
                                 if (msgType == "inbound") { msgType = "MO"; }
                                 if (msgType == "outbound") { msgType = "MT"; }
-                                if (msgType == "annocument") { msgType = "LOG"; }
+                                if (msgType == "announcement") { msgType = "LOG"; }
 
                                 if (chatMsg.Attachment != null)
                                 {                                   
@@ -2665,7 +2672,7 @@ namespace GarroNor
                                 messageTimeStamp = CustomTime.GetServerDateTime("UTC", messageTimeStamp);
 
                                 long lSaveMTStatus = SaveMT(teamid, usergroupid, "", strChannelId.GetInt(), caseResp, dtTeamMeta.Rows[0]["SHORTCODE"].ToString(), createInfo.ChatId,
-                                    strAccountId, chatMsg.Text, msgType, messageTimeStamp, dtMeta, "", attachmentList);
+                                    strAccountId, chatMsg.Text ?? "", msgType, messageTimeStamp, dtMeta, "", attachmentList);
 
                                 if (lSaveMTStatus != 1)
                                 {
@@ -3127,6 +3134,7 @@ namespace GarroNor
 
                                 if (lSaveMTStatus == 0)
                                 {
+                                    bChatSuccess = false;
                                     break;
                                 }
                                 if (msgType.ToUpper() == "MO")

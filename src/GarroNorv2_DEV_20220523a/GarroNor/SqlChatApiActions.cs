@@ -10,6 +10,7 @@ using ELLERIXChat.Model;
 using WebPMS.Classes;
 using ELLERIX.SqlWrapper;
 using Newtonsoft.Json;
+using GarroNor.Exceptions;
 
 namespace GarroNor
 {
@@ -956,7 +957,10 @@ namespace GarroNor
                             iRetVal = -1;
                             AddIntegrationParamater(EVENTRULEID, "POST", it.Key, it.Value,
                                "garronor", ref iRetVal);
-                            iRes = iRetVal;
+                            if (iRes == (int)SqlNoException.Return_NoException)
+                            {
+                                iRes = iRetVal;
+                            }
                         }
                     }
                     else

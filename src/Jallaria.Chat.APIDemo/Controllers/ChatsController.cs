@@ -165,7 +165,12 @@ namespace GarroNor
             RequestResponse<ChatStatusResponse> requestResponse = new RequestResponse<ChatStatusResponse>();
             object teaminfo = null;
             this.Request.Properties.TryGetValue("teaminfo", out teaminfo);
-            if (teaminfo != null)
+            if (chatstatus == null)
+            {
+                MessageProp msgProp = SqlChatActions.GetErrorMessage("GARRONOR_EMPTY_BODY", 1);
+                requestResponse = paResponse.SetResponse(msgProp.MessageCode.ToString(), msgProp.HttpStatusCode, msgProp.Message, null);
+            }
+            else if (teaminfo != null)
             {
                 APIResponse odDeleteQueues = new APIResponse();
                 chatstatus.chatid = chatid;

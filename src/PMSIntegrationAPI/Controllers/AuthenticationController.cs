@@ -8,6 +8,7 @@ using GarroNor;
 using System.Web.Http.Description;
 using System.Web.Http.Cors;
 using System.Web;
+using GarroNor.Utils;
 
 namespace GarroNor
 {
@@ -31,7 +32,7 @@ namespace GarroNor
 
         try
         {
-          hostName = (((HttpContextWrapper)Request.Properties["MS_HttpContext"]).Request.Headers["x-forwarded-for"]).ToString();
+          hostName = ((HttpContextWrapper)Request.Properties["MS_HttpContext"]).Request.GetClientAddress();
         }
         catch (Exception Ex)
         {

@@ -161,7 +161,7 @@ namespace GarroNor
                            dr["waittime"] = typicallyReply;
                        }
                        _JSON = JsonConvert.SerializeObject(dtStyles);
-                       _JSON = _JSON.Replace("\"", "'");
+                       _JSON = _JSON.Replace("'", "\\'").Replace("\"", "'");
                    }
                }
            } catch (Exception ex)
@@ -333,16 +333,9 @@ namespace GarroNor
                    string[] allowedDoms = allowedDomains.Split(',');
                    foreach (string dom in allowedDoms)
                    {
-                       string dom1 = dom;
-                       //keep only the last two labels of the domain
-                       int occ = dom1.LastIndexOf('.');
-                       int occ1 = dom1.Substring(0, occ).LastIndexOf('.');
-                       if (occ1 > -1)
-                       {
-                           dom1 = dom1.Substring(occ1 + 1);
-                       }
+                       string dom1 = dom.TrimStart(new char[] { '*' }).TrimStart(new char[] { '.' }).ToLower();
 
-                       if (host.ToLower().EndsWith(dom1.TrimStart(new char[] { '*' }).TrimStart(new char[] { '.' }).ToLower()))
+                       if (dom1.Length > 0 && (host.ToLower() == dom1 || host.ToLower().EndsWith("." + dom1)))
                        {
                            retVal = true;
                            break;

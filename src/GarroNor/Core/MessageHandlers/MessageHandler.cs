@@ -28,7 +28,7 @@ namespace GarroNor
 
             if (response.IsSuccessStatusCode)
             {
-                responseMessage = await response.Content.ReadAsByteArrayAsync();
+                responseMessage = response.Content == null ? new byte[0] : await response.Content.ReadAsByteArrayAsync();
             }
             else
             {

@@ -50,9 +50,12 @@ public class ResultsSet
     public ResultsSet(Object oData, PagerInfo oPager)
     {
         this.data = oData;
+        this.pager = oPager;
     }
 
     public Object data { set; get; }
+
+    public PagerInfo pager { set; get; }
 }
 
 [Serializable]

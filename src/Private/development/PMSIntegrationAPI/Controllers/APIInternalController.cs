@@ -62,6 +62,8 @@ namespace GarroNor.Controllers
     [Route("refresh")]
     public IHttpActionResult RefreshCommnMessageCache()
     {
+      if (!HttpContext.Current.Request.IsLocal)
+        return Request.ErrorResult("GARRONOR_FORBIDDEN");
       HttpContext.Current.Application["WMS_COMMON_MESSAGES"] = null;
       if (ELLERIXChat.Classes.ConfigHandler.GetConfigValue("ENABLE_MEMCACHE") == "Y")
         RedisCache.Manage("WMS_COMMON_MESSAGES", null);

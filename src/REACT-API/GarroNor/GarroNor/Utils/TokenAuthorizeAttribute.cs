@@ -34,7 +34,7 @@ namespace GarroNor.Utils
                 string ipAddress = string.Empty;
                 try
                 {
-                    ipAddress = ((HttpContextWrapper)actionContext.Request.Properties["MS_HttpContext"]).Request.Headers["x-forwarded-for"].ToString();
+                    ipAddress = ((HttpContextWrapper)actionContext.Request.Properties["MS_HttpContext"]).Request.GetClientAddress();
                 }
                 catch
                 {
