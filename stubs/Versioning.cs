@@ -79,10 +79,3 @@ namespace Microsoft.Web.Http.Versioning
         public HttpRequestMessage Request { get; private set; }
     }
 }
-
-namespace Microsoft.Web.Http.Routing
-{
-    internal static class NamespaceMarker
-    {
-    }
-}

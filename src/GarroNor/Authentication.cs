@@ -19,7 +19,6 @@ using System.Web;
 using ELLERIXChat.Classes;
 using ELLERIXChat.Data;
 using WebPMS.Classes;
-using GarroNor.ZDAPIIntegration;
 
 
 namespace GarroNor

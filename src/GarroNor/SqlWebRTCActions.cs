@@ -9,14 +9,6 @@ using System.Web.SessionState;
 
 using ELLERIX.SqlWrapper;
 using WebPMS.Classes;
-using ELLERIXChat.Model.WE.Customer.OnlineSupport;
-using ELLERIXChat.Model.WE.Customer.OnlineSupport.Response;
-using ELLERIXChat.Model.Technical.CustomerTypes;
-using ELLERIXChat.Model.WE.Customer.Details;
-using ELLERIXChat.Model.Proactive;
-using ELLERIXChat.Model.TAT;
-using ELLERIXChat.Model.Invite;
-using ELLERIXChat.Model.WE.Agent.Info;
 
 namespace GarroNor
 {

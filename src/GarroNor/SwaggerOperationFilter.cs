@@ -1,5 +1,4 @@
 using ELLERIXChat.Classes;
-using ELLERIXChat.Model.WE.Agent.Login.Request;
 using ELLERIXChat.SqlWrapper;
 using Newtonsoft.Json;
 using Swashbuckle.Swagger;

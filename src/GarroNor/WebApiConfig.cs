@@ -7,7 +7,6 @@ using System.Net.Http.Headers;
 using ELLERIXChat.Classes;
 using Newtonsoft.Json.Serialization;
 using ELLERIXChat.SqlWrapper;
-using Microsoft.Web.Http.Routing;
 using Microsoft.Web.Http.Versioning;
 using System.Web;
 

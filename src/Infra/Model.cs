@@ -28,15 +28,3 @@ namespace ELLERIXChat.Model
         public string Last { get; set; }
     }
 }
-
-namespace ELLERIXChat { }
-namespace ELLERIXChat.Model.WE.Customer.OnlineSupport { }
-namespace ELLERIXChat.Model.WE.Customer.OnlineSupport.Response { }
-namespace ELLERIXChat.Model.Technical.CustomerTypes { }
-namespace ELLERIXChat.Model.WE.Customer.Details { }
-namespace ELLERIXChat.Model.Proactive { }
-namespace ELLERIXChat.Model.TAT { }
-namespace ELLERIXChat.Model.Invite { }
-namespace ELLERIXChat.Model.WE.Agent.Info { }
-namespace ELLERIXChat.Model.WE.Agent.Login.Request { }
-namespace GarroNor.ZDAPIIntegration { }
