@@ -19,7 +19,6 @@ using System.Web.Http.Description;
 using System.Web.Http.Results;
 using System.Web.Http.Tracing;
 using Swashbuckle.Swagger.Annotations;
-using AuthorizationRequired = GarroNor.Utils.TokenAuthorizeAttribute;
 
 namespace GarroNor
 {
@@ -34,7 +33,7 @@ namespace GarroNor
         [ValidateModel]
         [HttpPost]
         [Route("conversation")]
-        [AuthorizationRequired]
+        [TokenAuthorize]
         public APIResponse CreateChat([FromBody]CreateChat chat)
         {
             APIResponse apiResponse = new APIResponse();
@@ -48,7 +47,7 @@ namespace GarroNor
             return apiResponse;
         }
 
-        [AuthorizationRequired]
+        [TokenAuthorize]
         [ValidateModel]
         [HttpPost]
         [Route("conversation/{chatid}")]
@@ -70,7 +69,7 @@ namespace GarroNor
 
         [Route("conversation")]
         [ActionName("conversation")]
-        [AuthorizationRequired]
+        [TokenAuthorize]
         [HttpGet]
         [ValidateModel]
         public RequestResponse<List<Conversation>> GetConversations()
@@ -96,7 +95,7 @@ namespace GarroNor
 
         [Route("conversation/{chatid}")]
         [ActionName("conversation")]
-        [AuthorizationRequired]
+        [TokenAuthorize]
         [HttpGet]
         [ValidateModel]
         public RequestResponse<ChatConversation> GetConversations(string chatid)
@@ -122,7 +121,7 @@ namespace GarroNor
 
 
         [Route("{channel}/conversation/{userid}")]
-        [AuthorizationRequired]
+        [TokenAuthorize]
         [HttpGet]
         [ValidateModel]
         public RequestResponse<ChatConversation> GetConversations(string channel, string userid)
@@ -156,7 +155,7 @@ namespace GarroNor
         }
 
         #region Patch
-        [AuthorizationRequired]
+        [TokenAuthorize]
         [HttpPost]
         [Route("status/{chatid}")]
         public RequestResponse<ChatStatusResponse> UpdateStatus(string chatid, [FromBody] ChatStatusResponse chatstatus)
@@ -314,7 +313,7 @@ namespace GarroNor
 
         #region GetChatSearch
         [Swashbuckle.Swagger.Annotations.SwaggerResponse(7, Description = "GARRONOR_BADREQUEST")]
-        [GarroNor.Utils.TokenAuthorize]
+        [TokenAuthorize]
         [System.Web.Http.Description.ResponseType(typeof(ActionResponse<ChatList>))]
         [Swashbuckle.Swagger.Annotations.SwaggerResponse(99999, Description = "GARRONOR_CHATS_RETRIEVED")]
         [Swashbuckle.Swagger.Annotations.SwaggerResponse(0, Description = "GARRONOR_CHATS_GET_REQUESTFAILED")]

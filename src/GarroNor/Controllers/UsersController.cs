@@ -14,8 +14,6 @@ using GarroNor.Utils;
 using ELLERIXChat.Users;
 using Newtonsoft.Json;
 using Swashbuckle.Swagger.Annotations;
-using __RESULTCODES = GarroNor.Utils.MessageKeys;
-using __RESULTMESSAGES = GarroNor.Utils.MessageKeys;
 
 
 namespace GarroNor.Controllers
@@ -41,17 +39,17 @@ namespace GarroNor.Controllers
         [TokenAuthorize]
         [HttpPost]
         [ResponseType(typeof(AgentDetailedInfo))]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_AGENT_CONFLICT     , Description = __RESULTMESSAGES.GARRONOR_AGENT_CONFLICT    )]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_AGENT_BUSINESSKEY_INVALID, Description = __RESULTMESSAGES.GARRONOR_AGENT_BUSINESSKEY_INVALID)]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_AGENT_LOCATIONKEY_INVALID, Description = __RESULTMESSAGES.GARRONOR_AGENT_LOCATIONKEY_INVALID)]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_AGENT_EMAILID_CONFLICT, Description = __RESULTMESSAGES.GARRONOR_AGENT_EMAILID_CONFLICT)]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_AGENT_UPDATE_REQUESTFAILED, Description = __RESULTMESSAGES.GARRONOR_AGENT_UPDATE_REQUESTFAILED)]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_EMPTY_BODY, Description = __RESULTMESSAGES.GARRONOR_EMPTY_BODY)]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_BADREQUEST, Description = __RESULTMESSAGES.GARRONOR_BADREQUEST)]
+        [SwaggerResponse(MessageKeys.GARRONOR_AGENT_CONFLICT     , Description = MessageKeys.GARRONOR_AGENT_CONFLICT    )]
+        [SwaggerResponse(MessageKeys.GARRONOR_AGENT_BUSINESSKEY_INVALID, Description = MessageKeys.GARRONOR_AGENT_BUSINESSKEY_INVALID)]
+        [SwaggerResponse(MessageKeys.GARRONOR_AGENT_LOCATIONKEY_INVALID, Description = MessageKeys.GARRONOR_AGENT_LOCATIONKEY_INVALID)]
+        [SwaggerResponse(MessageKeys.GARRONOR_AGENT_EMAILID_CONFLICT, Description = MessageKeys.GARRONOR_AGENT_EMAILID_CONFLICT)]
+        [SwaggerResponse(MessageKeys.GARRONOR_AGENT_UPDATE_REQUESTFAILED, Description = MessageKeys.GARRONOR_AGENT_UPDATE_REQUESTFAILED)]
+        [SwaggerResponse(MessageKeys.GARRONOR_EMPTY_BODY, Description = MessageKeys.GARRONOR_EMPTY_BODY)]
+        [SwaggerResponse(MessageKeys.GARRONOR_BADREQUEST, Description = MessageKeys.GARRONOR_BADREQUEST)]
         public IHttpActionResult PostAgent([FromBody] AgentPostParams agentDetails)
         {
             if (agentDetails == null)
-                return Request.ErrorResult(__RESULTCODES.GARRONOR_EMPTY_BODY);
+                return Request.ErrorResult(MessageKeys.GARRONOR_EMPTY_BODY);
 
             // if invalid model then return bad request
 
@@ -66,22 +64,22 @@ namespace GarroNor.Controllers
                 var _agent = _userRepository.AddAgent(teamDetails.usergroupid, teamDetails.teamid, agentDetails);
 
                 if (_agent == null)
-                    return Request.ErrorResult(__RESULTCODES.GARRONOR_AGENT_CONFLICT);
+                    return Request.ErrorResult(MessageKeys.GARRONOR_AGENT_CONFLICT);
                 else
                     return Created(String.Format("{0}/{1}", Request.RequestUri.OriginalString, _agent.Id), _agent);
 
             }
             catch (Exception ex)
             {
-                if (ex.Message == __RESULTCODES.GARRONOR_AGENT_BUSINESSKEY_INVALID ||
-                    ex.Message == __RESULTCODES.GARRONOR_AGENT_LOCATIONKEY_INVALID ||
-                    ex.Message == __RESULTCODES.GARRONOR_AGENT_EMAILID_CONFLICT)
+                if (ex.Message == MessageKeys.GARRONOR_AGENT_BUSINESSKEY_INVALID ||
+                    ex.Message == MessageKeys.GARRONOR_AGENT_LOCATIONKEY_INVALID ||
+                    ex.Message == MessageKeys.GARRONOR_AGENT_EMAILID_CONFLICT)
                 {
                     return Request.ErrorResult(ex.Message);
                 }
                 else
                 {
-                    return Request.ErrorResult(__RESULTCODES.GARRONOR_AGENT_UPDATE_REQUESTFAILED, ex);
+                    return Request.ErrorResult(MessageKeys.GARRONOR_AGENT_UPDATE_REQUESTFAILED, ex);
                 }
             }
         }
@@ -90,17 +88,17 @@ namespace GarroNor.Controllers
         [Route("v1.0/agents/{id:int}")]
         [TokenAuthorize]
         [SwaggerResponse(HttpStatusCode.NoContent, Description = "The user details successfully updated.")]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_AGENT_NOTFOUND    , Description = __RESULTMESSAGES.GARRONOR_AGENT_NOTFOUND           )]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_AGENT_BUSINESSKEY_INVALID, Description = __RESULTMESSAGES.GARRONOR_AGENT_BUSINESSKEY_INVALID)]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_AGENT_LOCATIONKEY_INVALID, Description = __RESULTMESSAGES.GARRONOR_AGENT_LOCATIONKEY_INVALID)]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_AGENT_UPDATE_REQUESTFAILED, Description = __RESULTMESSAGES.GARRONOR_AGENT_UPDATE_REQUESTFAILED)]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_EMPTY_BODY, Description = __RESULTMESSAGES.GARRONOR_EMPTY_BODY)]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_BADREQUEST, Description = __RESULTMESSAGES.GARRONOR_BADREQUEST)]
+        [SwaggerResponse(MessageKeys.GARRONOR_AGENT_NOTFOUND    , Description = MessageKeys.GARRONOR_AGENT_NOTFOUND           )]
+        [SwaggerResponse(MessageKeys.GARRONOR_AGENT_BUSINESSKEY_INVALID, Description = MessageKeys.GARRONOR_AGENT_BUSINESSKEY_INVALID)]
+        [SwaggerResponse(MessageKeys.GARRONOR_AGENT_LOCATIONKEY_INVALID, Description = MessageKeys.GARRONOR_AGENT_LOCATIONKEY_INVALID)]
+        [SwaggerResponse(MessageKeys.GARRONOR_AGENT_UPDATE_REQUESTFAILED, Description = MessageKeys.GARRONOR_AGENT_UPDATE_REQUESTFAILED)]
+        [SwaggerResponse(MessageKeys.GARRONOR_EMPTY_BODY, Description = MessageKeys.GARRONOR_EMPTY_BODY)]
+        [SwaggerResponse(MessageKeys.GARRONOR_BADREQUEST, Description = MessageKeys.GARRONOR_BADREQUEST)]
         [HttpPut]
         public IHttpActionResult PutAgent(int id, [FromBody] AgentPutParams agentDetails)
         {
             if (agentDetails == null)
-                return Request.ErrorResult(__RESULTCODES.GARRONOR_EMPTY_BODY);
+                return Request.ErrorResult(MessageKeys.GARRONOR_EMPTY_BODY);
 
             // if invalid model then return bad request
             if (ModelState.IsValid == false)
@@ -118,19 +116,19 @@ namespace GarroNor.Controllers
                 else
                 {
                     //not Found
-                    return Request.ErrorResult(__RESULTCODES.GARRONOR_AGENT_NOTFOUND);
+                    return Request.ErrorResult(MessageKeys.GARRONOR_AGENT_NOTFOUND);
                 }
             }
             catch (Exception ex)
             {
-                if (ex.Message == __RESULTCODES.GARRONOR_AGENT_BUSINESSKEY_INVALID ||
-                    ex.Message == __RESULTCODES.GARRONOR_AGENT_LOCATIONKEY_INVALID)
+                if (ex.Message == MessageKeys.GARRONOR_AGENT_BUSINESSKEY_INVALID ||
+                    ex.Message == MessageKeys.GARRONOR_AGENT_LOCATIONKEY_INVALID)
                 {
                     return Request.ErrorResult(ex.Message);
                 }
                 else
                 {
-                    return Request.ErrorResult(__RESULTCODES.GARRONOR_AGENT_UPDATE_REQUESTFAILED, ex);
+                    return Request.ErrorResult(MessageKeys.GARRONOR_AGENT_UPDATE_REQUESTFAILED, ex);
                 }
             }
         }
@@ -142,18 +140,18 @@ namespace GarroNor.Controllers
         [Route("v2.0/users/{id:int}")]
         [TokenAuthorize]
         [HttpPut]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_AGENT_NOTFOUND, Description = __RESULTMESSAGES.GARRONOR_AGENT_NOTFOUND)]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_AGENT_BUSINESSKEY_INVALID, Description = __RESULTMESSAGES.GARRONOR_AGENT_BUSINESSKEY_INVALID)]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_AGENT_LOCATIONKEY_INVALID, Description = __RESULTMESSAGES.GARRONOR_AGENT_LOCATIONKEY_INVALID)]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_USER_UPDATED, Description = __RESULTMESSAGES.GARRONOR_USER_UPDATED)]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_AGENT_UPDATE_REQUESTFAILED, Description = __RESULTMESSAGES.GARRONOR_AGENT_UPDATE_REQUESTFAILED)]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_EMPTY_BODY, Description = __RESULTMESSAGES.GARRONOR_EMPTY_BODY)]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_BADREQUEST, Description = __RESULTMESSAGES.GARRONOR_BADREQUEST)]
+        [SwaggerResponse(MessageKeys.GARRONOR_AGENT_NOTFOUND, Description = MessageKeys.GARRONOR_AGENT_NOTFOUND)]
+        [SwaggerResponse(MessageKeys.GARRONOR_AGENT_BUSINESSKEY_INVALID, Description = MessageKeys.GARRONOR_AGENT_BUSINESSKEY_INVALID)]
+        [SwaggerResponse(MessageKeys.GARRONOR_AGENT_LOCATIONKEY_INVALID, Description = MessageKeys.GARRONOR_AGENT_LOCATIONKEY_INVALID)]
+        [SwaggerResponse(MessageKeys.GARRONOR_USER_UPDATED, Description = MessageKeys.GARRONOR_USER_UPDATED)]
+        [SwaggerResponse(MessageKeys.GARRONOR_AGENT_UPDATE_REQUESTFAILED, Description = MessageKeys.GARRONOR_AGENT_UPDATE_REQUESTFAILED)]
+        [SwaggerResponse(MessageKeys.GARRONOR_EMPTY_BODY, Description = MessageKeys.GARRONOR_EMPTY_BODY)]
+        [SwaggerResponse(MessageKeys.GARRONOR_BADREQUEST, Description = MessageKeys.GARRONOR_BADREQUEST)]
 
         public IHttpActionResult PutAgent_V2(int id, [FromBody] AgentPutParams agentDetails)
         {
             if (agentDetails == null)
-                return Request.ErrorResult(__RESULTCODES.GARRONOR_EMPTY_BODY);
+                return Request.ErrorResult(MessageKeys.GARRONOR_EMPTY_BODY);
 
             // if invalid model then return bad request
             if (ModelState.IsValid == false)
@@ -168,24 +166,24 @@ namespace GarroNor.Controllers
 
                 if (_userRepository.UpdateUser(teamDetails.usergroupid, teamDetails.teamid, id, agentDetails, out user))
                 {
-                    return Request.Response(__RESULTCODES.GARRONOR_USER_UPDATED, user);
+                    return Request.Response(MessageKeys.GARRONOR_USER_UPDATED, user);
                 }
                 else
                 {
                     //not Found
-                    return Request.ErrorResult(__RESULTCODES.GARRONOR_AGENT_NOTFOUND);
+                    return Request.ErrorResult(MessageKeys.GARRONOR_AGENT_NOTFOUND);
                 }
             }
             catch (Exception ex)
             {
-                if (ex.Message == __RESULTCODES.GARRONOR_AGENT_BUSINESSKEY_INVALID ||
-                    ex.Message == __RESULTCODES.GARRONOR_AGENT_LOCATIONKEY_INVALID)
+                if (ex.Message == MessageKeys.GARRONOR_AGENT_BUSINESSKEY_INVALID ||
+                    ex.Message == MessageKeys.GARRONOR_AGENT_LOCATIONKEY_INVALID)
                 {
                     return Request.ErrorResult(ex.Message);
                 }
                 else
                 {
-                    return Request.ErrorResult(__RESULTCODES.GARRONOR_AGENT_UPDATE_REQUESTFAILED, ex);
+                    return Request.ErrorResult(MessageKeys.GARRONOR_AGENT_UPDATE_REQUESTFAILED, ex);
                 }
             }
         }
@@ -198,8 +196,8 @@ namespace GarroNor.Controllers
         [Route("v1.0/agents/{id:int}")]
         [HttpGet]
         [SwaggerResponse(HttpStatusCode.OK, "The user details were retrieved.", typeof(AgentDetailedInfo))]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_AGENT_NOTFOUND        , Description = __RESULTMESSAGES.GARRONOR_AGENT_NOTFOUND    )]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_AGENT_GET_REQUESTFAILED, Description = __RESULTMESSAGES.GARRONOR_AGENT_GET_REQUESTFAILED)]
+        [SwaggerResponse(MessageKeys.GARRONOR_AGENT_NOTFOUND        , Description = MessageKeys.GARRONOR_AGENT_NOTFOUND    )]
+        [SwaggerResponse(MessageKeys.GARRONOR_AGENT_GET_REQUESTFAILED, Description = MessageKeys.GARRONOR_AGENT_GET_REQUESTFAILED)]
         public IHttpActionResult GetAgent(int id)
         {
             //Retrieve user context from token
@@ -210,13 +208,13 @@ namespace GarroNor.Controllers
                 var agent = _userRepository.GetAgent(teamDetails.teamid, id);
 
                 if (agent == null)
-                    return Request.ErrorResult(__RESULTCODES.GARRONOR_AGENT_NOTFOUND);
+                    return Request.ErrorResult(MessageKeys.GARRONOR_AGENT_NOTFOUND);
                 else
                     return Ok(agent);
             }
             catch (Exception ex)
             {
-                return Request.ErrorResult(__RESULTCODES.GARRONOR_AGENT_GET_REQUESTFAILED, ex);
+                return Request.ErrorResult(MessageKeys.GARRONOR_AGENT_GET_REQUESTFAILED, ex);
             }
         }
 
@@ -229,7 +227,7 @@ namespace GarroNor.Controllers
         [HttpGet]
         [TokenAuthorize]
         [SwaggerResponse(HttpStatusCode.OK, "The list of user were retrieved.", typeof(AgentsDetailInfo))]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_AGENTS_GET_REQUESTFAILED, Description = __RESULTMESSAGES.GARRONOR_AGENTS_GET_REQUESTFAILED)]
+        [SwaggerResponse(MessageKeys.GARRONOR_AGENTS_GET_REQUESTFAILED, Description = MessageKeys.GARRONOR_AGENTS_GET_REQUESTFAILED)]
         public IHttpActionResult GetAgents(
             bool? acceptingChats = null,
             string status = null)
@@ -253,7 +251,7 @@ namespace GarroNor.Controllers
             }
             catch (Exception ex) 
             {
-                return Request.ErrorResult(__RESULTCODES.GARRONOR_AGENTS_GET_REQUESTFAILED, ex);
+                return Request.ErrorResult(MessageKeys.GARRONOR_AGENTS_GET_REQUESTFAILED, ex);
 
             }
         }
@@ -268,18 +266,18 @@ namespace GarroNor.Controllers
         [TokenAuthorize]
         [HttpPost]
         [ResponseType(typeof(ActionResponse<UserDetailedInfo>))]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_USER_CREATED, Description = __RESULTMESSAGES.GARRONOR_USER_CREATED)]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_AGENT_CONFLICT     , Description = __RESULTMESSAGES.GARRONOR_AGENT_CONFLICT    )]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_AGENT_BUSINESSKEY_INVALID, Description = __RESULTMESSAGES.GARRONOR_AGENT_BUSINESSKEY_INVALID)]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_AGENT_LOCATIONKEY_INVALID, Description = __RESULTMESSAGES.GARRONOR_AGENT_LOCATIONKEY_INVALID)]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_AGENT_EMAILID_CONFLICT, Description = __RESULTMESSAGES.GARRONOR_AGENT_EMAILID_CONFLICT)]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_AGENT_UPDATE_REQUESTFAILED, Description = __RESULTMESSAGES.GARRONOR_AGENT_UPDATE_REQUESTFAILED)]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_EMPTY_BODY, Description = __RESULTMESSAGES.GARRONOR_EMPTY_BODY)]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_BADREQUEST, Description = __RESULTMESSAGES.GARRONOR_BADREQUEST)]
+        [SwaggerResponse(MessageKeys.GARRONOR_USER_CREATED, Description = MessageKeys.GARRONOR_USER_CREATED)]
+        [SwaggerResponse(MessageKeys.GARRONOR_AGENT_CONFLICT     , Description = MessageKeys.GARRONOR_AGENT_CONFLICT    )]
+        [SwaggerResponse(MessageKeys.GARRONOR_AGENT_BUSINESSKEY_INVALID, Description = MessageKeys.GARRONOR_AGENT_BUSINESSKEY_INVALID)]
+        [SwaggerResponse(MessageKeys.GARRONOR_AGENT_LOCATIONKEY_INVALID, Description = MessageKeys.GARRONOR_AGENT_LOCATIONKEY_INVALID)]
+        [SwaggerResponse(MessageKeys.GARRONOR_AGENT_EMAILID_CONFLICT, Description = MessageKeys.GARRONOR_AGENT_EMAILID_CONFLICT)]
+        [SwaggerResponse(MessageKeys.GARRONOR_AGENT_UPDATE_REQUESTFAILED, Description = MessageKeys.GARRONOR_AGENT_UPDATE_REQUESTFAILED)]
+        [SwaggerResponse(MessageKeys.GARRONOR_EMPTY_BODY, Description = MessageKeys.GARRONOR_EMPTY_BODY)]
+        [SwaggerResponse(MessageKeys.GARRONOR_BADREQUEST, Description = MessageKeys.GARRONOR_BADREQUEST)]
         public IHttpActionResult PostAgent_V2([FromBody] AgentPostParams userDetails)
         {
             if (userDetails == null)
-                return Request.ErrorResult(__RESULTCODES.GARRONOR_EMPTY_BODY);
+                return Request.ErrorResult(MessageKeys.GARRONOR_EMPTY_BODY);
 
             // if invalid model then return bad request
 
@@ -294,22 +292,22 @@ namespace GarroNor.Controllers
                 var user = _userRepository.AddUser(teamDetails.usergroupid, teamDetails.teamid, userDetails);
 
                 if (user == null)
-                    return Request.ErrorResult(__RESULTCODES.GARRONOR_AGENT_CONFLICT);
+                    return Request.ErrorResult(MessageKeys.GARRONOR_AGENT_CONFLICT);
                 else
-                    return Request.Response(__RESULTCODES.GARRONOR_USER_CREATED, user);
+                    return Request.Response(MessageKeys.GARRONOR_USER_CREATED, user);
 
             }
             catch (Exception ex)
             {
-                if (ex.Message == __RESULTCODES.GARRONOR_AGENT_BUSINESSKEY_INVALID ||
-                    ex.Message == __RESULTCODES.GARRONOR_AGENT_LOCATIONKEY_INVALID ||
-                    ex.Message == __RESULTCODES.GARRONOR_AGENT_EMAILID_CONFLICT)
+                if (ex.Message == MessageKeys.GARRONOR_AGENT_BUSINESSKEY_INVALID ||
+                    ex.Message == MessageKeys.GARRONOR_AGENT_LOCATIONKEY_INVALID ||
+                    ex.Message == MessageKeys.GARRONOR_AGENT_EMAILID_CONFLICT)
                 {
                     return Request.ErrorResult(ex.Message);
                 }
                 else
                 {
-                    return Request.ErrorResult(__RESULTCODES.GARRONOR_AGENT_UPDATE_REQUESTFAILED, ex);
+                    return Request.ErrorResult(MessageKeys.GARRONOR_AGENT_UPDATE_REQUESTFAILED, ex);
                 }
             }
         }
@@ -323,9 +321,9 @@ namespace GarroNor.Controllers
         [Route("v2.0/users/{id:int}")]
         [HttpGet]
         [ResponseType(typeof(ActionResponse<UserDetailedInfo>))]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_USER_RETRIEVED, Description = __RESULTMESSAGES.GARRONOR_USER_RETRIEVED)]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_AGENT_NOTFOUND        , Description = __RESULTMESSAGES.GARRONOR_AGENT_NOTFOUND    )]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_AGENT_GET_REQUESTFAILED, Description = __RESULTMESSAGES.GARRONOR_AGENT_GET_REQUESTFAILED)]
+        [SwaggerResponse(MessageKeys.GARRONOR_USER_RETRIEVED, Description = MessageKeys.GARRONOR_USER_RETRIEVED)]
+        [SwaggerResponse(MessageKeys.GARRONOR_AGENT_NOTFOUND        , Description = MessageKeys.GARRONOR_AGENT_NOTFOUND    )]
+        [SwaggerResponse(MessageKeys.GARRONOR_AGENT_GET_REQUESTFAILED, Description = MessageKeys.GARRONOR_AGENT_GET_REQUESTFAILED)]
         public IHttpActionResult GetAgent_V2(int id)
         {
             //Retrieve user context from token
@@ -336,13 +334,13 @@ namespace GarroNor.Controllers
                 var agent = _userRepository.GetUser(teamDetails.teamid, id);
 
                 if (agent == null)
-                    return Request.ErrorResult(__RESULTCODES.GARRONOR_AGENT_NOTFOUND);
+                    return Request.ErrorResult(MessageKeys.GARRONOR_AGENT_NOTFOUND);
                 else
-                    return Request.Response(__RESULTCODES.GARRONOR_USER_RETRIEVED, agent);
+                    return Request.Response(MessageKeys.GARRONOR_USER_RETRIEVED, agent);
             }
             catch (Exception ex)
             {
-                return Request.ErrorResult(__RESULTCODES.GARRONOR_AGENT_GET_REQUESTFAILED, ex);
+                return Request.ErrorResult(MessageKeys.GARRONOR_AGENT_GET_REQUESTFAILED, ex);
             }
         }
 
@@ -353,9 +351,9 @@ namespace GarroNor.Controllers
         [HttpGet]
         [TokenAuthorize]
         [ResponseType(typeof(ActionResponse<UsersDetailInfo>))]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_USERS_RETRIEVED, Description = __RESULTMESSAGES.GARRONOR_USERS_RETRIEVED)]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_AGENTS_GET_REQUESTFAILED, Description = __RESULTMESSAGES.GARRONOR_AGENTS_GET_REQUESTFAILED)]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_BADREQUEST, Description = __RESULTMESSAGES.GARRONOR_BADREQUEST)]
+        [SwaggerResponse(MessageKeys.GARRONOR_USERS_RETRIEVED, Description = MessageKeys.GARRONOR_USERS_RETRIEVED)]
+        [SwaggerResponse(MessageKeys.GARRONOR_AGENTS_GET_REQUESTFAILED, Description = MessageKeys.GARRONOR_AGENTS_GET_REQUESTFAILED)]
+        [SwaggerResponse(MessageKeys.GARRONOR_BADREQUEST, Description = MessageKeys.GARRONOR_BADREQUEST)]
         public IHttpActionResult GetAgents_V2([FromUri(Name = "", SuppressPrefixCheck = true)] PagingReq pagingReq)
         {
             if (ModelState.IsValid == false)
@@ -370,12 +368,12 @@ namespace GarroNor.Controllers
                 var users = _userRepository.GetUsers(teamDetails.teamid, Util.PageSize, pagingReq?.Page ?? 1);
                 users.Links = Request.GetPaginationData(users.TotalCount);
 
-                return Request.Response(__RESULTCODES.GARRONOR_USERS_RETRIEVED, users);
+                return Request.Response(MessageKeys.GARRONOR_USERS_RETRIEVED, users);
 
             }
             catch (Exception ex)
             {
-                return Request.ErrorResult(__RESULTCODES.GARRONOR_AGENTS_GET_REQUESTFAILED, ex);
+                return Request.ErrorResult(MessageKeys.GARRONOR_AGENTS_GET_REQUESTFAILED, ex);
 
             }
         }
@@ -388,20 +386,20 @@ namespace GarroNor.Controllers
         [HttpPost]
         [TokenAuthorize]
         [ResponseType(typeof(ActionResponse<UsersDetailInfo>))]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_USERS_RETRIEVED, Description = __RESULTMESSAGES.GARRONOR_USERS_RETRIEVED)]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_AGENTS_GET_REQUESTFAILED, Description = __RESULTMESSAGES.GARRONOR_AGENTS_GET_REQUESTFAILED)]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_USERPARAM_NOTVALID, Description = __RESULTMESSAGES.GARRONOR_USERPARAM_NOTVALID)]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_OPERATOR_NOTVALID, Description = __RESULTMESSAGES.GARRONOR_OPERATOR_NOTVALID)]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_CONDITION_NOTVALID, Description = __RESULTMESSAGES.GARRONOR_CONDITION_NOTVALID)]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_PARAM_VALUE_NOTVALID, Description = __RESULTMESSAGES.GARRONOR_PARAM_VALUE_NOTVALID)]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_SEARCHQUERY_FORMAT_NOTVALID, Description = __RESULTMESSAGES.GARRONOR_SEARCHQUERY_FORMAT_NOTVALID)]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_EMPTY_BODY, Description = __RESULTMESSAGES.GARRONOR_EMPTY_BODY)]
-        [SwaggerResponse(__RESULTCODES.GARRONOR_BADREQUEST, Description = __RESULTMESSAGES.GARRONOR_BADREQUEST)]
+        [SwaggerResponse(MessageKeys.GARRONOR_USERS_RETRIEVED, Description = MessageKeys.GARRONOR_USERS_RETRIEVED)]
+        [SwaggerResponse(MessageKeys.GARRONOR_AGENTS_GET_REQUESTFAILED, Description = MessageKeys.GARRONOR_AGENTS_GET_REQUESTFAILED)]
+        [SwaggerResponse(MessageKeys.GARRONOR_USERPARAM_NOTVALID, Description = MessageKeys.GARRONOR_USERPARAM_NOTVALID)]
+        [SwaggerResponse(MessageKeys.GARRONOR_OPERATOR_NOTVALID, Description = MessageKeys.GARRONOR_OPERATOR_NOTVALID)]
+        [SwaggerResponse(MessageKeys.GARRONOR_CONDITION_NOTVALID, Description = MessageKeys.GARRONOR_CONDITION_NOTVALID)]
+        [SwaggerResponse(MessageKeys.GARRONOR_PARAM_VALUE_NOTVALID, Description = MessageKeys.GARRONOR_PARAM_VALUE_NOTVALID)]
+        [SwaggerResponse(MessageKeys.GARRONOR_SEARCHQUERY_FORMAT_NOTVALID, Description = MessageKeys.GARRONOR_SEARCHQUERY_FORMAT_NOTVALID)]
+        [SwaggerResponse(MessageKeys.GARRONOR_EMPTY_BODY, Description = MessageKeys.GARRONOR_EMPTY_BODY)]
+        [SwaggerResponse(MessageKeys.GARRONOR_BADREQUEST, Description = MessageKeys.GARRONOR_BADREQUEST)]
         
         public IHttpActionResult GetAgents_Search_V2([FromBody] dynamic query, [FromUri(Name = "", SuppressPrefixCheck = true)] PagingReq pagingReq)
         {
             if (query == null)
-                return Request.ErrorResult(__RESULTCODES.GARRONOR_EMPTY_BODY);
+                return Request.ErrorResult(MessageKeys.GARRONOR_EMPTY_BODY);
 
             // if invalid model then return bad request
             if (ModelState.IsValid == false)
@@ -426,12 +424,12 @@ namespace GarroNor.Controllers
                 var users = _userRepository.GetUsers(teamDetails.teamid, Util.PageSize, pagingReq?.Page ?? 1, strcondn.ToString());
                 users.Links = Request.GetPaginationData(users.TotalCount);
 
-                return Request.Response(__RESULTCODES.GARRONOR_USERS_RETRIEVED, users);
+                return Request.Response(MessageKeys.GARRONOR_USERS_RETRIEVED, users);
 
             }
             catch (Exception ex)
             {
-                return Request.ErrorResult(__RESULTCODES.GARRONOR_AGENTS_GET_REQUESTFAILED, ex);
+                return Request.ErrorResult(MessageKeys.GARRONOR_AGENTS_GET_REQUESTFAILED, ex);
 
             }
         }
