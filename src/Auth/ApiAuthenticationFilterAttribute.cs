@@ -10,6 +10,7 @@ using System.Web.Http.Filters;
 using ELLERIXChat.Classes;
 using ELLERIXChat.SqlWrapper;
 using WebPMS.Config;
+using ELLERIXChat.Model;
 
 namespace GarroNor
 {
@@ -43,7 +44,7 @@ namespace GarroNor
 
         private static void SetFail(HttpActionContext actionContext, string key)
         {
-            MessageProp msgProp = SqlChatActions.GetErrorMessage(key, 1);
+            MessageProp msgProp = SqlChatActions.GetErrorMessage(key, (int)eLanguage.ENG);
             APIResponse apiResp = new APIResponse();
             APICommon.SetFail(ref apiResp, msgProp.MessageCode, msgProp.HttpStatusCode, msgProp.Message);
             actionContext.Response = actionContext.Request.CreateResponse((HttpStatusCode)msgProp.HttpStatusCode, apiResp);

@@ -1,6 +1,8 @@
 using ELLERIXChat.Classes;
 using ELLERIXChat.SqlWrapper;
 using GarroNor.Utils;
+using ELLERIXChat.Model;
+using System.Net;
 
 namespace GarroNor
 {
@@ -14,12 +16,12 @@ namespace GarroNor
             APIToken token = Authentication.GenerateToken(key, hostName, domain, out remainingCount);
             if (token == null)
             {
-                messageProp = SqlChatActions.GetErrorMessage("GARRONOR_INVALID_KEY", 1);
+                messageProp = SqlChatActions.GetErrorMessage("GARRONOR_INVALID_KEY", (int)eLanguage.ENG);
                 APICommon.SetFail(ref response, messageProp.MessageCode, messageProp.HttpStatusCode, messageProp.Message);
                 return response;
             }
 
-            messageProp = new MessageProp { MessageCode = Util.SuccessCode, HttpStatusCode = 200, Message = "Success" };
+            messageProp = new MessageProp { MessageCode = Util.SuccessCode, HttpStatusCode = (int)HttpStatusCode.OK, Message = "Success" };
             APICommon.SetSuccess(ref response, messageProp, new
             {
                 access_token = token.AuthToken,

@@ -17,7 +17,7 @@ namespace GarroNor
 {
     public class APIChatInfo
     {
-        private int langCode = 1;
+        private int langCode = (int)eLanguage.ENG;
         private string workspaceId = "";
         public APIChatInfo()
         {
@@ -262,11 +262,11 @@ namespace GarroNor
 
                         if (chatstatus.status.ToLower() == "archived")
                         {
-                            iStatus = 2;
+                            iStatus = (int)IMIChatStatus.CHAT_ARCHIVE;
                         }
                         else if (chatstatus.status.ToLower() == "closed")
                         {
-                            iStatus = 4;
+                            iStatus = (int)IMIChatStatus.CHAT_CLOSED;
                         }
                         else
                         {
@@ -320,11 +320,11 @@ namespace GarroNor
                                     if (dt != null && dt.Rows.Count > 0)
                                     {
                                         curstatus = dt.Rows[0]["curstatus"].ToString().GetInt();
-                                        if (curstatus == 1)
+                                        if (curstatus == (int)IMIChatStatus.CHAT_ACTIVE)
                                         {
                                             ChatBroadcaster.RemoveFromActive(iusergroupid, iteamid, dt.Rows[0]["chatid"].ToString(), dt.Rows[0]["userid"].ToString().GetInt());
                                         }
-                                        if (curstatus == 3)
+                                        if (curstatus == (int)IMIChatStatus.CHAT_TRANSFER)
                                         {
                                             ChatBroadcaster.RemoveFromQ(iusergroupid, iteamid, dt.Rows[0]["chatid"].ToString());
                                         }
@@ -1197,7 +1197,7 @@ namespace GarroNor
                         int assignerole = sqlApi.CheckAssigneeRole(usergroupid, teamid, assigneename, ref ishaschatRole);
                         if (assignerole > 0)
                         {
-                            tempResMob = sqlApi.APIInsertCustomerProfile(channelparams, assigneename, 1, out caseResp, out caseDesc);
+                            tempResMob = sqlApi.APIInsertCustomerProfile(channelparams, assigneename, (int)IMIChatStatus.CHAT_ACTIVE, out caseResp, out caseDesc);
                         }
                         else
                         {
@@ -1223,7 +1223,7 @@ namespace GarroNor
                     #region Assign to Queue
                     else
                     {
-                        tempResMob = sqlApi.APIInsertCustomerProfile(channelparams, "New Conversation", 3, out caseResp, out caseDesc);
+                        tempResMob = sqlApi.APIInsertCustomerProfile(channelparams, "New Conversation", (int)IMIChatStatus.CHAT_TRANSFER, out caseResp, out caseDesc);
                     }
                     #endregion
 

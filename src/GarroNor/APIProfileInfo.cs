@@ -18,7 +18,7 @@ namespace GarroNor
    public class APIProfileInfo
     {
        string workspaceId = ConfigHandler.GetConfigValue("workspace");
-       int langCode = 1;
+       int langCode = (int)eLanguage.ENG;
        string connct_Profileurl = string.Empty;
        string connct_Profilekey = string.Empty;
 

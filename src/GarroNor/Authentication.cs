@@ -19,13 +19,14 @@ using System.Web;
 using ELLERIXChat.Classes;
 using ELLERIXChat.Data;
 using WebPMS.Classes;
+using ELLERIXChat.Model;
 
 
 namespace GarroNor
 {
     public static class Authentication {
         private static string workspaceId = ConfigHandler.GetConfigValue("workspace");
-        private static int langCode = 1;
+        private static int langCode = (int)eLanguage.ENG;
 
         public static bool CheckAuthorize(ref APIResponse apiResp, ref MessageProp msgProp, string hostName)
         {

@@ -9,6 +9,7 @@ using System.Web.Http.Description;
 using System.Web.Http.Cors;
 using System.Web;
 using GarroNor.Utils;
+using ELLERIXChat.Model;
 
 namespace GarroNor
 {
@@ -52,7 +53,7 @@ namespace GarroNor
         {
           if (messageProp == null)
           {
-            messageProp = SqlChatActions.GetErrorMessage("GARRONOR_INVALID_KEY", 1);
+            messageProp = SqlChatActions.GetErrorMessage("GARRONOR_INVALID_KEY", (int)eLanguage.ENG);
             APICommon.SetFail(ref response, messageProp.MessageCode, messageProp.HttpStatusCode, messageProp.Message);
           }
         }
@@ -62,7 +63,7 @@ namespace GarroNor
       catch (Exception Ex)
       {
         TextLog.Error("", "garronor", "Message::" + Ex.Message + "::StackTrace::" + Ex.StackTrace);
-        messageProp = SqlChatActions.GetErrorMessage("GARRONOR_INTERNAL_ERROR", 1);
+        messageProp = SqlChatActions.GetErrorMessage("GARRONOR_INTERNAL_ERROR", (int)eLanguage.ENG);
         APICommon.SetFail(ref response, messageProp.MessageCode, messageProp.HttpStatusCode, messageProp.Message);
         return response;
       }

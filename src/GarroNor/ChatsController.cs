@@ -87,7 +87,7 @@ namespace GarroNor
             }
             else
             {
-                MessageProp msgProp = SqlChatActions.GetErrorMessage("GARRONOR_INVALID_TEAMINFO", 1);
+                MessageProp msgProp = SqlChatActions.GetErrorMessage("GARRONOR_INVALID_TEAMINFO", (int)eLanguage.ENG);
                 requestResponse = paResponse.SetResponse(msgProp.MessageCode.ToString(), msgProp.HttpStatusCode, msgProp.Message, null);
             }
             return requestResponse;
@@ -113,7 +113,7 @@ namespace GarroNor
             }
             else
             {
-                MessageProp msgProp = SqlChatActions.GetErrorMessage("GARRONOR_INVALID_TEAMINFO", 1);
+                MessageProp msgProp = SqlChatActions.GetErrorMessage("GARRONOR_INVALID_TEAMINFO", (int)eLanguage.ENG);
                 requestResponse = paResponse.SetResponse(msgProp.MessageCode.ToString(), msgProp.HttpStatusCode, msgProp.Message, null);
             }
             return requestResponse;
@@ -142,13 +142,13 @@ namespace GarroNor
                 }
                 else
                 {
-                    msgProp = SqlChatActions.GetErrorMessage("GARRONOR_CHAT_VALID12", 1);
+                    msgProp = SqlChatActions.GetErrorMessage("GARRONOR_CHAT_VALID12", (int)eLanguage.ENG);
                     requestResponse = paResponse.SetResponse(msgProp.MessageCode.ToString(), msgProp.HttpStatusCode, msgProp.Message, null);
                 }
             }
             else
             {
-                msgProp = SqlChatActions.GetErrorMessage("GARRONOR_INVALID_TEAMINFO", 1);
+                msgProp = SqlChatActions.GetErrorMessage("GARRONOR_INVALID_TEAMINFO", (int)eLanguage.ENG);
                 requestResponse = paResponse.SetResponse(msgProp.MessageCode.ToString(), msgProp.HttpStatusCode, msgProp.Message, null);
             }
             return requestResponse;
@@ -166,7 +166,7 @@ namespace GarroNor
             this.Request.Properties.TryGetValue("teaminfo", out teaminfo);
             if (chatstatus == null)
             {
-                MessageProp msgProp = SqlChatActions.GetErrorMessage("GARRONOR_EMPTY_BODY", 1);
+                MessageProp msgProp = SqlChatActions.GetErrorMessage("GARRONOR_EMPTY_BODY", (int)eLanguage.ENG);
                 requestResponse = paResponse.SetResponse(msgProp.MessageCode.ToString(), msgProp.HttpStatusCode, msgProp.Message, null);
             }
             else if (teaminfo != null)
@@ -179,7 +179,7 @@ namespace GarroNor
             }
             else
             {
-                MessageProp msgProp = SqlChatActions.GetErrorMessage("GARRONOR_INVALID_TEAMINFO", 1);
+                MessageProp msgProp = SqlChatActions.GetErrorMessage("GARRONOR_INVALID_TEAMINFO", (int)eLanguage.ENG);
                 requestResponse = paResponse.SetResponse(msgProp.MessageCode.ToString(), msgProp.HttpStatusCode, msgProp.Message, null);
             }
             return requestResponse;
@@ -193,7 +193,7 @@ namespace GarroNor
         [Route("v2.0/chats")]
         [TokenAuthorize]
         [ResponseType(typeof(ActionResponse<ChatDetailed>))]
-        [SwaggerResponse(99999, Description = "GARRONOR_CHAT_CREATED")]
+        [SwaggerResponse(Util.SuccessCode, Description = "GARRONOR_CHAT_CREATED")]
         [SwaggerResponse(18, Description = "GARRONOR_BADREQUEST")]
         [SwaggerResponse(10, Description = "GARRONOR_CHATID_LENGTH_BADREQUEST")]
         [SwaggerResponse(17, Description = "GARRONOR_EMPTY_BODY")]
@@ -267,7 +267,7 @@ namespace GarroNor
         [ResponseType(typeof(ActionResponse<ChatList>))]
         [SwaggerResponse(1, Description = "GARRONOR_BADREQUEST")]
         [SwaggerResponse(0, Description = "GARRONOR_CHATS_GET_REQUESTFAILED")]
-        [SwaggerResponse(99999, Description = "GARRONOR_CHATS_RETRIEVED")]
+        [SwaggerResponse(Util.SuccessCode, Description = "GARRONOR_CHATS_RETRIEVED")]
         public IHttpActionResult GetChats_V2([FromUri(Name = "", SuppressPrefixCheck = true)]PagingReq pagingReq)
         {
             if (!ModelState.IsValid)
@@ -295,7 +295,7 @@ namespace GarroNor
         [ResponseType(typeof(ActionResponse<ChatDetailed>))]
         [SwaggerResponse(0, Description = "GARRONOR_CHAT_NOTEXISTS")]
         [SwaggerResponse(1, Description = "GARRONOR_CHAT_GET_REQUESTFAILED")]
-        [SwaggerResponse(99999, Description = "GARRONOR_CHAT_RETRIEVED")]
+        [SwaggerResponse(Util.SuccessCode, Description = "GARRONOR_CHAT_RETRIEVED")]
         public IHttpActionResult GetChat_V2(string chatId)
         {
             TeamInfo teaminfo = Request.GetTeamInfo();
@@ -315,7 +315,7 @@ namespace GarroNor
         [Swashbuckle.Swagger.Annotations.SwaggerResponse(7, Description = "GARRONOR_BADREQUEST")]
         [TokenAuthorize]
         [System.Web.Http.Description.ResponseType(typeof(ActionResponse<ChatList>))]
-        [Swashbuckle.Swagger.Annotations.SwaggerResponse(99999, Description = "GARRONOR_CHATS_RETRIEVED")]
+        [Swashbuckle.Swagger.Annotations.SwaggerResponse(Util.SuccessCode, Description = "GARRONOR_CHATS_RETRIEVED")]
         [Swashbuckle.Swagger.Annotations.SwaggerResponse(0, Description = "GARRONOR_CHATS_GET_REQUESTFAILED")]
         [Swashbuckle.Swagger.Annotations.SwaggerResponse(6, Description = "GARRONOR_EMPTY_BODY")]
         [Swashbuckle.Swagger.Annotations.SwaggerResponse(1, Description = "GARRONOR_USERPARAM_NOTVALID")]
@@ -366,7 +366,7 @@ ELLERIXChat.Model.PagingReq pagingReq)
         [Route("v2.0/chats/{chatid}")]
         [TokenAuthorize]
         [ResponseType(typeof(ActionResponse<ChatDetailed>))]
-        [SwaggerResponse(99999, Description = "GARRONOR_CHAT_UPDATED")]
+        [SwaggerResponse(Util.SuccessCode, Description = "GARRONOR_CHAT_UPDATED")]
         [SwaggerResponse(15, Description = "GARRONOR_BADREQUEST")]
         [SwaggerResponse(1, Description = "GARRONOR_EMPTY_DATAFIELDS")]
         [SwaggerResponse(13, Description = "GARRONOR_EMPTY_BODY")]
@@ -417,7 +417,7 @@ ELLERIXChat.Model.PagingReq pagingReq)
         [HttpPost]
         [Route("v2.0/chats/{chatid}/messages")]
         [TokenAuthorize]
-        [SwaggerResponse(99999, Description = "GARRONOR_APPEND_MSG_SUCCESS")]
+        [SwaggerResponse(Util.SuccessCode, Description = "GARRONOR_APPEND_MSG_SUCCESS")]
         [SwaggerResponse(1, Description = "GARRONOR_CHAT_NOTEXISTS")]
         [SwaggerResponse(3, Description = "GARRONOR_EMPTY_BODY")]
         [SwaggerResponse(4, Description = "GARRONOR_CHAT_UPDATED_REQUESTFAILED")]

@@ -21,7 +21,7 @@ namespace GarroNor
 			APIResponse errorDetail = new APIResponse();
 			MessageProp message = new MessageProp();
 
-			message = SqlChatActions.GetErrorMessage("GARRONOR_INVALID_PAGE", 1);
+			message = SqlChatActions.GetErrorMessage("GARRONOR_INVALID_PAGE", (int)eLanguage.ENG);
 
 			APICommon.SetFail(ref errorDetail, message.MessageCode, message.HttpStatusCode, message.Message);
 

@@ -61,26 +61,26 @@ namespace GarroNor
                         }
                         else
                         {
-                            message = SqlChatActions.GetErrorMessage("GARRONOR_INVALID_FORMAT", 1);
+                            message = SqlChatActions.GetErrorMessage("GARRONOR_INVALID_FORMAT", (int)eLanguage.ENG);
                             APICommon.SetFail(ref apiResponse, message.MessageCode, message.HttpStatusCode, message.Message);
                         }
                     }
                     else
                     {
-                        message = SqlChatActions.GetErrorMessage("GARRONOR_INVALID_FORMAT", 1);
+                        message = SqlChatActions.GetErrorMessage("GARRONOR_INVALID_FORMAT", (int)eLanguage.ENG);
                         APICommon.SetFail(ref apiResponse, message.MessageCode, message.HttpStatusCode, message.Message);
                     }
                 }
                 else
                 {
-                    message = SqlChatActions.GetErrorMessage("GARRONOR_INVALID_FORMAT", 1);
+                    message = SqlChatActions.GetErrorMessage("GARRONOR_INVALID_FORMAT", (int)eLanguage.ENG);
                     APICommon.SetFail(ref apiResponse, message.MessageCode, message.HttpStatusCode, message.Message);
                 }
             }
 			catch (Exception ex)
 			{
                 TextLog.Error("", "garronor", "Message::" + ex.Message + "::StackTrace::" + ex.StackTrace);
-				message = SqlChatActions.GetErrorMessage("GARRONOR_INTERNAL_ERROR", 1);
+				message = SqlChatActions.GetErrorMessage("GARRONOR_INTERNAL_ERROR", (int)eLanguage.ENG);
 				APICommon.SetFail(ref apiResponse, message.MessageCode, message.HttpStatusCode, message.Message);
 			}
 			response.Content = new StringContent("jsonPcallback(" + apiResponse.JsonSerialize() + ")", Encoding.UTF8, "text/plain");
@@ -115,25 +115,25 @@ namespace GarroNor
 					APIProfileInfo apiProfileInfo = new APIProfileInfo();
 					if (apiProfileInfo.IsValidDomain(domainRequest.teamappid, domainRequest.hostname))
 					{
-						message = SqlChatActions.GetErrorMessage("GARRONOR_VALID_DOMAIN", 1);
+						message = SqlChatActions.GetErrorMessage("GARRONOR_VALID_DOMAIN", (int)eLanguage.ENG);
 						APICommon.SetSuccess(ref apiResponse, message, null);
 					}
 					else
 					{
-						message = SqlChatActions.GetErrorMessage("GARRONOR_INVALID_DOMAIN", 1);
+						message = SqlChatActions.GetErrorMessage("GARRONOR_INVALID_DOMAIN", (int)eLanguage.ENG);
 						APICommon.SetFail(ref apiResponse, message.MessageCode, message.HttpStatusCode, message.Message);
 					}
 				}
 				else
 				{
-					message = SqlChatActions.GetErrorMessage("GARRONOR_INVALID_FORMAT", 1);
+					message = SqlChatActions.GetErrorMessage("GARRONOR_INVALID_FORMAT", (int)eLanguage.ENG);
 					APICommon.SetFail(ref apiResponse, message.MessageCode, message.HttpStatusCode, message.Message);
 				}
 			}
 			catch (Exception ex)
 			{
                 TextLog.Error("", "garronor", "Message::" + ex.Message + "::StackTrace::" + ex.StackTrace);
-				message = SqlChatActions.GetErrorMessage("GARRONOR_INTERNAL_ERROR", 1);
+				message = SqlChatActions.GetErrorMessage("GARRONOR_INTERNAL_ERROR", (int)eLanguage.ENG);
 				APICommon.SetFail(ref apiResponse, message.MessageCode, message.HttpStatusCode, message.Message);
 			}
 			finally

@@ -10,6 +10,7 @@ using System.Linq;
 using System.Net;
 using System.Web;
 using System.Web.Http.Description;
+using ELLERIXChat.Model;
 
 namespace GarroNor
 {
@@ -30,14 +31,14 @@ namespace GarroNor
                 }
             }
 
-            var successResponse = operation.responses.SingleOrDefault(x => x.Key == (200).ToString());
+            var successResponse = operation.responses.SingleOrDefault(x => x.Key == ((int)HttpStatusCode.OK).ToString());
             if (successResponse.Key != null)
             {
                 string mockResponseFilepath = string.Format(@"{0}APISampleData\Response\{1}.json", AppDomain.CurrentDomain.BaseDirectory, apiDescription.ActionDescriptor.ActionName);
-                var globalMessage = operation.responses.SingleOrDefault(x => x.Key == (99999).ToString());
+                var globalMessage = operation.responses.SingleOrDefault(x => x.Key == Utils.Util.SuccessCode.ToString());
                 if (globalMessage.Key != null)
                 {
-                    var message = SqlChatActions.GetErrorMessage(globalMessage.Value.description, 1);
+                    var message = SqlChatActions.GetErrorMessage(globalMessage.Value.description, (int)eLanguage.ENG);
                     dynamic example = new ExpandoObject();
                     example.status_code = message.MessageCode;
                     example.description = message.Message;
@@ -52,7 +53,7 @@ namespace GarroNor
             {
                 if (!Enum.IsDefined(typeof(HttpStatusCode), response.Key.GetInt()) && !string.IsNullOrEmpty(response.Value.description))
                 {
-                    var messageDetails = SqlChatActions.GetErrorMessage(response.Value.description, 1);
+                    var messageDetails = SqlChatActions.GetErrorMessage(response.Value.description, (int)eLanguage.ENG);
                     operation.responses.Remove(response.Key);
                     AppendResponse(operation.responses, messageDetails);
                 }
@@ -68,7 +69,7 @@ namespace GarroNor
 
         private void AppendGlobalResponse(IDictionary<string, Response> responses, string messageKey)
         {
-            var messageDetails = SqlChatActions.GetErrorMessage(messageKey, 1);
+            var messageDetails = SqlChatActions.GetErrorMessage(messageKey, (int)eLanguage.ENG);
             AppendResponse(responses, messageDetails);
         }
 

@@ -67,7 +67,7 @@ namespace GarroNor.Utils
 
         private static HttpResponseMessage CreateResponseMessage<T>(HttpRequestMessage request, string key, T data, string[] replaceParams)
         {
-            MessageProp message = SqlChatActions.GetErrorMessage(key, 1);
+            MessageProp message = SqlChatActions.GetErrorMessage(key, (int)eLanguage.ENG);
             string description = message.Message;
             if (replaceParams != null && replaceParams.Length > 0)
             {

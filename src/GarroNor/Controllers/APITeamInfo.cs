@@ -13,6 +13,7 @@ using GarroNor.Exceptions;
 using GarroNor.Models;
 using WebPMS.Classes.Database;
 using Newtonsoft.Json;
+using ELLERIXChat.Model;
 
 
 
@@ -28,7 +29,7 @@ namespace GarroNor
         /// </summary>
         private string outValue = string.Empty;
 
-        private int langCode = 1;
+        private int langCode = (int)eLanguage.ENG;
 
         /// <summary>
         /// To validate ELLERIXChatUrl, TeamSecretKey and Asset exists
