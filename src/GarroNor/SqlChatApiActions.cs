@@ -443,7 +443,7 @@ namespace GarroNor
 
                     dbTrans.RunProc("SPCHAT_API_SENDMESSAGE_V4");
 
-                    outVal = ((Object)dbTrans.GetOutValue("ID")).ToString().GetLong();
+                    outVal = dbTrans.GetOutValue("ID").ToString().GetLong();
                 }
 
 
@@ -525,7 +525,7 @@ namespace GarroNor
                     dbFactory.AddInParam("MOBNO", SqlType.nvarchar, 250, Teamid);
                     dbFactory.AddInParam("FILTER", SqlType.nvarchar, 2000, Teamid);
                     dbFactory.RunProc("SPCHAT_API_GET_CHATDATA_V4", out dtChat);
-                    iRes = ((Object)dbFactory.GetOutValue("RETVAL")).ToString().GetInt();
+                    iRes = dbFactory.GetOutValue("RETVAL").ToString().GetInt();
                 }
 
             }
@@ -550,7 +550,7 @@ namespace GarroNor
                     dbFactory.AddInParam("REQTIME", SqlType.DATETIME, CustomTime.Get());
                     dbFactory.AddInOutParam("RETVAL", SqlType.INT, 10, iRes);
                     dbFactory.RunProc("SPCHAT_API_UPDATE_CHAT_STATUS_V3", out dtChat);
-                    iRes = ((Object)dbFactory.GetOutValue("RETVAL")).ToString().GetInt();
+                    iRes = dbFactory.GetOutValue("RETVAL").ToString().GetInt();
                 }
 
             }
@@ -578,8 +578,8 @@ namespace GarroNor
                     dbFactory.AddOutParam("RETVAL", SqlType.INT, 10);
                     dbFactory.AddOutParam("ACCNTID", SqlType.nVARCHAR, 100);
                     dbFactory.RunProc(sSPName);
-                    iRes = ((Object)dbFactory.GetOutValue("RETVAL")).ToString().IsNumeric() ? Convert.ToInt32(((Object)dbFactory.GetOutValue("RETVAL")).ToString()) : -1;
-                    acid = ((Object)dbFactory.GetOutValue("ACCNTID")).ToString();
+                    iRes = dbFactory.GetOutValue("RETVAL").ToString().IsNumeric() ? Convert.ToInt32(dbFactory.GetOutValue("RETVAL").ToString()) : -1;
+                    acid = dbFactory.GetOutValue("ACCNTID").ToString();
                 }
                 SNMPMonitor.Send(SNMPCodes.EVENT_TYPE_INFO, eTrapLevel.Info, eTrapChat.LOGGER_OPERATION.GetHashCode(), "SUCCESS");
                 SNMPMonitor.Send(SNMPCodes.EVENT_TYPE_INFO, eTrapLevel.Info, eTrapChat.CHANNEL_FOUND.GetHashCode(), TrapList.GetMessageDB(sProcName, sSPName, "SUCCESS"));
@@ -700,7 +700,7 @@ namespace GarroNor
                     dbFactory.AddInParam("DOMAINNAME", SqlType.nVARCHAR, url);
                     dbFactory.AddOutParam("OUTVAL", SqlType.INT, 10);
                     dbFactory.RunProc(sSPName);
-                    iRes = ((Object)dbFactory.GetOutValue("OUTVAL")).ToString().IsNumeric() ? Convert.ToInt32(((Object)dbFactory.GetOutValue("OUTVAL")).ToString()) : -1;
+                    iRes = dbFactory.GetOutValue("OUTVAL").ToString().IsNumeric() ? Convert.ToInt32(dbFactory.GetOutValue("OUTVAL").ToString()) : -1;
                 }
                 SNMPMonitor.Send(SNMPCodes.EVENT_TYPE_INFO, eTrapLevel.Info, eTrapChat.LOGGER_OPERATION.GetHashCode(), "SUCCESS");
                 SNMPMonitor.Send(SNMPCodes.EVENT_TYPE_INFO, eTrapLevel.Info, eTrapChat.VALIDATE_INTEGRATION_DETAILS.GetHashCode(), TrapList.GetMessageDB(sProcName, sSPName, "SUCCESS"));
@@ -740,8 +740,8 @@ namespace GarroNor
                     dbFactory.AddOutParam("RETVAL", SqlType.INT, 10);
                     dbFactory.AddOutParam("RETVALTEAMID", SqlType.INT, 10);
                     dbFactory.RunProc(sSPName);
-                    iRes = ((Object)dbFactory.GetOutValue("RETVAL")).ToString().IsNumeric() ? Convert.ToInt32(((Object)dbFactory.GetOutValue("RETVAL")).ToString()) : -1;
-                    iResTeamId = ((Object)dbFactory.GetOutValue("RETVALTEAMID")).ToString().IsNumeric() ? Convert.ToInt32(((Object)dbFactory.GetOutValue("RETVALTEAMID")).ToString()) : -1;
+                    iRes = dbFactory.GetOutValue("RETVAL").ToString().IsNumeric() ? Convert.ToInt32(dbFactory.GetOutValue("RETVAL").ToString()) : -1;
+                    iResTeamId = dbFactory.GetOutValue("RETVALTEAMID").ToString().IsNumeric() ? Convert.ToInt32(dbFactory.GetOutValue("RETVALTEAMID").ToString()) : -1;
                 }
                 SNMPMonitor.Send(SNMPCodes.EVENT_TYPE_INFO, eTrapLevel.Info, eTrapChat.LOGGER_OPERATION.GetHashCode(), "SUCCESS");
                 SNMPMonitor.Send(SNMPCodes.EVENT_TYPE_INFO, eTrapLevel.Info, eTrapChat.SAVE_INTEGRATION_DETAILS.GetHashCode(), TrapList.GetMessageDB(sProcName, sSPName, "SUCCESS"));
@@ -771,7 +771,7 @@ namespace GarroNor
                     dbFactory.AddInParam("UPDATEDATE", SqlType.DATETIME, CustomTime.Set());
                     dbFactory.AddOutParam("RETVAL", SqlType.INT, 10);
                     dbFactory.RunProc(sSPName);
-                    iRes = ((Object)dbFactory.GetOutValue("RETVAL")).ToString().IsNumeric() ? Convert.ToInt32(((Object)dbFactory.GetOutValue("RETVAL")).ToString()) : -1;
+                    iRes = dbFactory.GetOutValue("RETVAL").ToString().IsNumeric() ? Convert.ToInt32(dbFactory.GetOutValue("RETVAL").ToString()) : -1;
                 }
                 SNMPMonitor.Send(SNMPCodes.EVENT_TYPE_INFO, eTrapLevel.Info, eTrapChat.LOGGER_OPERATION.GetHashCode(), "SUCCESS");
                 SNMPMonitor.Send(SNMPCodes.EVENT_TYPE_INFO, eTrapLevel.Info, eTrapChat.DELETE_INTEGRATION_DETAILS.GetHashCode(), TrapList.GetMessageDB(sProcName, sSPName, "SUCCESS"));
@@ -943,8 +943,8 @@ namespace GarroNor
                     dbFactory.AddOutParam("RETVAL", SqlType.INT, iRes);
                     dbFactory.AddOutParam("EVENTRULEID", SqlType.INT, EVENTRULEID);
                     dbFactory.RunProc(sSPName);
-                    iRes = ((Object)dbFactory.GetOutValue("RETVAL")).ToString().IsNumeric() ? Convert.ToInt32(((Object)dbFactory.GetOutValue("RETVAL")).ToString()) : -1;
-                    EVENTRULEID = ((Object)dbFactory.GetOutValue("EVENTRULEID")).ToString().IsNumeric() ? Convert.ToInt32(((Object)dbFactory.GetOutValue("EVENTRULEID")).ToString()) : -1;
+                    iRes = dbFactory.GetOutValue("RETVAL").ToString().IsNumeric() ? Convert.ToInt32(dbFactory.GetOutValue("RETVAL").ToString()) : -1;
+                    EVENTRULEID = dbFactory.GetOutValue("EVENTRULEID").ToString().IsNumeric() ? Convert.ToInt32(dbFactory.GetOutValue("EVENTRULEID").ToString()) : -1;
                 }
                 SNMPMonitor.Send(SNMPCodes.EVENT_TYPE_INFO, eTrapLevel.Info, eTrapChat.LOGGER_OPERATION.GetHashCode(), "SUCCESS");
                 SNMPMonitor.Send(SNMPCodes.EVENT_TYPE_INFO, eTrapLevel.Info, eTrapChat.ADD_INTEGRATION_RULE.GetHashCode(), TrapList.GetMessageDB(sProcName, sSPName, "SUCCESS"));
@@ -1001,7 +1001,7 @@ namespace GarroNor
                     dbFactory.AddInParam("LASTUPDATE", SqlType.nVARCHAR, lastupdate);
                     dbFactory.AddOutParam("RETVAL", SqlType.INT, iRes);
                     dbFactory.RunProc(sSPName);
-                    iRes = ((Object)dbFactory.GetOutValue("RETVAL")).ToString().IsNumeric() ? Convert.ToInt32(((Object)dbFactory.GetOutValue("RETVAL")).ToString()) : -1;
+                    iRes = dbFactory.GetOutValue("RETVAL").ToString().IsNumeric() ? Convert.ToInt32(dbFactory.GetOutValue("RETVAL").ToString()) : -1;
                 }
                 SNMPMonitor.Send(SNMPCodes.EVENT_TYPE_INFO, eTrapLevel.Info, eTrapChat.LOGGER_OPERATION.GetHashCode(), "SUCCESS");
                 SNMPMonitor.Send(SNMPCodes.EVENT_TYPE_INFO, eTrapLevel.Info, eTrapChat.ADD_INTEGRATION_PARAMATER.GetHashCode(), TrapList.GetMessageDB(sProcName, sSPName, "SUCCESS"));
@@ -1102,7 +1102,7 @@ namespace GarroNor
                     dbFactory.AddInParam("EMPTYVALNV250", SqlType.nvarchar, 250, string.Empty);
                     dbFactory.AddOutParam("RETVAL", SqlType.INT, 10);
                     dbFactory.RunProc(sSPName, out returnTable, 2);
-                    iRes = ((Object)dbFactory.GetOutValue("RETVAL")).ToString().IsNumeric() ? Convert.ToInt32(((Object)dbFactory.GetOutValue("RETVAL")).ToString()) : -1;
+                    iRes = dbFactory.GetOutValue("RETVAL").ToString().IsNumeric() ? Convert.ToInt32(dbFactory.GetOutValue("RETVAL").ToString()) : -1;
                 }
                 SNMPMonitor.Send(SNMPCodes.EVENT_TYPE_INFO, eTrapLevel.Info, eTrapChat.LOGGER_OPERATION.GetHashCode(), "SUCCESS");
                 SNMPMonitor.Send(SNMPCodes.EVENT_TYPE_INFO, eTrapLevel.Info, eTrapChat.GETCHATHISTORYLIST.GetHashCode(), TrapList.GetMessageDB(sProcName, sSPName, "SUCCESS"));
@@ -1138,7 +1138,7 @@ namespace GarroNor
                     dbFactory.AddInParam("EMPTYVALNV250", SqlType.nvarchar, 250, string.Empty);
                     dbFactory.AddOutParam("RETVAL", SqlType.INT, 10);
                     dbFactory.RunProc(sSPName, out returnTable, 2);
-                    iRes = ((Object)dbFactory.GetOutValue("RETVAL")).ToString().IsNumeric() ? Convert.ToInt32(((Object)dbFactory.GetOutValue("RETVAL")).ToString()) : -1;
+                    iRes = dbFactory.GetOutValue("RETVAL").ToString().IsNumeric() ? Convert.ToInt32(dbFactory.GetOutValue("RETVAL").ToString()) : -1;
                 }
                 SNMPMonitor.Send(SNMPCodes.EVENT_TYPE_INFO, eTrapLevel.Info, eTrapChat.LOGGER_OPERATION.GetHashCode(), "SUCCESS");
                 SNMPMonitor.Send(SNMPCodes.EVENT_TYPE_INFO, eTrapLevel.Info, eTrapChat.GETCHATHISTORYLIST.GetHashCode(), TrapList.GetMessageDB(sProcName, sSPName, "SUCCESS"));
@@ -1206,9 +1206,9 @@ namespace GarroNor
                     dbFactory.AddOutParam("LOGINID", SqlType.nVARCHAR, 200);
                     dbFactory.AddOutParam("USERID", SqlType.nVARCHAR, 200);
                     dbFactory.RunProc(sSPName);
-                    Status = ((Object)dbFactory.GetOutValue("OUTVAL")).ToString();
-                    loginid = ((Object)dbFactory.GetOutValue("LOGINID")).ToString();
-                    userId = ((Object)dbFactory.GetOutValue("USERID")).ToString();
+                    Status = dbFactory.GetOutValue("OUTVAL").ToString();
+                    loginid = dbFactory.GetOutValue("LOGINID").ToString();
+                    userId = dbFactory.GetOutValue("USERID").ToString();
                 }
                 if (Status == "1")
                     bRetVal = true;
@@ -1246,8 +1246,8 @@ namespace GarroNor
                     dbFactory.AddInParam("LOGINID", SqlType.nVARCHAR, loginid);
                     dbFactory.AddOutParam("RETVAL", SqlType.nVARCHAR, 200);
                     dbFactory.RunProc(sSPName);
-                    isacceptchats = ((Object)dbFactory.GetOutValue("RETVAL")).ToString();
-                    sStatus = ((Object)dbFactory.GetOutValue("RETVAL")).ToString().GetInt();
+                    isacceptchats = dbFactory.GetOutValue("RETVAL").ToString();
+                    sStatus = dbFactory.GetOutValue("RETVAL").ToString().GetInt();
                 }
                 SNMPMonitor.Send(SNMPCodes.EVENT_TYPE_INFO, eTrapLevel.Info, eTrapChat.LOGGER_OPERATION.GetHashCode(), "SUCCESS");
                 SNMPMonitor.Send(SNMPCodes.EVENT_TYPE_INFO, eTrapLevel.Info, eTrapChat.CHECKASSIGNEEROLE.GetHashCode(), TrapList.GetMessageDB(sProcName, sSPName, "SUCCESS"));
@@ -1280,7 +1280,7 @@ namespace GarroNor
                     dbFactory.AddInParam("APPID", SqlType.nVARCHAR, apppId);
                     dbFactory.AddInOutParam("RETVAL", SqlType.nVARCHAR, 200, timezone);
                     dbFactory.RunProc(sSPName);
-                    timezone = ((Object)dbFactory.GetOutValue("RETVAL")).ToString();
+                    timezone = dbFactory.GetOutValue("RETVAL").ToString();
                 }
                 SNMPMonitor.Send(SNMPCodes.EVENT_TYPE_INFO, eTrapLevel.Info, eTrapChat.LOGGER_OPERATION.GetHashCode(), "SUCCESS");
                 SNMPMonitor.Send(SNMPCodes.EVENT_TYPE_INFO, eTrapLevel.Info, eTrapChat.GETWIDGETSTYLES.GetHashCode(), TrapList.GetMessageDB(sProcName, sSPName, "SUCCESS"));
@@ -1354,8 +1354,8 @@ namespace GarroNor
                     dbFactory.AddOutParam("RETVAL", SqlType.INT, iRes);
                     dbFactory.AddOutParam("EVENTRULEID", SqlType.INT, EVENTRULEID);
                     dbFactory.RunProc(sSPName);
-                    iRes = ((Object)dbFactory.GetOutValue("RETVAL")).ToString().IsNumeric() ? Convert.ToInt32(((Object)dbFactory.GetOutValue("RETVAL")).ToString()) : -1;
-                    EVENTRULEID = ((Object)dbFactory.GetOutValue("EVENTRULEID")).ToString().IsNumeric() ? Convert.ToInt32(((Object)dbFactory.GetOutValue("EVENTRULEID")).ToString()) : -1;
+                    iRes = dbFactory.GetOutValue("RETVAL").ToString().IsNumeric() ? Convert.ToInt32(dbFactory.GetOutValue("RETVAL").ToString()) : -1;
+                    EVENTRULEID = dbFactory.GetOutValue("EVENTRULEID").ToString().IsNumeric() ? Convert.ToInt32(dbFactory.GetOutValue("EVENTRULEID").ToString()) : -1;
                 }
                 SNMPMonitor.Send(SNMPCodes.EVENT_TYPE_INFO, eTrapLevel.Info, eTrapChat.LOGGER_OPERATION.GetHashCode(), "SUCCESS");
                 SNMPMonitor.Send(SNMPCodes.EVENT_TYPE_INFO, eTrapLevel.Info, eTrapChat.ADD_INTEGRATION_RULE.GetHashCode(), TrapList.GetMessageDB(sProcName, sSPName, "SUCCESS"));
@@ -1431,7 +1431,7 @@ namespace GarroNor
 
                     dbFactory.RunProc(sSPName, out outTable);
 
-                    mtparam.hasspam = ((Object)dbFactory.GetOutValue("spam")).ToString().GetBoolean() ? "1" : "0";
+                    mtparam.hasspam = dbFactory.GetOutValue("spam").ToString().GetBoolean() ? "1" : "0";
                 };
 
                 if (outTable != null && outTable.Rows.Count > 0)
@@ -1537,8 +1537,8 @@ namespace GarroNor
                     dbFactory.AddOutParam("RETVAL", SqlType.INT, 10);
                     dbFactory.AddOutParam("ACCNTID", SqlType.nVARCHAR, 100);
                     dbFactory.RunProc(sSPName);
-                    iRes = ((Object)dbFactory.GetOutValue("RETVAL")).ToString().IsNumeric() ? Convert.ToInt32(((Object)dbFactory.GetOutValue("RETVAL")).ToString()) : -1;
-                    acid = ((Object)dbFactory.GetOutValue("ACCNTID")).ToString();
+                    iRes = dbFactory.GetOutValue("RETVAL").ToString().IsNumeric() ? Convert.ToInt32(dbFactory.GetOutValue("RETVAL").ToString()) : -1;
+                    acid = dbFactory.GetOutValue("ACCNTID").ToString();
                 }
                 SNMPMonitor.Send(SNMPCodes.EVENT_TYPE_INFO, eTrapLevel.Info, eTrapChat.LOGGER_OPERATION.GetHashCode(), "SUCCESS");
                 SNMPMonitor.Send(SNMPCodes.EVENT_TYPE_INFO, eTrapLevel.Info, eTrapChat.CHANNEL_FOUND.GetHashCode(), TrapList.GetMessageDB(sProcName, sSPName, "SUCCESS"));
@@ -1588,7 +1588,7 @@ namespace GarroNor
                     dbFactory.AddInParam("MSG", SqlType.nTEXT, transcriptMsg);
                     dbFactory.AddOutParam("OUTVAL", SqlType.INT, 10);
                     dbFactory.RunProc(sSPName, out dtChat);
-                    iRes = ((Object)dbFactory.GetOutValue("OUTVAL")).ToString().GetInt();
+                    iRes = dbFactory.GetOutValue("OUTVAL").ToString().GetInt();
                 }
             }
             catch (Exception ex)

@@ -136,7 +136,7 @@ namespace GarroNor
                         { "chatid", "@@chat id@@" },
                         { "transactionid", "@@transactionid@@" }
                          }, Formatting.Indented);
-                            actions.AddIntegrationRulesCE(integrationIDCEInternal, "CEChatCreated", ((int)eRuleStatusActions.Enabled), ((int)eRuleType.CE_ChatCreated).GetHashCode(), String.Empty, "garronor", ceRuleText, ref resp);
+                            actions.AddIntegrationRulesCE(integrationIDCEInternal, "CEChatCreated", ((int)eRuleStatusActions.Enabled), (int)eRuleType.CE_ChatCreated, String.Empty, "garronor", ceRuleText, ref resp);
 
                             if (resp != (int)SqlNoException.Return_NoException)
                             {
@@ -151,7 +151,7 @@ namespace GarroNor
                                 { "agent", "@@agent name@@" },
                                 { "transactionid", "@@transactionid@@" }
                                  }, Formatting.Indented);
-                            actions.AddIntegrationRulesCE(integrationIDCEInternal, "CEChatAccepted", ((int)eRuleStatusActions.Enabled), ((int)eRuleType.CE_ChatTransfered).GetHashCode(), String.Empty, "garronor", ceRuleText, ref resp);
+                            actions.AddIntegrationRulesCE(integrationIDCEInternal, "CEChatAccepted", ((int)eRuleStatusActions.Enabled), (int)eRuleType.CE_ChatTransfered, String.Empty, "garronor", ceRuleText, ref resp);
 
                             if (resp != (int)SqlNoException.Return_NoException)
                             {
@@ -165,7 +165,7 @@ namespace GarroNor
                                 { "chatid", "@@chat id@@" },
                                 { "transactionid", "@@transactionid@@" }
                                 }, Formatting.Indented);
-                            actions.AddIntegrationRulesCE(integrationIDCEInternal, "CEWaitTime15", ((int)eRuleStatusActions.Enabled), ((int)eRuleType.CE_CustomerUnattended).GetHashCode(), "15", "garronor", ceRuleText, ref resp);
+                            actions.AddIntegrationRulesCE(integrationIDCEInternal, "CEWaitTime15", ((int)eRuleStatusActions.Enabled), (int)eRuleType.CE_CustomerUnattended, "15", "garronor", ceRuleText, ref resp);
 
                             if (resp != (int)SqlNoException.Return_NoException)
                             {
@@ -178,7 +178,7 @@ namespace GarroNor
                         { "chatid", "@@chat id@@" },
                         { "transactionid", "@@transactionid@@" }
                          }, Formatting.Indented);
-                            actions.AddIntegrationRulesCE(integrationIDCEInternal, "CEWaitTime60", ((int)eRuleStatusActions.Enabled), ((int)eRuleType.CE_CustomerUnattended).GetHashCode(), "60", "garronor", ceRuleText, ref resp);
+                            actions.AddIntegrationRulesCE(integrationIDCEInternal, "CEWaitTime60", ((int)eRuleStatusActions.Enabled), (int)eRuleType.CE_CustomerUnattended, "60", "garronor", ceRuleText, ref resp);
 
                             if (resp != (int)SqlNoException.Return_NoException)
                             {
@@ -192,7 +192,7 @@ namespace GarroNor
                         { "chatid", "@@chat id@@" },
                         { "transactionid", "@@transactionid@@" }
                          }, Formatting.Indented);
-                            actions.AddIntegrationRulesCE(integrationIDCEInternal, "CEWaitTime90", ((int)eRuleStatusActions.Enabled), ((int)eRuleType.CE_CustomerUnattended).GetHashCode(), "90", "garronor", ceRuleText, ref resp);
+                            actions.AddIntegrationRulesCE(integrationIDCEInternal, "CEWaitTime90", ((int)eRuleStatusActions.Enabled), (int)eRuleType.CE_CustomerUnattended, "90", "garronor", ceRuleText, ref resp);
 
                             if (resp != (int)SqlNoException.Return_NoException)
                             {
@@ -206,7 +206,7 @@ namespace GarroNor
                         { "agent", "@@agent name@@" },
                         { "transactionid", "@@transactionid@@" }
                          }, Formatting.Indented);
-                            actions.AddIntegrationRulesCE(integrationIDCEInternal, "CEChatPicked", ((int)eRuleStatusActions.Enabled), ((int)eRuleType.CE_ChatPicked).GetHashCode(), String.Empty, "garronor", ceRuleText, ref resp);
+                            actions.AddIntegrationRulesCE(integrationIDCEInternal, "CEChatPicked", ((int)eRuleStatusActions.Enabled), (int)eRuleType.CE_ChatPicked, String.Empty, "garronor", ceRuleText, ref resp);
 
                             if (resp != (int)SqlNoException.Return_NoException)
                             {
@@ -220,7 +220,7 @@ namespace GarroNor
                         { "agent", "@@agent name@@" },
                         { "transactionid", "@@transactionid@@" }
                          }, Formatting.Indented);
-                            actions.AddIntegrationRulesCE(integrationIDCEInternal, "CECloseChat", ((int)eRuleStatusActions.Enabled), ((int)eRuleType.CE_ChatClosed).GetHashCode(), String.Empty, "garronor", ceRuleText, ref resp);
+                            actions.AddIntegrationRulesCE(integrationIDCEInternal, "CECloseChat", ((int)eRuleStatusActions.Enabled), (int)eRuleType.CE_ChatClosed, String.Empty, "garronor", ceRuleText, ref resp);
 
                             if (resp != (int)SqlNoException.Return_NoException)
                             {
@@ -233,7 +233,7 @@ namespace GarroNor
                         { "agent", "@@agent name@@" },
                         { "transactionid", "@@transactionid@@" }
                          }, Formatting.Indented);
-                            actions.AddIntegrationRulesCE(integrationIDCEInternal, "CEReOpenChat", ((int)eRuleStatusActions.Enabled), ((int)eRuleType.CE_ChatResumed).GetHashCode(), String.Empty, "garronor", ceRuleText, ref resp);
+                            actions.AddIntegrationRulesCE(integrationIDCEInternal, "CEReOpenChat", ((int)eRuleStatusActions.Enabled), (int)eRuleType.CE_ChatResumed, String.Empty, "garronor", ceRuleText, ref resp);
 
                             if (resp != (int)SqlNoException.Return_NoException)
                             {
