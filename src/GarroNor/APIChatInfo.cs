@@ -712,7 +712,7 @@ namespace GarroNor
                     }
                     else if (createInfo.channel.ToLower() == "fb")
                     {
-                        int iFBId = 0; string tempError = string.Empty; string strName = "";
+                        int iFBId = 0; string accountId = string.Empty; string strName = "";
                         string fbPageId = createInfo.channelparams.GetValue("fbPageId");
                         strName = createInfo.channelparams.GetValue("name");
                         if (string.IsNullOrEmpty(strName))
@@ -723,7 +723,7 @@ namespace GarroNor
 
                         if (!string.IsNullOrEmpty(fbPageId) && !string.IsNullOrEmpty(strName))
                         {
-                            sqlApi.APICheckChannelId(usergroupid, teamid, fbPageId, "fb", strCustId, strName, ref iFBId, ref tempError);
+                            sqlApi.APICheckChannelId(usergroupid, teamid, fbPageId, "fb", strCustId, strName, ref iFBId, ref accountId);
 
                             if (iFBId == (int)IMIChannelId.ERROR)
                             {
@@ -755,7 +755,7 @@ namespace GarroNor
                     }
                     else if (createInfo.channel.ToLower() == "twitter")
                     {
-                        int iTwtId = 0; string tempError = string.Empty;
+                        int iTwtId = 0; string accountId = string.Empty;
                         new SqlProfileActions(workspaceId);
                         string srcpage = createInfo.channelparams.GetValue("sender_handle");
                         string custpage = createInfo.channelparams.GetValue("customer_handle");
@@ -763,7 +763,7 @@ namespace GarroNor
                         if (!string.IsNullOrEmpty(srcpage) && !string.IsNullOrEmpty(strCustId))
                         {
                             //do check twitter id exists
-                            sqlApi.APICheckChannelId(usergroupid, teamid, srcpage, "twitter", strCustId, "", ref iTwtId, ref tempError);
+                            sqlApi.APICheckChannelId(usergroupid, teamid, srcpage, "twitter", strCustId, "", ref iTwtId, ref accountId);
 
                             if (iTwtId == (int)IMIChannelId.ERROR)
                             {
@@ -795,14 +795,14 @@ namespace GarroNor
                     }
                     else if (createInfo.channel.ToLower() == "email")
                     {
-                        int iEmailId = 0; string tempError = string.Empty;
+                        int iEmailId = 0; string accountId = string.Empty;
                         string srcpage = createInfo.channelparams.GetValue("senderEmailId");
                         string Subject = createInfo.channelparams.GetValue("subject");
 
                         if (!string.IsNullOrEmpty(srcpage) && !string.IsNullOrEmpty(Subject))
                         {
                             //do check EMAILid exists
-                            sqlApi.APICheckChannelId(usergroupid, teamid, srcpage, "email", strCustId, "", ref iEmailId, ref tempError);
+                            sqlApi.APICheckChannelId(usergroupid, teamid, srcpage, "email", strCustId, "", ref iEmailId, ref accountId);
                             if (iEmailId == (int)IMIChannelId.ERROR)
                             {
                                 TextLog.Info("", "garronor", "EMAIL page not found:" + srcpage + "for team:" + teamid);
@@ -815,7 +815,7 @@ namespace GarroNor
 
                             if (bValid)
                             {
-                                channelparams.EditKeyValue("socialid", tempError.Trim());
+                                channelparams.EditKeyValue("socialid", accountId.Trim());
                                 channelparams.EditKeyValue("filter", Subject.Trim());
                                 channelparams.EditKeyValue("emailid", strCustId.Trim());
                             }
@@ -829,15 +829,15 @@ namespace GarroNor
                     }
                     else if (createInfo.channel.ToLower() == "generic")
                     {
-                        int iTwitId = 0; string tempError = string.Empty;
+                        int iGenericId = 0; string accountId = string.Empty;
                         string srvKey = createInfo.channelparams.GetValue("serviceKey");
                         string Id = createInfo.channelparams.GetValue("userId");
                         if (!string.IsNullOrEmpty(srvKey) && !string.IsNullOrEmpty(Id))
                         {
 
-                            sqlApi.APICheckChannelId(usergroupid, teamid, srvKey, "generic", strCustId, "", ref iTwitId, ref tempError);
+                            sqlApi.APICheckChannelId(usergroupid, teamid, srvKey, "generic", strCustId, "", ref iGenericId, ref accountId);
 
-                            if (iTwitId == (int)IMIChannelId.ERROR)
+                            if (iGenericId == (int)IMIChannelId.ERROR)
                             {
                                 TextLog.Info("", "garronor", "generic details not found:" + strCustId + "for team:" + teamid);
 
@@ -869,13 +869,13 @@ namespace GarroNor
                     }
                     else if (createInfo.channel.ToLower() == "livechat")
                     {
-                        int iChatId = 0; string tempError = string.Empty;
+                        int iChatId = 0; string accountId = string.Empty;
                         string appid = createInfo.channelparams.GetValue("appid");
 
                         if (!string.IsNullOrEmpty(appid))
                         {
 
-                            sqlApi.APICheckChannelId(usergroupid, teamid, appid, "livechat", strCustId, "", ref iChatId, ref tempError);
+                            sqlApi.APICheckChannelId(usergroupid, teamid, appid, "livechat", strCustId, "", ref iChatId, ref accountId);
 
                             if (iChatId == (int)IMIChannelId.ERROR)
                             {
@@ -2078,7 +2078,7 @@ namespace GarroNor
         {
             APIResponse oRes = new APIResponse();
             MessageProp msgProp = null;
-            List<Conversation> ConversionList = new List<Conversation>();
+            List<Conversation> conversationList = new List<Conversation>();
             try
             {
                 SqlChatApiActions sqlApi = new SqlChatApiActions();
@@ -2096,10 +2096,10 @@ namespace GarroNor
                         ch.useridentifier = dtConv.Rows[i]["customername"].ToString();
                         ch.agentid = dtConv.Rows[i]["agentid"].ToString();
                         ch.asset = dtConv.Rows[i]["socialid"].ToString();
-                        ConversionList.Add(ch);
+                        conversationList.Add(ch);
                     }
                     msgProp = SqlChatActions.GetErrorMessage("GARRONOR_CONVERSATION", eLanguage.ENG.GetHashCode());
-                    APICommon.SetSuccess(ref oRes, msgProp, ConversionList);
+                    APICommon.SetSuccess(ref oRes, msgProp, conversationList);
                 }
                 else
                 {
@@ -2155,7 +2155,7 @@ namespace GarroNor
             try
             {
                 bool bValid = true;
-                string tempError = string.Empty;
+                string accountId = string.Empty;
                 string strAccountId = string.Empty;
 
                 #region Team Validations
@@ -2293,7 +2293,7 @@ namespace GarroNor
                     {
                         int iShortId = 0;
                         string strTempName = (createInfo.NewCustomer!=null && !string.IsNullOrEmpty(createInfo.NewCustomer.Name)) ? createInfo.NewCustomer.Name.Trim() : "UNKNOWN";
-                        sqlApi.APINewCheckChannelId(usergroupid, teamid, createInfo.AssetId.Trim(), "sms", createInfo.DestinationId.Trim(), strTempName, ref iShortId, ref tempError);
+                        sqlApi.APINewCheckChannelId(usergroupid, teamid, createInfo.AssetId.Trim(), "sms", createInfo.DestinationId.Trim(), strTempName, ref iShortId, ref accountId);
 
                         if (iShortId == (int)IMIChannelId.ERROR)
                         {
@@ -2308,7 +2308,7 @@ namespace GarroNor
                         int iFBId = 0; 
                         string fbPageId = createInfo.AssetId;
                         string strName = (createInfo.NewCustomer != null && !string.IsNullOrEmpty(createInfo.NewCustomer.Name)) ? createInfo.NewCustomer.Name.Trim() : "UNKNOWN";
-                        sqlApi.APINewCheckChannelId(usergroupid, teamid, fbPageId, "fb", createInfo.DestinationId, strName, ref iFBId, ref tempError);
+                        sqlApi.APINewCheckChannelId(usergroupid, teamid, fbPageId, "fb", createInfo.DestinationId, strName, ref iFBId, ref accountId);
 
                         if (iFBId == (int)IMIChannelId.ERROR)
                         {
@@ -2321,7 +2321,7 @@ namespace GarroNor
                     {
                         int iChatId = 0;
                         string strTempName = (createInfo.NewCustomer != null && !string.IsNullOrEmpty(createInfo.NewCustomer.Name)) ? createInfo.NewCustomer.Name.Trim() : "UNKNOWN";
-                        sqlApi.APINewCheckChannelId(usergroupid, teamid, createInfo.AssetId.Trim(), "livechat", createInfo.DestinationId.Trim(), strTempName, ref iChatId, ref tempError);
+                        sqlApi.APINewCheckChannelId(usergroupid, teamid, createInfo.AssetId.Trim(), "livechat", createInfo.DestinationId.Trim(), strTempName, ref iChatId, ref accountId);
 
                         if (iChatId == (int)IMIChannelId.ERROR)
                         {
@@ -2336,14 +2336,14 @@ namespace GarroNor
                         int iTwtId = 0;
                         new SqlProfileActions(workspaceId);
                         string strTempName = (createInfo.NewCustomer != null && !string.IsNullOrEmpty(createInfo.NewCustomer.Name)) ? createInfo.NewCustomer.Name.Trim() : "UNKNOWN";
-                        sqlApi.APINewCheckChannelId(usergroupid, teamid, createInfo.AssetId, "twitter", createInfo.DestinationId, strTempName, ref iTwtId, ref tempError);
+                        sqlApi.APINewCheckChannelId(usergroupid, teamid, createInfo.AssetId, "twitter", createInfo.DestinationId, strTempName, ref iTwtId, ref accountId);
 
                         if (iTwtId == (int)IMIChannelId.ERROR)
                         {
                             return "GARRONOR_TWTRINFO_NOTFOUND";
                         }
 
-                        channelparams.EditKeyValue("socialid", tempError);
+                        channelparams.EditKeyValue("socialid", accountId);
                     }
                     else if (strChannelId == "5") 
                     {
@@ -2354,13 +2354,13 @@ namespace GarroNor
                         {
                             //do check EMAILid exists
                             string strTempName = (createInfo.NewCustomer != null && !string.IsNullOrEmpty(createInfo.NewCustomer.Name)) ? createInfo.NewCustomer.Name.Trim() : "UNKNOWN";
-                            sqlApi.APINewCheckChannelId(usergroupid, teamid, srcpage, "email", createInfo.DestinationId, strTempName, ref iEmailId, ref tempError);
+                            sqlApi.APINewCheckChannelId(usergroupid, teamid, srcpage, "email", createInfo.DestinationId, strTempName, ref iEmailId, ref accountId);
                             if (iEmailId == (int)IMIChannelId.ERROR)
                             {
                                 return "GARRONOR_ASSET_NOT_EXIST";
                             }
 
-                            channelparams.EditKeyValue("socialid", tempError);
+                            channelparams.EditKeyValue("socialid", accountId);
                             channelparams.EditKeyValue("filter", Subject);
                         }
                         else
@@ -2370,11 +2370,11 @@ namespace GarroNor
                     }
                     else if (strChannelId == "9")
                     {
-                        int iTwitId = 0;
+                        int iGenericId = 0;
                         string strTempName = (createInfo.NewCustomer != null && !string.IsNullOrEmpty(createInfo.NewCustomer.Name)) ? createInfo.NewCustomer.Name.Trim() : "UNKNOWN";
-                        sqlApi.APINewCheckChannelId(usergroupid, teamid, createInfo.AssetId, "generic", createInfo.DestinationId, strTempName, ref iTwitId, ref tempError);
+                        sqlApi.APINewCheckChannelId(usergroupid, teamid, createInfo.AssetId, "generic", createInfo.DestinationId, strTempName, ref iGenericId, ref accountId);
 
-                        if (iTwitId == (int)IMIChannelId.ERROR)
+                        if (iGenericId == (int)IMIChannelId.ERROR)
                         {
                             return "GARRONOR_ASSET_NOT_EXIST";
                         }
@@ -2761,7 +2761,7 @@ namespace GarroNor
             int usergroupid = 0;
             int teamid = 0;
             string retResp = string.Empty;
-            SqlChatApiActions _ContractSql = new SqlChatApiActions();
+            SqlChatApiActions sqlApi = new SqlChatApiActions();
             ChatRepository _chatRepository = new ChatRepository();
             DataSet dsTeamMeta = null; DataTable dtTeamMeta = null; DataTable dtMeta = null;
             
@@ -2841,16 +2841,16 @@ namespace GarroNor
                     {
                         if(chatInfo.Other_details != null || chatInfo.Other_details.Count >0)
                         {
-                            long iStatus1 = 0;
-                            iStatus1 = _chatRepository.GetChatIdByConvid(teamid, convid);
+                            long existingChatId = 0;
+                            existingChatId = _chatRepository.GetChatIdByConvid(teamid, convid);
 
-                            if (iStatus1 > 0)
+                            if (existingChatId > 0)
                             {
                                 foreach (KeyValuePair<string, string> uploadTag in chatInfo.Other_details)
                                 {
                                     try
                                     {
-                                        _ContractSql.APIInsertUploadUserDetails(teamid, iStatus1.ToString(), uploadTag.Key, uploadTag.Value, "CHATAPI");
+                                        sqlApi.APIInsertUploadUserDetails(teamid, existingChatId.ToString(), uploadTag.Key, uploadTag.Value, "CHATAPI");
                                     }
                                     catch (Exception ex)
                                     {
@@ -2870,7 +2870,7 @@ namespace GarroNor
                 }
 
                 string[] assigneTagskeymapping = { "" };
-                long iStatus = 0;
+                long chatId = 0;
                 int prevstatus = 0;
                 string Ofassignedto = string.Empty;
                 string assigneId = "";
@@ -2880,7 +2880,7 @@ namespace GarroNor
                 #region Assignee Validation
                 if (!string.IsNullOrEmpty(chatInfo.Assignee) && !string.IsNullOrEmpty(chatInfo.Status) && chatInfo.Status.ToLower() == ChatStatus.active.GetDisplayName().ToLower())
                 {
-                    isAssigneeValid = _ContractSql.APICheckAssigneeExists(usergroupid, chatInfo.Assignee, ref assigneTagskeymapping[0], ref assigneId);
+                    isAssigneeValid = sqlApi.APICheckAssigneeExists(usergroupid, chatInfo.Assignee, ref assigneTagskeymapping[0], ref assigneId);
                     if (!isAssigneeValid)
                     {
                         retResp = "GARRONOR_ASSIGNEE_NOT_EXISTS"; return retResp;
@@ -2891,7 +2891,7 @@ namespace GarroNor
                         if (isAssigneeValid)
                         {
                             string ishaschatRole = "-10";
-                            int assignerole = _ContractSql.CheckAssigneeRole(usergroupid, teamid, assigneTagskeymapping[0], ref ishaschatRole);
+                            int assignerole = sqlApi.CheckAssigneeRole(usergroupid, teamid, assigneTagskeymapping[0], ref ishaschatRole);
                             if (assignerole <= 0)
                             {
                                 if (ishaschatRole == "-1")
@@ -2920,7 +2920,7 @@ namespace GarroNor
 
 
                 #region Chat Status Validation
-                int ires = _chatRepository.UpdatechatStatus(teamid, convid, chatInfo, ref iStatus, ref prevstatus, ref Ofassignedto, ref streason);
+                int ires = _chatRepository.UpdatechatStatus(teamid, convid, chatInfo, ref chatId, ref prevstatus, ref Ofassignedto, ref streason);
                 if (ires == 100)
                 {
                     //if prev status closed means could be reopen
@@ -2929,51 +2929,51 @@ namespace GarroNor
                     {
                         if (prevstatus == (int)IMIChatStatus.CHAT_CLOSED)
                         {
-                            SqlChatLogActions.ChatTransfered(usergroupid, teamid, iStatus, "ChatAPI", "Chat was REOPENED by ChatAPI", CustomTime.Get(), 1);
+                            SqlChatLogActions.ChatTransfered(usergroupid, teamid, chatId, "ChatAPI", "Chat was REOPENED by ChatAPI", CustomTime.Get(), 1);
                             if (chatInfo.Status.ToLower() == ChatStatus.active.GetDisplayName().ToLower())
                             {
-                                SqlChatLogActions.ChatTransfered(usergroupid, teamid, iStatus, "ChatAPI",  "Chat  assigned to " + chatInfo.Assignee + " by ChatAPI", CustomTime.Get(), 1);
+                                SqlChatLogActions.ChatTransfered(usergroupid, teamid, chatId, "ChatAPI",  "Chat  assigned to " + chatInfo.Assignee + " by ChatAPI", CustomTime.Get(), 1);
                             }
                             else if (chatInfo.Status.ToLower() == ChatStatus.transferchat.GetDisplayName().ToLower())
                             {
-                                SqlChatLogActions.ChatTransfered(usergroupid, teamid, iStatus, "ChatAPI",  "Chat was kept in QUEUE by ChatAPI", CustomTime.Get(), (int)IMIChatStatus.CHAT_TRANSFER);
+                                SqlChatLogActions.ChatTransfered(usergroupid, teamid, chatId, "ChatAPI",  "Chat was kept in QUEUE by ChatAPI", CustomTime.Get(), (int)IMIChatStatus.CHAT_TRANSFER);
                             }
                             else if (chatInfo.Status.ToLower() == ChatStatus.archived.GetDisplayName().ToLower())
                             {
-                                SqlChatLogActions.ChatTransfered(usergroupid, teamid, iStatus, "ChatAPI", "Chat was kept ONHOLD by ChatAPI", CustomTime.Get(), 2);
+                                SqlChatLogActions.ChatTransfered(usergroupid, teamid, chatId, "ChatAPI", "Chat was kept ONHOLD by ChatAPI", CustomTime.Get(), 2);
                             }
-                            SqlEventRules.SaveTriggerOnChatIsReopened(iStatus, teamid, "api");
+                            SqlEventRules.SaveTriggerOnChatIsReopened(chatId, teamid, "api");
                         }
                         if(prevstatus == (int)IMIChatStatus.CHAT_TRANSFER)
                         {
                             if (chatInfo.Status.ToLower() == ChatStatus.active.GetDisplayName().ToLower())
                             {
-                                SqlChatLogActions.ChatTransfered(usergroupid, teamid, iStatus, "ChatAPI", "Chat assigned to " + chatInfo.Assignee +" by ChatAPI", CustomTime.Get(), 1);
+                                SqlChatLogActions.ChatTransfered(usergroupid, teamid, chatId, "ChatAPI", "Chat assigned to " + chatInfo.Assignee +" by ChatAPI", CustomTime.Get(), 1);
                             }
                             else if (chatInfo.Status.ToLower() == ChatStatus.archived.GetDisplayName().ToLower())
                             {
-                                SqlChatLogActions.ChatTransfered(usergroupid, teamid, iStatus, "ChatAPI", "chat was kept ONHOLD by ChatAPI", CustomTime.Get(), 3);
+                                SqlChatLogActions.ChatTransfered(usergroupid, teamid, chatId, "ChatAPI", "chat was kept ONHOLD by ChatAPI", CustomTime.Get(), 3);
                             }
                             else if (chatInfo.Status.ToLower() == ChatStatus.closed.GetDisplayName().ToLower())
                             {
-                                SqlChatLogActions.ChatTransfered(usergroupid, teamid, iStatus, "ChatAPI", "Chat is closed", CustomTime.Get(), 2);
+                                SqlChatLogActions.ChatTransfered(usergroupid, teamid, chatId, "ChatAPI", "Chat is closed", CustomTime.Get(), 2);
                             }
-                            ChatBroadcaster.RemoveFromQ(usergroupid, teamid, iStatus.ToString());
+                            ChatBroadcaster.RemoveFromQ(usergroupid, teamid, chatId.ToString());
                         }
 
                         if (prevstatus == (int)IMIChatStatus.CHAT_ARCHIVE)
                         {
                             if (chatInfo.Status.ToLower() == ChatStatus.active.GetDisplayName().ToLower())
                             {
-                                SqlChatLogActions.ChatTransfered(usergroupid, teamid, iStatus, "ChatAPI", "Chat assigned to " + chatInfo.Assignee + " by ChatAPI", CustomTime.Get(), (int)IMIChatStatus.CHAT_ACTIVE);
+                                SqlChatLogActions.ChatTransfered(usergroupid, teamid, chatId, "ChatAPI", "Chat assigned to " + chatInfo.Assignee + " by ChatAPI", CustomTime.Get(), (int)IMIChatStatus.CHAT_ACTIVE);
                             }
                             else if (chatInfo.Status.ToLower() == ChatStatus.transferchat.GetDisplayName().ToLower())
                             {
-                                SqlChatLogActions.ChatTransfered(usergroupid, teamid, iStatus, "ChatAPI", "Chat was kept in QUEUE by ChatAPI", CustomTime.Get(), (int)IMIChatStatus.CHAT_TRANSFER);
+                                SqlChatLogActions.ChatTransfered(usergroupid, teamid, chatId, "ChatAPI", "Chat was kept in QUEUE by ChatAPI", CustomTime.Get(), (int)IMIChatStatus.CHAT_TRANSFER);
                             }
                             else if (chatInfo.Status.ToLower() == ChatStatus.closed.GetDisplayName().ToLower())
                             {
-                                SqlChatLogActions.ChatTransfered(usergroupid, teamid, iStatus, "ChatAPI", "Chat was closed by ChatAPI", CustomTime.Get(), 2);
+                                SqlChatLogActions.ChatTransfered(usergroupid, teamid, chatId, "ChatAPI", "Chat was closed by ChatAPI", CustomTime.Get(), 2);
                             }
                         }
 
@@ -2981,43 +2981,43 @@ namespace GarroNor
                         {
                             if (chatInfo.Status.ToLower() == ChatStatus.active.GetDisplayName().ToLower())
                             {
-                                SqlChatLogActions.ChatTransfered(usergroupid, teamid, iStatus, "ChatAPI", "Chat  assigned to " + chatInfo.Assignee + " by ChatAPI", CustomTime.Get(), (int)IMIChatStatus.CHAT_ACTIVE);
+                                SqlChatLogActions.ChatTransfered(usergroupid, teamid, chatId, "ChatAPI", "Chat  assigned to " + chatInfo.Assignee + " by ChatAPI", CustomTime.Get(), (int)IMIChatStatus.CHAT_ACTIVE);
                             }
                             if (chatInfo.Status.ToLower() == ChatStatus.archived.GetDisplayName().ToLower())
                             {
-                                SqlChatLogActions.ChatTransfered(usergroupid, teamid, iStatus, "ChatAPI", "Chat was kept ONHOLD by ChatAPI", CustomTime.Get(), (int)IMIChatStatus.CHAT_ACTIVE);
+                                SqlChatLogActions.ChatTransfered(usergroupid, teamid, chatId, "ChatAPI", "Chat was kept ONHOLD by ChatAPI", CustomTime.Get(), (int)IMIChatStatus.CHAT_ACTIVE);
                             }
                             else if (chatInfo.Status.ToLower() == ChatStatus.transferchat.GetDisplayName().ToLower())
                             {
-                                SqlChatLogActions.ChatTransfered(usergroupid, teamid, iStatus, "ChatAPI", "Chat kept in Queue by ChatAPI", CustomTime.Get(), (int)IMIChatStatus.CHAT_TRANSFER);
+                                SqlChatLogActions.ChatTransfered(usergroupid, teamid, chatId, "ChatAPI", "Chat kept in Queue by ChatAPI", CustomTime.Get(), (int)IMIChatStatus.CHAT_TRANSFER);
                             }
                             else if (chatInfo.Status.ToLower() == ChatStatus.closed.GetDisplayName().ToLower())
                             {
-                                SqlChatLogActions.ChatTransfered(usergroupid, teamid, iStatus, "ChatAPI", "Chat was CLOSED by ChatAPI", CustomTime.Get(), (int)IMIChatStatus.CHAT_CLOSED);
+                                SqlChatLogActions.ChatTransfered(usergroupid, teamid, chatId, "ChatAPI", "Chat was CLOSED by ChatAPI", CustomTime.Get(), (int)IMIChatStatus.CHAT_CLOSED);
                             }
-                            ChatBroadcaster.RemoveFromActive(usergroupid, teamid, iStatus.ToString(), Ofassignedto.GetLong(), "popup|" + convid);
+                            ChatBroadcaster.RemoveFromActive(usergroupid, teamid, chatId.ToString(), Ofassignedto.GetLong(), "popup|" + convid);
 
                         }
 
                         if (chatInfo.Status.ToLower() == ChatStatus.active.GetDisplayName().ToLower())
                         {
-                            ChatBroadcaster.Add2Active(usergroupid, teamid, iStatus.ToString(), assigneId.GetLong(), true);
+                            ChatBroadcaster.Add2Active(usergroupid, teamid, chatId.ToString(), assigneId.GetLong(), true);
                         }
 
                         if (chatInfo.Status.ToLower() == ChatStatus.archived.GetDisplayName().ToLower())
                         {
-                            SqlEventRules.SaveTriggerOnChatReleased(iStatus, "api", teamid, "ChatAPI");
+                            SqlEventRules.SaveTriggerOnChatReleased(chatId, "api", teamid, "ChatAPI");
 
                         }
 
                         if (chatInfo.Status.ToLower() == ChatStatus.transferchat.GetDisplayName().ToLower())
                         {
-                            ChatBroadcaster.Add2Q(usergroupid, teamid, iStatus.ToString());
+                            ChatBroadcaster.Add2Q(usergroupid, teamid, chatId.ToString());
                         }
 
                         if (chatInfo.Status.ToLower() == ChatStatus.closed.GetDisplayName().ToLower())
                         {
-                            SqlEventRules.SaveTriggerOnChatClosed(iStatus, "api", teamid, "ChatAPI");
+                            SqlEventRules.SaveTriggerOnChatClosed(chatId, "api", teamid, "ChatAPI");
                         }
                     }
 
@@ -3025,9 +3025,9 @@ namespace GarroNor
                     {
                         if(!string.IsNullOrEmpty(streason))
                         {
-                            SqlChatLogActions.ChatTaggedRemoved(usergroupid, teamid, iStatus, "ChatAPI",streason, CustomTime.Get());
+                            SqlChatLogActions.ChatTaggedRemoved(usergroupid, teamid, chatId, "ChatAPI",streason, CustomTime.Get());
                         }
-                        SqlChatLogActions.ChatTaggedAdded(usergroupid, teamid, iStatus, "ChatAPI", string.Join(",", chatInfo.Tags.ToArray()), CustomTime.Get());
+                        SqlChatLogActions.ChatTaggedAdded(usergroupid, teamid, chatId, "ChatAPI", string.Join(",", chatInfo.Tags.ToArray()), CustomTime.Get());
                     }
                     retResp = "GARRONOR_CHAT_UPDATED";
                 }
@@ -3072,7 +3072,7 @@ namespace GarroNor
             finally
             {
                 dtTeamMeta = null; dtMeta = null;
-                _chatRepository = null; _ContractSql = null;
+                _chatRepository = null; sqlApi = null;
             }
         }
         public string AppendMessages_V2(string convId, List<ChatMessage> momtmsg, TeamInfo teaminfo)

@@ -79,8 +79,8 @@ namespace GarroNor
 
                 if (dsAPIResp.Tables.Count == 1)
                 {
-                    DataTable dtSMTPResp = dsAPIResp.Tables[0];
-                    if (dtSMTPResp == null || dtSMTPResp.Rows.Count == 0)
+                    DataTable dtAuthKeyInfo = dsAPIResp.Tables[0];
+                    if (dtAuthKeyInfo == null || dtAuthKeyInfo.Rows.Count == 0)
                     {
                         msgProp = SqlChatActions.GetErrorMessage("GARRONOR_INVALID_TOKEN", langCode);
                         APICommon.SetFail(ref apiResp, msgProp.MessageCode, msgProp.HttpStatusCode, msgProp.Message);
@@ -88,7 +88,7 @@ namespace GarroNor
                         return false;
                     }
 
-                    dtTeamInfo = dtSMTPResp;
+                    dtTeamInfo = dtAuthKeyInfo;
 
                     if (!string.IsNullOrEmpty(hostName))
                     {

@@ -22,8 +22,8 @@ namespace GarroNor
 
 			if (HttpContext.Current.Request.IsLocal)
 			{
-                APIChatInfo _apiResponse = new APIChatInfo();
-                apiResponse=_apiResponse.CreateChat(chat, null);
+                APIChatInfo apiChatInfo = new APIChatInfo();
+                apiResponse=apiChatInfo.CreateChat(chat, null);
             }
 
 			else
@@ -44,8 +44,8 @@ namespace GarroNor
 			{
 				if (HttpContext.Current.Request.IsLocal)
 				{
-                    APIChatInfo _apiResponse = new APIChatInfo();
-                    apiResponse = _apiResponse.SendMessage(id, messages, null);
+                    APIChatInfo apiChatInfo = new APIChatInfo();
+                    apiResponse = apiChatInfo.SendMessage(id, messages, null);
                 }
 			}
             return apiResponse;

@@ -80,10 +80,10 @@ namespace GarroNor
             this.Request.Properties.TryGetValue("teaminfo", out teaminfo);
             if (teaminfo != null)
             {
-                APIResponse odDeleteQueues = new APIResponse();
+                APIResponse chatResult = new APIResponse();
                 APIChatInfo apiChatInfo = new APIChatInfo();
-                odDeleteQueues = apiChatInfo.GetConversationsList((TeamInfo)teaminfo);
-                requestResponse = paResponse.SetResponse(odDeleteQueues.statusCode, (int)HttpStatusCode.OK, odDeleteQueues.description, (List<Conversation>)odDeleteQueues.response);
+                chatResult = apiChatInfo.GetConversationsList((TeamInfo)teaminfo);
+                requestResponse = paResponse.SetResponse(chatResult.statusCode, (int)HttpStatusCode.OK, chatResult.description, (List<Conversation>)chatResult.response);
             }
             else
             {
@@ -106,10 +106,10 @@ namespace GarroNor
             this.Request.Properties.TryGetValue("teaminfo", out teaminfo);
             if (teaminfo != null)
             {
-                APIResponse odDeleteQueues = new APIResponse();
+                APIResponse chatResult = new APIResponse();
                 APIChatInfo apiChatInfo = new APIChatInfo();
-                odDeleteQueues = apiChatInfo.GetConversation(chatid, (TeamInfo)teaminfo);
-                requestResponse = paResponse.SetResponse(odDeleteQueues.statusCode, (int)HttpStatusCode.OK, odDeleteQueues.description, (ChatConversation)odDeleteQueues.response);
+                chatResult = apiChatInfo.GetConversation(chatid, (TeamInfo)teaminfo);
+                requestResponse = paResponse.SetResponse(chatResult.statusCode, (int)HttpStatusCode.OK, chatResult.description, (ChatConversation)chatResult.response);
             }
             else
             {
@@ -128,7 +128,7 @@ namespace GarroNor
         {
             APICommon<ChatConversation> paResponse = new APICommon<ChatConversation>();
             RequestResponse<ChatConversation> requestResponse = new RequestResponse<ChatConversation>();
-            APIResponse odDeleteQueues = new APIResponse();
+            APIResponse chatResult = new APIResponse();
             MessageProp msgProp = null;
             object teaminfo = null;
             this.Request.Properties.TryGetValue("teaminfo", out teaminfo);
@@ -137,8 +137,8 @@ namespace GarroNor
                 APIChatInfo apiChatInfo = new APIChatInfo();
                 if (!string.IsNullOrEmpty(channel) && !string.IsNullOrEmpty(userid))
                 {
-                    odDeleteQueues = apiChatInfo.GetConversation(channel, userid, (TeamInfo)teaminfo);
-                    requestResponse = paResponse.SetResponse(odDeleteQueues.statusCode, (int)HttpStatusCode.OK, odDeleteQueues.description, (ChatConversation)odDeleteQueues.response);
+                    chatResult = apiChatInfo.GetConversation(channel, userid, (TeamInfo)teaminfo);
+                    requestResponse = paResponse.SetResponse(chatResult.statusCode, (int)HttpStatusCode.OK, chatResult.description, (ChatConversation)chatResult.response);
                 }
                 else
                 {
@@ -171,11 +171,11 @@ namespace GarroNor
             }
             else if (teaminfo != null)
             {
-                APIResponse odDeleteQueues = new APIResponse();
+                APIResponse chatResult = new APIResponse();
                 chatstatus.chatid = chatid;
                 APIChatInfo apiChatInfo = new APIChatInfo();
-                odDeleteQueues = apiChatInfo.UpdateStatus(chatstatus, (TeamInfo)teaminfo);
-                requestResponse = paResponse.SetResponse(odDeleteQueues.statusCode, (int)HttpStatusCode.OK, odDeleteQueues.description, (ChatStatusResponse)odDeleteQueues.response);
+                chatResult = apiChatInfo.UpdateStatus(chatstatus, (TeamInfo)teaminfo);
+                requestResponse = paResponse.SetResponse(chatResult.statusCode, (int)HttpStatusCode.OK, chatResult.description, (ChatStatusResponse)chatResult.response);
             }
             else
             {
@@ -235,9 +235,9 @@ namespace GarroNor
             TeamInfo teaminfo = Request.GetTeamInfo();
             try
             {
-                string rsp = string.Empty;
+                string activeChatId = string.Empty;
                 APIChatInfo apiChatInfo = new APIChatInfo();
-                string chatResponse = apiChatInfo.CreateChat_v2(chat, teaminfo, out rsp);
+                string chatResponse = apiChatInfo.CreateChat_v2(chat, teaminfo, out activeChatId);
                 if (chatResponse == "GARRONOR_CHAT_CREATED")
                 {
                     return Request.Response(chatResponse, _chatRepository.GetChatDetails(teaminfo.teamid, chat.ChatId));
@@ -245,7 +245,7 @@ namespace GarroNor
                 else if (chatResponse == "GARRONOR_ACTIVECHAT_EXISTS")
                 {
                     Dictionary<string, string> activeChatResponse = new Dictionary<string, string>();
-                    activeChatResponse.Add("chatid", rsp);
+                    activeChatResponse.Add("chatid", activeChatId);
                     return Request.Response("GARRONOR_ACTIVECHAT_EXISTS", activeChatResponse);
                 }
                 else

@@ -56,8 +56,8 @@ namespace GarroNor
 
 						if (profileRequest != null)
 						{
-                            APIProfileInfo _apiResponse = new APIProfileInfo();
-                            apiResponse = _apiResponse.CreateProfile(profileRequest, profileRequest.hostname);
+                            APIProfileInfo apiProfileInfo = new APIProfileInfo();
+                            apiResponse = apiProfileInfo.CreateProfile(profileRequest, profileRequest.hostname);
                         }
                         else
                         {
@@ -91,8 +91,8 @@ namespace GarroNor
 		[ApiExplorerSettings(IgnoreApi = true)]
 		public APIResponse RefreshCache()
 		{
-			APIProfileInfo apiResponse = new APIProfileInfo();
-			return apiResponse.RefreshCache();
+			APIProfileInfo apiProfileInfo = new APIProfileInfo();
+			return apiProfileInfo.RefreshCache();
 		}
 
 		[ApiExplorerSettings(IgnoreApi = true)]
@@ -158,8 +158,8 @@ namespace GarroNor
                 {
                    
                     var teamappid = HttpContext.Current.Request.QueryString.Get("teamappid");
-                    APIProfileInfo _apiResponse = new APIProfileInfo();
-                    string styles = _apiResponse.GetWidgetStyles(teamappid);
+                    APIProfileInfo apiProfileInfo = new APIProfileInfo();
+                    string styles = apiProfileInfo.GetWidgetStyles(teamappid);
                     response.Content = new StringContent("widgetStyle("+ styles + ")", Encoding.UTF8, "text/plain");
                 }
             }
@@ -191,9 +191,9 @@ namespace GarroNor
 					var threadid = HttpContext.Current.Request.QueryString.Get("threadid");
 					var isTyping = HttpContext.Current.Request.QueryString.Get("istyping");
 
-					APIProfileInfo _apiResponse = new APIProfileInfo();
-					string styles = _apiResponse.GetTypingIndicator(teamappid, hostname, browserfingerprint, appid, threadid, isTyping);
-					response.Content = new StringContent("jsonPcallback(" + styles.JsonSerialize() + ")", System.Text.Encoding.UTF8, "text/plain");
+					APIProfileInfo apiProfileInfo = new APIProfileInfo();
+					string typingIndicator = apiProfileInfo.GetTypingIndicator(teamappid, hostname, browserfingerprint, appid, threadid, isTyping);
+					response.Content = new StringContent("jsonPcallback(" + typingIndicator.JsonSerialize() + ")", System.Text.Encoding.UTF8, "text/plain");
 				}
 			}
 			catch (Exception ex)
@@ -222,8 +222,8 @@ namespace GarroNor
 					var threadid = HttpContext.Current.Request.QueryString.Get("threadid");
 					var aliasfilter = HttpContext.Current.Request.QueryString.Get("aliasfilter");
 
-					APIProfileInfo _apiResponse = new APIProfileInfo();
-					string chatTranspt = _apiResponse.ChatTranscript(teamappid, email, transcriptemail, threadid, aliasfilter);
+					APIProfileInfo apiProfileInfo = new APIProfileInfo();
+					string chatTranspt = apiProfileInfo.ChatTranscript(teamappid, email, transcriptemail, threadid, aliasfilter);
 					response.Content = new StringContent("chattranscript('" + chatTranspt + "')", Encoding.UTF8, "text/plain");
 				}
 			}
@@ -251,8 +251,8 @@ namespace GarroNor
                     var threadid = HttpContext.Current.Request.QueryString.Get("threadid");
                     var browserfingerprint = HttpContext.Current.Request.QueryString.Get("browserfingerprint");
 
-                    APIProfileInfo _apiResponse = new APIProfileInfo();
-                    responseString = _apiResponse.GetWCPreviousHistory(teamappid, appid, email, browserfingerprint, threadid);
+                    APIProfileInfo apiProfileInfo = new APIProfileInfo();
+                    responseString = apiProfileInfo.GetWCPreviousHistory(teamappid, appid, email, browserfingerprint, threadid);
                 }
             }
             catch (Exception ex)
@@ -313,8 +313,8 @@ namespace GarroNor
 					var threadid = HttpContext.Current.Request.QueryString.Get("threadid");
 					var browserfingerprint = HttpContext.Current.Request.QueryString.Get("browserfingerprint");
                     
-					APIProfileInfo _apiResponse = new APIProfileInfo();
-					responseString = _apiResponse.GetWCChatThreads(teamappid, appid, email, browserfingerprint, threadid);
+					APIProfileInfo apiProfileInfo = new APIProfileInfo();
+					responseString = apiProfileInfo.GetWCChatThreads(teamappid, appid, email, browserfingerprint, threadid);
                     TextLog.Info("", "DUMMY", responseString);
 				}
 			}

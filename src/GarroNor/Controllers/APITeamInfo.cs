@@ -109,7 +109,7 @@ namespace GarroNor
         public APIResponse SaveIntegrationDetails(Save save)
         {
             int resp = 10;
-            int integrationIDCEInternal = -1;
+            int teamId = -1;
             APIResponse apiResponse = new APIResponse();
             MessageProp resultMsg = null;
 
@@ -124,19 +124,19 @@ namespace GarroNor
                 if (this.outValue == "1")
                 {
                     string ceMtURL = ConfigHandler.GetConfigValue("CE_MTURL");
-                    actions.SaveIntegrationDetails(save.teamsecret, save.integrationId, save.name, save.imichaturl, save.teamsecret, ceMtURL, "garronor", ref resp, ref integrationIDCEInternal);
+                    actions.SaveIntegrationDetails(save.teamsecret, save.integrationId, save.name, save.imichaturl, save.teamsecret, ceMtURL, "garronor", ref resp, ref teamId);
                     this.outValue = resp.ToString();
 
                     if (this.outValue == "1" || this.outValue=="2")
                     {
-                        if (this.outValue == "1" && integrationIDCEInternal > 0)
+                        if (this.outValue == "1" && teamId > 0)
                         {
                             //Create Chat
                             ceRuleText = JsonConvert.SerializeObject(new Dictionary<string, string>() { { "event_type", ELLERIXChat.Data.enum_api_ce_event_type.chat_created.ToString() },
                         { "chatid", "@@chat id@@" },
                         { "transactionid", "@@transactionid@@" }
                          }, Formatting.Indented);
-                            actions.AddIntegrationRulesCE(integrationIDCEInternal, "CEChatCreated", ((int)eRuleStatusActions.Enabled), (int)eRuleType.CE_ChatCreated, String.Empty, "garronor", ceRuleText, ref resp);
+                            actions.AddIntegrationRulesCE(teamId, "CEChatCreated", ((int)eRuleStatusActions.Enabled), (int)eRuleType.CE_ChatCreated, String.Empty, "garronor", ceRuleText, ref resp);
 
                             if (resp != (int)SqlNoException.Return_NoException)
                             {
@@ -151,7 +151,7 @@ namespace GarroNor
                                 { "agent", "@@agent name@@" },
                                 { "transactionid", "@@transactionid@@" }
                                  }, Formatting.Indented);
-                            actions.AddIntegrationRulesCE(integrationIDCEInternal, "CEChatAccepted", ((int)eRuleStatusActions.Enabled), (int)eRuleType.CE_ChatTransfered, String.Empty, "garronor", ceRuleText, ref resp);
+                            actions.AddIntegrationRulesCE(teamId, "CEChatAccepted", ((int)eRuleStatusActions.Enabled), (int)eRuleType.CE_ChatTransfered, String.Empty, "garronor", ceRuleText, ref resp);
 
                             if (resp != (int)SqlNoException.Return_NoException)
                             {
@@ -165,7 +165,7 @@ namespace GarroNor
                                 { "chatid", "@@chat id@@" },
                                 { "transactionid", "@@transactionid@@" }
                                 }, Formatting.Indented);
-                            actions.AddIntegrationRulesCE(integrationIDCEInternal, "CEWaitTime15", ((int)eRuleStatusActions.Enabled), (int)eRuleType.CE_CustomerUnattended, "15", "garronor", ceRuleText, ref resp);
+                            actions.AddIntegrationRulesCE(teamId, "CEWaitTime15", ((int)eRuleStatusActions.Enabled), (int)eRuleType.CE_CustomerUnattended, "15", "garronor", ceRuleText, ref resp);
 
                             if (resp != (int)SqlNoException.Return_NoException)
                             {
@@ -178,7 +178,7 @@ namespace GarroNor
                         { "chatid", "@@chat id@@" },
                         { "transactionid", "@@transactionid@@" }
                          }, Formatting.Indented);
-                            actions.AddIntegrationRulesCE(integrationIDCEInternal, "CEWaitTime60", ((int)eRuleStatusActions.Enabled), (int)eRuleType.CE_CustomerUnattended, "60", "garronor", ceRuleText, ref resp);
+                            actions.AddIntegrationRulesCE(teamId, "CEWaitTime60", ((int)eRuleStatusActions.Enabled), (int)eRuleType.CE_CustomerUnattended, "60", "garronor", ceRuleText, ref resp);
 
                             if (resp != (int)SqlNoException.Return_NoException)
                             {
@@ -192,7 +192,7 @@ namespace GarroNor
                         { "chatid", "@@chat id@@" },
                         { "transactionid", "@@transactionid@@" }
                          }, Formatting.Indented);
-                            actions.AddIntegrationRulesCE(integrationIDCEInternal, "CEWaitTime90", ((int)eRuleStatusActions.Enabled), (int)eRuleType.CE_CustomerUnattended, "90", "garronor", ceRuleText, ref resp);
+                            actions.AddIntegrationRulesCE(teamId, "CEWaitTime90", ((int)eRuleStatusActions.Enabled), (int)eRuleType.CE_CustomerUnattended, "90", "garronor", ceRuleText, ref resp);
 
                             if (resp != (int)SqlNoException.Return_NoException)
                             {
@@ -206,7 +206,7 @@ namespace GarroNor
                         { "agent", "@@agent name@@" },
                         { "transactionid", "@@transactionid@@" }
                          }, Formatting.Indented);
-                            actions.AddIntegrationRulesCE(integrationIDCEInternal, "CEChatPicked", ((int)eRuleStatusActions.Enabled), (int)eRuleType.CE_ChatPicked, String.Empty, "garronor", ceRuleText, ref resp);
+                            actions.AddIntegrationRulesCE(teamId, "CEChatPicked", ((int)eRuleStatusActions.Enabled), (int)eRuleType.CE_ChatPicked, String.Empty, "garronor", ceRuleText, ref resp);
 
                             if (resp != (int)SqlNoException.Return_NoException)
                             {
@@ -220,7 +220,7 @@ namespace GarroNor
                         { "agent", "@@agent name@@" },
                         { "transactionid", "@@transactionid@@" }
                          }, Formatting.Indented);
-                            actions.AddIntegrationRulesCE(integrationIDCEInternal, "CECloseChat", ((int)eRuleStatusActions.Enabled), (int)eRuleType.CE_ChatClosed, String.Empty, "garronor", ceRuleText, ref resp);
+                            actions.AddIntegrationRulesCE(teamId, "CECloseChat", ((int)eRuleStatusActions.Enabled), (int)eRuleType.CE_ChatClosed, String.Empty, "garronor", ceRuleText, ref resp);
 
                             if (resp != (int)SqlNoException.Return_NoException)
                             {
@@ -233,7 +233,7 @@ namespace GarroNor
                         { "agent", "@@agent name@@" },
                         { "transactionid", "@@transactionid@@" }
                          }, Formatting.Indented);
-                            actions.AddIntegrationRulesCE(integrationIDCEInternal, "CEReOpenChat", ((int)eRuleStatusActions.Enabled), (int)eRuleType.CE_ChatResumed, String.Empty, "garronor", ceRuleText, ref resp);
+                            actions.AddIntegrationRulesCE(teamId, "CEReOpenChat", ((int)eRuleStatusActions.Enabled), (int)eRuleType.CE_ChatResumed, String.Empty, "garronor", ceRuleText, ref resp);
 
                             if (resp != (int)SqlNoException.Return_NoException)
                             {

@@ -409,19 +409,19 @@ namespace GarroNor.Controllers
             TeamInfo teamDetails = Request.GetTeamInfo();
             try
             {
-                StringBuilder strcondn = new StringBuilder();
-                UserFiltrationCriteria uerfltrcrtiria;
-                List<string> parameters = new List<string>();
-                int indx = 0;
+                StringBuilder whereClause = new StringBuilder();
+                UserFiltrationCriteria searchQuery;
+                List<string> errorParam = new List<string>();
+                int whereConditionCount = 0;
 
-                if (!Util.TryGetSearchQuery<UserFiltrationCriteria>(query, out uerfltrcrtiria, strcondn, ref indx, ref parameters)) 
+                if (!Util.TryGetSearchQuery<UserFiltrationCriteria>(query, out searchQuery, whereClause, ref whereConditionCount, ref errorParam)) 
                 {
-                    parameters.Add(uerfltrcrtiria.ToString());
+                    errorParam.Add(searchQuery.ToString());
 
-                    return Request.ErrorResult(strcondn.ToString(), parameters.ToArray());
+                    return Request.ErrorResult(whereClause.ToString(), errorParam.ToArray());
                 } 
 
-                var users = _userRepository.GetUsers(teamDetails.teamid, Util.PageSize, pagingReq?.Page ?? 1, strcondn.ToString());
+                var users = _userRepository.GetUsers(teamDetails.teamid, Util.PageSize, pagingReq?.Page ?? 1, whereClause.ToString());
                 users.Links = Request.GetPaginationData(users.TotalCount);
 
                 return Request.Response(MessageKeys.GARRONOR_USERS_RETRIEVED, users);
