@@ -2023,7 +2023,7 @@ namespace GarroNor
                     {
                         if (cMsg.type == "MT")
                         {
-                            var path = ds.Tables[2].Rows[j]["path"].ToString().ToString().Replace(
+                            var path = ds.Tables[2].Rows[j]["path"].ToString().Replace(
                                         ConfigHandler.GetConfigValue("ATTCHMENT_PATH"),
                                         ConfigHandler.GetConfigValue("ATTCHMENT_VIRTUAL")) + ",";
                             links = links + path.Replace(@"\", @"/"); path = string.Empty;
@@ -2588,7 +2588,7 @@ namespace GarroNor
                         int assignerole = sqlApi.CheckAssigneeRole(usergroupid, teamid, assigneename, ref ishaschatRole);
                         if (assignerole > 0)
                         {
-                            tempResMob = sqlApi.APINewInsertCustomerProfile(channelparams, assigneename, 1, out caseResp, out caseDesc);
+                            tempResMob = sqlApi.APINewInsertCustomerProfile(channelparams, assigneename, (int)IMIChatStatus.CHAT_ACTIVE, out caseResp, out caseDesc);
                             if (caseResp != "0")
                             {
                                 SqlChatLogActions.ChatActive(usergroupid, teamid, caseResp.GetLong(), assigneename, "Chat created and added to active  by chatapi", CustomTime.Get());
@@ -2614,7 +2614,7 @@ namespace GarroNor
                 #region Assign to Queue
                     else
                     {
-                        tempResMob = sqlApi.APINewInsertCustomerProfile(channelparams, "New Conversation", 3, out caseResp, out caseDesc);
+                        tempResMob = sqlApi.APINewInsertCustomerProfile(channelparams, "New Conversation", (int)IMIChatStatus.CHAT_TRANSFER, out caseResp, out caseDesc);
                         if (caseResp != "0")
                         {
                             SqlChatLogActions.ChatQueued(usergroupid, teamid, caseResp.GetLong(), "ChatAPI", "Chat created and added to queue ", CustomTime.Get());
@@ -2706,7 +2706,7 @@ namespace GarroNor
                         {                           
                             if (isAssigneeValid)
                             {
-                                ChatBroadcaster.Add2Active(usergroupid, teamid, caseResp.ToString(), assigneId.GetLong(), true);
+                                ChatBroadcaster.Add2Active(usergroupid, teamid, caseResp, assigneId.GetLong(), true);
                             }
                             else
                             {

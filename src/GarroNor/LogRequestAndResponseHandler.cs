@@ -14,14 +14,11 @@ namespace GarroNor
                                   CancellationToken cancellationToken)
         {
             var requestBody = await request.Content.ReadAsStringAsync();
-            var requestBodyvalue = requestBody;
             HttpResponseMessage response = await base.SendAsync(request, cancellationToken);
             if (response.Content != null)
             {
                 string responseResult = await response.Content.ReadAsStringAsync();
-                var responseBodyvalue = responseResult;
-
-                TextLog.Info("", "garronor", "request:" + request.RequestUri + "||requestbody |" + requestBodyvalue + "||responseBody|" + responseBodyvalue);
+                TextLog.Info("", "garronor", "request:" + request.RequestUri + "||requestbody |" + requestBody + "||responseBody|" + responseResult);
             }
             return response;
         }

@@ -149,9 +149,7 @@ namespace GarroNor
 		[ApiExplorerSettings(IgnoreApi = true)]
 		public HttpResponseMessage GetWebchatStyles()
 		{
-			string responseString = string.Empty;
 			HttpResponseMessage response = new HttpResponseMessage();
-			APIResponse apiResponse = new APIResponse();
 			try
 			{
                 if (HttpContext.Current.Request.QueryString.Count>0 && HttpContext.Current.Request.QueryString["teamappid"] != null)
@@ -175,10 +173,7 @@ namespace GarroNor
 		[HttpGet]
 		public HttpResponseMessage GetTypingIndicator()
 		{
-			string responseString = string.Empty;
 			HttpResponseMessage response = new HttpResponseMessage();
-			APIResponse apiResponse = new APIResponse();
-			MessageProp message = new MessageProp();
 			try
 			{
 				if (HttpContext.Current.Request.QueryString.Count > 0 && HttpContext.Current.Request.QueryString["teamappid"] != null)
@@ -208,9 +203,7 @@ namespace GarroNor
 		[ApiExplorerSettings(IgnoreApi = true)]
 		public HttpResponseMessage ChatTranscript()
 		{
-			string result = string.Empty;
 			HttpResponseMessage response = new HttpResponseMessage();
-			APIResponse apiResponse = new APIResponse();
 			try
 			{
 				if (HttpContext.Current.Request.QueryString.Count > 0 && HttpContext.Current.Request.QueryString["teamappid"] != null)
@@ -240,7 +233,6 @@ namespace GarroNor
         public string GetWCPreviousHistory()
         {
             string responseString = string.Empty;
-            APIResponse apiResponse = new APIResponse();
             try
             {
                 if (HttpContext.Current.Request.QueryString.Count > 0 && HttpContext.Current.Request.QueryString["teamappid"] != null)
@@ -302,7 +294,6 @@ namespace GarroNor
 		public string GetWCChatThreeads()
 		{
 			string responseString = string.Empty;
-			APIResponse apiResponse = new APIResponse();
 			try
 			{
 				if (HttpContext.Current.Request.QueryString.Count > 0 && HttpContext.Current.Request.QueryString["teamappid"] != null)

@@ -77,9 +77,9 @@ namespace GarroNor
         {
             var addresponse = new Response()
             {
-                description = string.Format("{0}[HttpStatusCode:{1}]", messageDetails.Message, messageDetails.HttpStatusCode.ToString())
+                description = string.Format("{0}[HttpStatusCode:{1}]", messageDetails.Message, messageDetails.HttpStatusCode)
             };
-            responses.Add(string.Format("{0}", messageDetails.MessageCode.ToString()), addresponse);
+            responses.Add(messageDetails.MessageCode.ToString(), addresponse);
         }
     }
 }
